@@ -1,0 +1,44 @@
+namespace Lumia.Sharing.Transcoder
+{
+    using System;
+    using System.Threading;
+    using System.Threading.Tasks;
+    using Windows.Media.MediaProperties;
+    using Windows.Storage;
+
+    /// <summary>
+    /// Defines the basic interface for all media operations
+    /// </summary>
+    public interface IMediaOperation
+    {
+        /// <summary>
+        /// Gets file name which is eventually transcoded / cropped / rotated etc
+        /// </summary>
+        string FileName { get; }
+
+        /// <summary>
+        /// Gets a value indicating unique id. This id can be used to correlate results with operations.
+        /// </summary>
+        string Id { get;  }
+
+        /// <summary>
+        /// Event will be invoked when progress is reported.
+        /// </summary>
+        EventHandler<MediaOperationProgressEventArgs> OnItemProgress { get; set; }
+
+        /// <summary>
+        /// Prepare transcoding. This will be called in UI thread to do necessary tasks for UI
+        /// </summary>
+        /// <returns>Task instance</returns>
+        Task Prepare();
+
+        /// <summary>
+        /// Executes transcode operation. This method will be invoked in background thread (non-UI thread).
+        /// </summary>
+        /// <param name="token">Cancellation token to observe cancel request</param>
+        /// <param name="numberOfItems">Total items count which is transcoding in progress</param>
+        /// <param name="index">Index of current item</param>
+        /// <returns>Result of the operation</returns>
+        Task<MediaOperationResult> Execute(CancellationToken token, int numberOfItems, int index);
+    }
+}
