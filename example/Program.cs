@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using MediaMetadata;
 using Nokia.NAR;
 using Nokia.PureViewUtils;
 using Nokia.Relive;
@@ -15,6 +17,8 @@ namespace Example
     ///   relive OUT.nar FRAME.jpg...    make a relive sequence from JPEG frames and store it in a NAR
     ///   latency                        print a capture latency log for one capture sequence
     ///   orientation X Y                the page orientation for an accelerometer reading
+    ///   metadata FILE                  print a JPEG's, MP4's or PNG's type, times and GPS position
+    ///   set-gps FILE LAT LON [ALT]     set a JPEG's, MP4's or PNG's GPS position
     /// </summary>
     public static class Program
     {
@@ -38,11 +42,61 @@ namespace Example
                     Accelerometer.GetDefault().SetCurrentReading(new AccelerometerReading(double.Parse(args[1]), double.Parse(args[2]), 0));
                     Console.WriteLine(OrientationProvider.GetPageOrientationFromAccelerometer());
                     break;
+                case "metadata":
+                    PrintMetadata(args[1]);
+                    break;
+                case "set-gps":
+                    SetGps(args[1], Number(args[2]), Number(args[3]), args.Length > 4 ? Number(args[4]) : 0);
+                    break;
                 default:
-                    Console.Error.WriteLine("usage: nar-pack OUT.nar FILE... | nar-list FILE.nar | relive OUT.nar FRAME.jpg... | latency | orientation X Y");
+                    Console.Error.WriteLine("usage: nar-pack OUT.nar FILE... | nar-list FILE.nar | relive OUT.nar FRAME.jpg... | latency | orientation X Y | metadata FILE | set-gps FILE LAT LON [ALT]");
                     return 2;
             }
             return 0;
+        }
+
+        private static double Number(string text)
+        {
+            return double.Parse(text, CultureInfo.InvariantCulture);
+        }
+
+        private static BaseMedia OpenMedia(string path)
+        {
+            string extension = Path.GetExtension(path).ToLowerInvariant();
+            if (extension == ".png")
+                return new PngImage(path);
+            if (extension == ".mp4" || extension == ".mov" || extension == ".3gp")
+                return new Mp4Video(path);
+            return new JpegImage(path, true);
+        }
+
+        private static void PrintMetadata(string path)
+        {
+            using (BaseMedia media = OpenMedia(path))
+            {
+                Console.WriteLine("type: " + media.Filetype);
+                foreach (var stamp in media.GetTimeStamps())
+                    Console.WriteLine(stamp.Key + ": " + stamp.Value.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
+                var location = media.GetGPSLocation();
+                Console.WriteLine(location == null || double.IsNaN(location.Latitude)
+                    ? "gps: none"
+                    : string.Format(CultureInfo.InvariantCulture, "gps: {0:0.######} {1:0.######} {2:0.##}", location.Latitude, location.Longitude, location.Altitude));
+                var jpeg = media as JpegImage;
+                if (jpeg != null)
+                    Console.Write(jpeg.GetMetadata());
+                var png = media as PngImage;
+                if (png != null)
+                    Console.WriteLine("size: " + png.GetDimensions().Width + "x" + png.GetDimensions().Height);
+            }
+        }
+
+        private static void SetGps(string path, double latitude, double longitude, double altitude)
+        {
+            using (BaseMedia media = OpenMedia(path))
+            {
+                media.SetGPSLocation(new System.Device.Location.GeoCoordinate(latitude, longitude, altitude));
+                Console.WriteLine(media.WriteStream(path) ? "written" : "not written");
+            }
         }
 
         private static void NarPack(string output, string[] files)

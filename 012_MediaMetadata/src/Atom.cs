@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Windows;
@@ -380,22 +381,22 @@ namespace MediaMetadata
                      * XYZ ATOM
                      */
                     case (AtomId.geox):
-                        doubleValue = Double.Parse(msg.Substring(0, separator[1]));
+                        doubleValue = Double.Parse(msg.Substring(0, separator[1]), CultureInfo.InvariantCulture);
                         ((Dictionary<AtomId, Double>)value).Add(AtomId.geox, doubleValue);
                         break;
                     case (AtomId.geoy):
                         // Without a third sign there is no altitude, so longitude runs to the end
                         // of the string.
                         if (separator[2] < 0)
-                        { doubleValue = Double.Parse(msg.Substring(separator[1])); }
+                        { doubleValue = Double.Parse(msg.Substring(separator[1]), CultureInfo.InvariantCulture); }
                         else
-                        { doubleValue = Double.Parse(msg.Substring(separator[1], (separator[2] - separator[1] - 1))); }
+                        { doubleValue = Double.Parse(msg.Substring(separator[1], (separator[2] - separator[1])), CultureInfo.InvariantCulture); }
                         ((Dictionary<AtomId, Double>)value).Add(AtomId.geoy, doubleValue);
                         break;
                     case (AtomId.geoz):
                         // Altitude is reported as NaN when no third sign was found.
                         if (separator[2] > 0)
-                        { doubleValue = Double.Parse(msg.Substring(separator[2])); }
+                        { doubleValue = Double.Parse(msg.Substring(separator[2]), CultureInfo.InvariantCulture); }
                         else
                         { doubleValue = Double.NaN; }
                         ((Dictionary<AtomId, Double>)value).Add(AtomId.geoz, doubleValue);
@@ -491,11 +492,11 @@ namespace MediaMetadata
                     var lonLead = longitude >= 0 ? "+" : "";
                     var altLead = altitude >= 0 ? "+" : "";
 
-                    // Each value is cut or zero-padded to a fixed width, 8 characters for latitude
-                    // and altitude and 9 for longitude, counting the sign.
-                    var latStr = latitude .ToString().Length >= 8 ? latitude .ToString().Substring(0, (8-latLead.Length)) : latitude .ToString().PadRight(8, '0');
-                    var lonStr = longitude.ToString().Length >= 9 ? longitude.ToString().Substring(0, (9-lonLead.Length)) : longitude.ToString().PadRight(9, '0');
-                    var altStr = altitude .ToString().Length >= 8 ? altitude .ToString().Substring(0, (8-altLead.Length)) : altitude .ToString().PadRight(8, '0');
+                    // Each value, always with a decimal point, is cut or zero-padded to a fixed width,
+                    // 8 characters for latitude and altitude and 9 for longitude, counting the sign.
+                    var latStr = latitude .ToString("0.0#######", CultureInfo.InvariantCulture).Length >= 8 ? latitude .ToString("0.0#######", CultureInfo.InvariantCulture).Substring(0, (8-latLead.Length)) : latitude .ToString("0.0#######", CultureInfo.InvariantCulture).PadRight(8, '0');
+                    var lonStr = longitude.ToString("0.0#######", CultureInfo.InvariantCulture).Length >= 9 ? longitude.ToString("0.0#######", CultureInfo.InvariantCulture).Substring(0, (9-lonLead.Length)) : longitude.ToString("0.0#######", CultureInfo.InvariantCulture).PadRight(9, '0');
+                    var altStr = altitude .ToString("0.0#######", CultureInfo.InvariantCulture).Length >= 8 ? altitude .ToString("0.0#######", CultureInfo.InvariantCulture).Substring(0, (8-altLead.Length)) : altitude .ToString("0.0#######", CultureInfo.InvariantCulture).PadRight(8, '0');
 
                     // Bytes 8 and 9 hold the big-endian length of the coordinate string, which
                     // starts at byte 12.

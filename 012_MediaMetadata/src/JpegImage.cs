@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Device.Location;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading.Tasks;
@@ -20,6 +21,7 @@ namespace MediaMetadata
     {
         private bool disposed = false;
         private MetaDataLib m_metaDataLib;
+        private bool m_canWrite;
 
         #region Constructor
 
@@ -231,11 +233,11 @@ namespace MediaMetadata
             Rational lon = new Rational((byte[])GetMetadata(ExifLibrary.ExifTag.GPSLongitude));
             Rational alti = new Rational((byte[])GetMetadata(ExifLibrary.ExifTag.GPSAltitude));
 
-            // Rational converts implicitly to double, so these are decimal degrees and metres; the
-            // reference tags (N/S, E/W, above or below sea level) are not applied.
-            GeoCoordinate loc = new GeoCoordinate(lat, lon, alti);
+            // MetaDataLib applies the reference tags (N/S, E/W, above or below sea level). Without
+            // a GPS position the rationals above, as decimal degrees and metres, are returned.
+            GeoCoordinate loc = m_metaDataLib.GetGPSLocation();
 
-            return loc;
+            return loc ?? new GeoCoordinate(lat, lon, alti);
         }
 
         /// <summary>
@@ -322,9 +324,9 @@ namespace MediaMetadata
             else
             {
                 // Exif stores "yyyy:MM:dd HH:mm:ss"; changing the colons in the date part only
-                // gives "2013/09/10 14:05:00", which Convert.ToDateTime can parse under the
-                // current culture.
-                result = Convert.ToDateTime(dateTimeOriginal.Substring(0, 10).Replace(':', '/') + dateTimeOriginal.Substring(10));
+                // gives "2013/09/10 14:05:00", which Convert.ToDateTime parses under the
+                // invariant culture.
+                result = Convert.ToDateTime(dateTimeOriginal.Substring(0, 10).Replace(':', '/') + dateTimeOriginal.Substring(10), CultureInfo.InvariantCulture);
             }
             val.Add(TimeStampType.ExifOriginal, result);
 
@@ -334,7 +336,7 @@ namespace MediaMetadata
             }
             else
             {
-                result = Convert.ToDateTime(dateTimeDigitized.Substring(0, 10).Replace(':', '/') + dateTimeDigitized.Substring(10));
+                result = Convert.ToDateTime(dateTimeDigitized.Substring(0, 10).Replace(':', '/') + dateTimeDigitized.Substring(10), CultureInfo.InvariantCulture);
             }
             val.Add(TimeStampType.ExifDigitized, result);
 
@@ -344,7 +346,7 @@ namespace MediaMetadata
             }
             else
             {
-                result = Convert.ToDateTime(tiffDateTime.Substring(0, 10).Replace(':', '/') + tiffDateTime.Substring(10));
+                result = Convert.ToDateTime(tiffDateTime.Substring(0, 10).Replace(':', '/') + tiffDateTime.Substring(10), CultureInfo.InvariantCulture);
             }
             val.Add(TimeStampType.TiffDateTime, result);
 
@@ -368,7 +370,7 @@ namespace MediaMetadata
         /// <returns>`true` if the value is successfully added, otherwise `false`.</returns>
         public override bool SetTimeStamps(TimeStampType timeStampType, DateTime dateTime = default(DateTime))
         {
-            bool ret = false;
+            bool? ret = null;
 
             // A default or MinValue argument means "now", which lets SetTimeStamps(type) stamp the
             // current time.
@@ -379,7 +381,7 @@ namespace MediaMetadata
 
             // The trailing NUL is the Exif ASCII terminator; the result is 20 bytes, e.g.
             // "2013:09:10 14:05:00\0".
-            string datetime = dateTime.ToString("yyyy:MM:dd HH:mm:ss\0"); // Exif format 2.21 must
+            string datetime = dateTime.ToString("yyyy:MM:dd HH:mm:ss\0", CultureInfo.InvariantCulture); // Exif format 2.21 must
             var datetimeByte = System.Text.Encoding.UTF8.GetBytes(datetime);
 
             // TimeStampType is used as a flag set, with the low byte masked, so one call can
@@ -391,16 +393,15 @@ namespace MediaMetadata
             if ((TimeStampType.ExifDigitized & timeStampType & (TimeStampType)0x00FF) > 0)
             {
                 // Success is ANDed with the earlier results, so any failing tag makes the overall
-                // result false; the first test assigns directly, so a call that matches no flag
-                // returns false.
-                ret = m_metaDataLib.SetIFDValue(ExifLibrary.ExifTag.DateTimeDigitized, datetimeByte) && ret;
+                // result false; a call that matches no flag returns false.
+                ret = m_metaDataLib.SetIFDValue(ExifLibrary.ExifTag.DateTimeDigitized, datetimeByte) && (ret ?? true);
             }
             if ((TimeStampType.TiffDateTime & timeStampType & (TimeStampType)0x00FF) > 0)
             {
-                ret = m_metaDataLib.SetIFDValue(ExifLibrary.ExifTag.DateTime, datetimeByte) && ret;
+                ret = m_metaDataLib.SetIFDValue(ExifLibrary.ExifTag.DateTime, datetimeByte) && (ret ?? true);
             }
 
-            return ret;
+            return ret ?? false;
         }
 
         #endregion
@@ -474,6 +475,10 @@ namespace MediaMetadata
         {
             FileStream fileStream = null;
 
+            // Only the header was loaded without canWrite: writing it would cut the image.
+            if (!m_canWrite)
+                return false;
+
             // An empty path or the original path writes through the already open stream of this
             // file; any other path gets a newly created file.
             if (m_filePath.Equals(imagePath) || string.IsNullOrEmpty(imagePath))
@@ -515,6 +520,9 @@ namespace MediaMetadata
         public async override Task<bool> WriteStreamAsync(string imagePath = "")
         {
             FileStream fileStream = null;
+
+            if (!m_canWrite)
+                return false;
 
             if (m_filePath.Equals(imagePath) || string.IsNullOrEmpty(imagePath))
             {
@@ -570,6 +578,7 @@ namespace MediaMetadata
                 Filetype.Equals(FileType.ADOBE))
             {
                 m_metaDataLib = new MetaDataLib();
+                m_canWrite = canWrite;
 
                 // canWrite loads the full image data as well as the metadata, which is needed to
                 // write a new image out; otherwise only the header is read.
@@ -591,7 +600,7 @@ namespace MediaMetadata
 
                                 // Width and height are cut to ushort; any dimension above 65535
                                 // wraps.
-                                m_metaDataLib.CreateBasicExif("Media Metadata", (ushort)properties.Width, (ushort)properties.Height);
+                                m_metaDataLib.CreateBasicExif("Media Metadata", (ushort)properties.Width, (ushort)properties.Height, 72);
 
                                 var data = new byte[m_fileStream.Length];
                                 // Rewinds before reading the whole file and again afterwards, so
@@ -602,6 +611,8 @@ namespace MediaMetadata
                                 await m_fileStream.ReadAsync(data, 0, (int)m_fileStream.Length);
                                 m_fileStream.Seek(0, SeekOrigin.Begin);
                                 m_metaDataLib.LoadNewImageData(data);
+                                // The whole image is loaded now, so it can be written.
+                                m_canWrite = true;
                             }
                         }).Wait();
                 }

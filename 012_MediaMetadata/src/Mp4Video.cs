@@ -113,7 +113,7 @@ namespace MediaMetadata
 
       if (!replace && m_udta.Size > 8)
       {
-        return m_udta.SetSubAtom(GPSInfoAtom);
+        return m_udta.SetSubAtom(GPSInfoAtom) && m_moov.SetSubAtom(m_udta);
       }
       else
       {
@@ -242,7 +242,7 @@ namespace MediaMetadata
       }
       else
       {
-        return m_udta.SetSubAtom(appAtom);
+        return m_udta.SetSubAtom(appAtom) && m_moov.SetSubAtom(m_udta);
       }
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Device.Location;
+using System.Threading.Tasks;
 using System.Windows;
 
 namespace MediaMetadata
@@ -362,6 +363,11 @@ namespace MediaMetadata
                 imagePath = m_filePath;
             }
             return m_libraryPng.Save(imagePath);
+        }
+
+        public override Task<bool> WriteStreamAsync(string imagePath = "")
+        {
+            return Task.Run(() => WriteStream(imagePath));
         }
 
         private bool initialize()

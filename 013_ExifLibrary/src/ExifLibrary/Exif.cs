@@ -658,6 +658,21 @@ namespace ExifLibrary
                 {
                 mExifData.SetTagValue(exifInfo, (UInt16)exifTag, data, ExifType.Unknown);
             }
+            else if ((UInt16)exifTag >= 0x0100)
+            {
+                // TIFF
+                mExifData.SetTagValue(mExifData.IFD[0], (UInt16)exifTag, data, ExifType.Unknown);
+            }
+            else
+            {
+                // GPS
+                var gpsInfo = mExifData.GetIFD(0, (UInt16)ExifTag.GPSInfo);
+                if (gpsInfo == null)
+                {
+                    return false;
+                }
+                mExifData.SetTagValue(gpsInfo, (UInt16)exifTag, data, ExifType.Unknown);
+            }
 
             return true;
         }

@@ -1801,7 +1801,7 @@ namespace MetaDataLibrary
                         mExif = new Exif(data, exifOffsetAndLength.Offset, exifOffsetAndLength.Length);
 
                         // The byte order is kept so GetIFDValue can reorder rational values later.
-                        mByteOrder = mExif.ByteOrder;
+                        mByteOrder = (TiffByteOrder)mExif.ByteOrder;
                     }
                 }
 

@@ -1,0 +1,82 @@
+// Stand-in for WinRT's asynchronous operations (Windows.Foundation) over Task, with the System extensions that
+// turn one into the other (System.WindowsRuntimeSystemExtensions).
+using System;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+using Windows.Foundation;
+
+namespace Windows.Foundation
+{
+    /// <summary>An asynchronous action without a result.</summary>
+    public interface IAsyncAction
+    {
+        Task AsTask();
+
+        TaskAwaiter GetAwaiter();
+    }
+
+    /// <summary>An asynchronous operation with a result.</summary>
+    public interface IAsyncOperation<TResult>
+    {
+        Task<TResult> AsTask();
+
+        TaskAwaiter<TResult> GetAwaiter();
+    }
+
+    internal sealed class TaskAction : IAsyncAction
+    {
+        private readonly Task task;
+
+        public TaskAction(Task task)
+        {
+            this.task = task;
+        }
+
+        public Task AsTask()
+        {
+            return task;
+        }
+
+        public TaskAwaiter GetAwaiter()
+        {
+            return task.GetAwaiter();
+        }
+    }
+
+    internal sealed class TaskOperation<TResult> : IAsyncOperation<TResult>
+    {
+        private readonly Task<TResult> task;
+
+        public TaskOperation(Task<TResult> task)
+        {
+            this.task = task;
+        }
+
+        public Task<TResult> AsTask()
+        {
+            return task;
+        }
+
+        public TaskAwaiter<TResult> GetAwaiter()
+        {
+            return task.GetAwaiter();
+        }
+    }
+}
+
+namespace System
+{
+    /// <summary>Conversions between Task and the WinRT asynchronous types.</summary>
+    public static class WindowsRuntimeSystemExtensions
+    {
+        public static IAsyncAction AsAsyncAction(this Task task)
+        {
+            return new TaskAction(task);
+        }
+
+        public static IAsyncOperation<TResult> AsAsyncOperation<TResult>(this Task<TResult> task)
+        {
+            return new TaskOperation<TResult>(task);
+        }
+    }
+}

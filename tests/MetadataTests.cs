@@ -1,0 +1,223 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Text;
+using System.Threading;
+using ExifLibrary;
+using MediaMetadata;
+using MetaDataLibrary;
+using Xunit;
+
+namespace Tests
+{
+    public class MetadataTests
+    {
+        private static readonly DateTime Taken = new DateTime(2013, 9, 10, 14, 5, 0);
+
+        private static string Write(byte[] data, string name)
+        {
+            string path = Path.Combine(TestMedia.TempFolder(), name);
+            File.WriteAllBytes(path, data);
+            return path;
+        }
+
+        [Fact]
+        public void ReadJpegTagsGpsAndTimestamps()
+        {
+            string path = Write(TestMedia.CameraJpeg(Taken, 60.1699, -24.9384, orientation: 6, flash: 1), "camera.jpg");
+            using (var jpeg = new JpegImage(path))
+            {
+                Assert.Equal("TestCam", ((string)jpeg.GetMetadata(ExifTag.Make)).TrimEnd('\0'));
+                Assert.Equal((ushort)6, jpeg.GetMetadata(ExifTag.Orientation));
+                Assert.Equal(Taken, jpeg.GetTimeStamps()[TimeStampType.ExifOriginal]);
+                Assert.Equal(FileType.EXIF, jpeg.Filetype);
+                Assert.Equal(-24.9384, jpeg.GetGPSLocation().Longitude, 4);
+            }
+
+            var exif = new ExifTagReader.Exif(path);
+            Assert.True(exif.FileOpenSucceeded && exif.LocationAvailable);
+            Assert.Equal(60.1699, exif.Latitude, 4);
+            Assert.Equal(-24.9384, exif.Longitude, 4);
+            Assert.True(exif.FlashTagExists);
+            Assert.Equal(1u, exif.Flash);
+            Assert.Equal(6, exif.Orientation);
+
+            var plain = new ExifTagReader.Exif(TestMedia.PlainJpeg());
+            Assert.True(plain.FileOpenSucceeded);
+            Assert.False(plain.LocationAvailable || plain.FlashTagExists);
+        }
+
+        [Fact]
+        public void WriteJpegGpsAndTimestampsThenReadBack()
+        {
+            // Larger than the 64 KB that a header-only load keeps.
+            string path = Write(TestMedia.CameraJpeg(Taken, pixels: TestMedia.Encode(TestMedia.Bitmap(400, 300), SkiaSharp.SKEncodedImageFormat.Jpeg)), "big.jpg");
+            long length = new FileInfo(path).Length;
+            Assert.True(length > 0x10000);
+            var later = new DateTime(2014, 1, 2, 3, 4, 5);
+            using (var jpeg = new JpegImage(path, true))
+            {
+                Assert.True(jpeg.SetGPSLocation(48.8584, 2.2945, 35));
+                Assert.True(jpeg.SetTimeStamps(TimeStampType.ExifDigitized, later));
+                Assert.True(jpeg.SetTimeStamps(TimeStampType.TiffDateTime, later));
+                Assert.True(jpeg.WriteStream());
+            }
+            Assert.True(new FileInfo(path).Length >= length - 100);
+
+            using (var jpeg = new JpegImage(path))
+            {
+                var location = jpeg.GetGPSLocation();
+                Assert.Equal(48.8584, location.Latitude, 4);
+                Assert.Equal(2.2945, location.Longitude, 4);
+                var times = jpeg.GetTimeStamps();
+                Assert.Equal(Taken, times[TimeStampType.ExifOriginal]);
+                Assert.Equal(later, times[TimeStampType.ExifDigitized]);
+                Assert.Equal(later, times[TimeStampType.TiffDateTime]);
+                // Opened for reading only: a write would cut the image, so it is refused.
+                Assert.False(jpeg.WriteStream());
+            }
+            Assert.True(new FileInfo(path).Length > 0x10000);
+            Assert.NotNull(SkiaSharp.SKBitmap.Decode(path));
+        }
+
+        [Fact]
+        public void GpsTagsAreWrittenIntoTheGpsDirectory()
+        {
+            string path = Write(TestMedia.CameraJpeg(Taken, 10, 20), "gps.jpg");
+            using (var jpeg = new JpegImage(path, true))
+            {
+                Assert.True(jpeg.SetMetadata(ExifTag.GPSLatitudeRef, Encoding.ASCII.GetBytes("S\0")));
+                Assert.True(jpeg.WriteStream());
+            }
+            Assert.Equal(-10, new ExifTagReader.Exif(path).Latitude, 4);
+        }
+
+        [Fact]
+        public void ExifDatesDoNotDependOnTheCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("fi-FI");
+                string path = Write(TestMedia.CameraJpeg(Taken), "culture.jpg");
+                using (var jpeg = new JpegImage(path, true))
+                {
+                    Assert.True(jpeg.SetTimeStamps(TimeStampType.ExifOriginal, new DateTime(2015, 6, 7, 18, 9, 10)));
+                    Assert.Equal("2015:06:07 18:09:10", ((string)jpeg.GetMetadata(ExifTag.DateTimeOriginal)).TrimEnd('\0'));
+                    Assert.Equal(new DateTime(2015, 6, 7, 18, 9, 10), jpeg.GetTimeStamps()[TimeStampType.ExifOriginal]);
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void XmpRegionsAndProperties()
+        {
+            var library = new MetaDataLib();
+            Assert.True(library.LoadImageAndMetaData(TestMedia.CameraJpeg(Taken)));
+            var region = new PointOfInterest("frame", 0.4, 0.5, 0.2, 0.3);
+            region.SetDetails(new Dictionary<string, object> { { "Id", "1" }, { "SharpeningStrength", 0.75 } });
+            library.PoiList.Add(region);
+            library.SetCustomPropertyInNokiaImagingNameSpace("RotationRad", 1.5);
+            var output = new MemoryStream();
+            Assert.True(library.StoreImageAndMetaData(output, true));
+
+            var reread = new MetaDataLib();
+            output.Position = 0;
+            Assert.True(reread.LoadMetaData(output));
+            PointOfInterest poi = Assert.Single(reread.PoiList);
+            Assert.Equal("frame", poi.Title);
+            Assert.Equal(0.4, poi.X);
+            Assert.Equal(0.3, poi.H);
+            Assert.Equal("0.75", poi.GetDetail("SharpeningStrength"));
+            Assert.Null(poi.GetDetail("missing"));
+            Assert.Equal(1.5, reread.GetCustomPropertyInNokiaImagingNameSpace<double>("RotationRad"));
+        }
+
+        [Fact]
+        public void Mp4TimesGpsAndApplicationInfo()
+        {
+            var created = new DateTime(2014, 5, 6, 7, 8, 9, DateTimeKind.Utc);
+            string path = Write(TestMedia.Mp4(created, "+60.1699+024.9384+012.500/"), "video.mp4");
+            using (var video = new Mp4Video(path))
+            {
+                Assert.Equal(FileType.MP42, video.Filetype);
+                var location = video.GetGPSLocation();
+                Assert.Equal(60.1699, location.Latitude);
+                // The longitude keeps its last digit when an altitude follows.
+                Assert.Equal(24.9384, location.Longitude);
+                Assert.Equal(12.5, location.Altitude);
+                Assert.Contains(TimeStampType.Creation, video.GetTimeStamps().Keys);
+
+                Assert.True(video.SetApplicationInfo("Tests", "1.2.3.4", Guid.Empty.ToString()));
+                Assert.True(video.WriteStream());
+            }
+            using (var video = new Mp4Video(path))
+            {
+                // Updates of the existing boxes survive the save.
+                Assert.True(video.SetGPSLocation(-33.8568, 151.2153, 5));
+                Assert.True(video.SetApplicationInfo("Other", "2.0.0.0", Guid.Empty.ToString()));
+                Assert.True(video.WriteStream());
+            }
+            using (var video = new Mp4Video(path))
+            {
+                var location = video.GetGPSLocation();
+                Assert.Equal(-33.8568, location.Latitude, 4);
+                Assert.Equal(151.2153, location.Longitude, 4);
+                Assert.Equal(5, location.Altitude);
+                Assert.Contains("Other", string.Join(",", video.GetApplicationInfo().Values));
+            }
+        }
+
+        [Fact]
+        public void Mp4PositionDoesNotDependOnTheCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                string path = Write(TestMedia.Mp4(new DateTime(2014, 5, 6, 0, 0, 0, DateTimeKind.Utc), "+60.1699+024.9384/"), "culture.mp4");
+                using (var video = new Mp4Video(path))
+                {
+                    Assert.Equal(24.9384, video.GetGPSLocation().Longitude);
+                    Assert.True(video.SetGPSLocation(-33.8568, 151.2153, 0));
+                    Assert.True(video.WriteStream());
+                }
+                Assert.Contains("-33.856", Encoding.ASCII.GetString(File.ReadAllBytes(path)));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void PngTextTimeAndGps()
+        {
+            string path = Write(TestMedia.Png(32, 24), "image.png");
+            var time = new DateTime(2015, 3, 4, 5, 6, 7);
+            using (var png = new PngImage(path))
+            {
+                Assert.Equal(32, png.GetDimensions().Width);
+                Assert.Equal(24, png.GetDimensions().Height);
+                Assert.True(png.SetKeywords(new Dictionary<string, string> { { "Title", "Sea" }, { "Creation_Time", "today" } }));
+                png.SetGPSLocation(new System.Device.Location.GeoCoordinate(60.5, 24.25, 3));
+                Assert.True(png.SetTimeStamps(TimeStampType.PngOriginal, time));
+                Assert.True(png.WriteStream());
+            }
+            using (var png = new PngImage(path))
+            {
+                var text = (Dictionary<string, string>)png.GetMetadata(WinPRT.Chunk.tEXt);
+                Assert.Equal("Sea", text["Title"]);
+                Assert.Equal("today", text["Creation Time"]);
+                Assert.Equal(60.5, png.GetGPSLocation().Latitude);
+                Assert.Equal(time, png.GetTimeStamps()[TimeStampType.PngOriginal]);
+            }
+            Assert.NotNull(SkiaSharp.SKBitmap.Decode(path));
+        }
+    }
+}
