@@ -36,7 +36,7 @@ namespace Lumia.OneGallery.AppData
 
         /// <summary>
         /// Applies sync changes and regroups old-enough items into stories, all in one transaction.
-        /// Any exception gives FailedOrCancelled.
+        /// Any exception gives Error.
         /// </summary>
         public async Task<ClusteringChangeSeverity> ReclusterTimeline(Synchronization.ISyncResult result, bool isFirstTimeFlow = false, int runtimeId = -1)
         {
@@ -84,7 +84,7 @@ namespace Lumia.OneGallery.AppData
                         {
                             trans.Rollback();
 
-                            clusteringSeverity = ClusteringChangeSeverity.StructuralChange;
+                            clusteringSeverity = ClusteringChangeSeverity.TryAgain;
 
                         }
                         else
@@ -95,7 +95,7 @@ namespace Lumia.OneGallery.AppData
                     catch (Exception e)
                     {
                         trans.Rollback();
-                        clusteringSeverity = ClusteringChangeSeverity.FailedOrCancelled;
+                        clusteringSeverity = ClusteringChangeSeverity.Error;
                     }
 
 
@@ -104,7 +104,7 @@ namespace Lumia.OneGallery.AppData
             }
             catch (Exception e)
             {
-                return ClusteringChangeSeverity.FailedOrCancelled;
+                return ClusteringChangeSeverity.Error;
 
             }
         }

@@ -133,8 +133,8 @@ namespace Lumia.OneGallery.AppData
             // and removed stories include those added by the refresh loop above.
             return result.ModifiedStories.Any() || result.NewStories.Any() || result.RemovedStories.Any() ||
                    result.ChangedItems.Any()
-                ? ClusteringChangeSeverity.HighSeverity
-                : ClusteringChangeSeverity.NoChanges;
+                ? ClusteringChangeSeverity.MajorChange
+                : ClusteringChangeSeverity.NoChange;
         }
     }
 }

@@ -64,9 +64,8 @@ namespace Lumia.OneGallery.Persistence
         /// <returns></returns>
         private InitResult CreateFileIfNeeded()
         {
-            // Checks the bare file name, which is relative to the process working directory, while
-            // the connection below uses the full path in the local folder.
-            var exists = File.Exists(_dbFileName);
+            // Checks the full path in the local folder, the file the connection below opens.
+            var exists = File.Exists(_dbPath);
 
             if (!exists)
             {
@@ -292,11 +291,12 @@ namespace Lumia.OneGallery.Persistence
         /// </summary>
         /// <param name="items"></param>
         /// <param name="transactionId">Id of the transaction, null if none</param>
-        public void InsertItems(IList<Item> items, string transactionId = null)
+        /// <returns>True when every item was inserted.</returns>
+        public bool InsertItems(IList<Item> items, string transactionId = null)
         {
             SQLiteConnection conn = GetConnection(transactionId).Connection;
             // Runs on the caller's thread and does not bump DataVersion or go through Task.Run.
-            conn.InsertAll(items);
+            return conn.InsertAll(items) == items.Count;
         }
 
         /// <summary>

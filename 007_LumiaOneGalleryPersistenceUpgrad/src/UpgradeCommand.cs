@@ -41,7 +41,7 @@ namespace Lumia.OneGallery.Persistence.Upgrade
                     File.Delete(Path.Combine(ApplicationData.Current.LocalFolder.Path, "appdatabase.db"));
                 }
 
-                Db db = new Db("appdatabase.db");
+                TimelineDatabase db = new TimelineDatabase("appdatabase.db");
                 InitResult result = db.Init();
                 if (result == InitResult.None)
                 {                    
@@ -76,7 +76,7 @@ namespace Lumia.OneGallery.Persistence.Upgrade
             {
                 return false;
             }
-            Db db = new Db("appdatabase.db");
+            TimelineDatabase db = new TimelineDatabase("appdatabase.db");
             IPersistentStorage storage = new PersistentStorage(db);
             string tx = storage.BeginTransaction();
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Lumia.OneGallery.Common;
-using Lumia.OneGallery.Common.IoC;
 using Lumia.OneGallery.Common.Places;
 
 namespace Lumia.OneGallery.AppLogic.PlacesClustering

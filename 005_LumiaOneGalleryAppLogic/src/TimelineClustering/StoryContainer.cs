@@ -9,8 +9,8 @@ namespace Lumia.OneGallery.AppLogic.TimelineClustering
 {
     public class StoryContainer
     {
-        private readonly StoryCreator _storyCreator;
-        private readonly ItemCreator _itemCreator;
+        private readonly TimelineClustering.StoryCreator _storyCreator;
+        private readonly TimelineClustering.ItemCreator _itemCreator;
         private readonly IList<Tuple<IStoryTimelineItem, IOrphanTimelineItem>> _items;
         private IStoryTimelineItem _story;
 
@@ -22,8 +22,8 @@ namespace Lumia.OneGallery.AppLogic.TimelineClustering
         public IStoryTimelineItem Story { get { return _story; } }
 
         public StoryContainer(
-            StoryCreator storyCreator,
-            ItemCreator itemCreator,
+            TimelineClustering.StoryCreator storyCreator,
+            TimelineClustering.ItemCreator itemCreator,
             IList<IOrphanTimelineItem> items)
         {
             // An empty list is rejected as well as null, since the story needs a first and last

@@ -1,0 +1,72 @@
+using System;
+using Lumia.OneGallery.Common;
+
+namespace Lumia.OneGallery.AppLogic.TimelineClustering
+{
+    /// <summary>
+    /// Location rules of the clustering: distances, home and the shot-to-shot time limit.
+    /// </summary>
+    public class Location
+    {
+        private const double EarthRadiusMeters = 6371000;
+
+        private readonly IClusteringSettings _settings;
+
+        public Location(IClusteringSettings settings)
+        {
+            _settings = settings;
+        }
+
+        /// <summary>
+        /// The longest gap to the previous shot: the home time span within the home radius, the
+        /// away time span from the away travel distance on, and in between linearly by the
+        /// distance from home. Without a home or a location the away time span applies.
+        /// </summary>
+        public TimeSpan GetShotToShotTimeLimitInterpolatedByDistance(IOrphanTimelineItem item)
+        {
+            if (!HasLocation(item) || !_settings.HomeLatitude.HasValue || !_settings.HomeLongitude.HasValue)
+            {
+                return _settings.TimeSpanAway;
+            }
+
+            var distance = DistanceFromHome(item);
+            var range = _settings.MaxTravelAwayMeters - _settings.HomeRadiusMeters;
+            var ratio = range <= 0 ? 1.0 : Math.Min(1.0, Math.Max(0.0, (distance - _settings.HomeRadiusMeters) / range));
+
+            return _settings.TimeSpanHome + TimeSpan.FromTicks((long)((_settings.TimeSpanAway - _settings.TimeSpanHome).Ticks * ratio));
+        }
+
+        public bool HasLocation(IOrphanTimelineItem item)
+        {
+            return item.Latitude.HasValue && item.Longitude.HasValue;
+        }
+
+        /// <summary>
+        /// Great-circle distance in meters.
+        /// </summary>
+        public double CalculateLocationDiffMeters(double lat1, double lon1, double lat2, double lon2)
+        {
+            var dLat = Lumia.Location.Location.DegreesToRadians(lat2 - lat1);
+            var dLon = Lumia.Location.Location.DegreesToRadians(lon2 - lon1);
+            var a = Math.Sin(dLat / 2) * Math.Sin(dLat / 2) +
+                    Math.Cos(Lumia.Location.Location.DegreesToRadians(lat1)) * Math.Cos(Lumia.Location.Location.DegreesToRadians(lat2)) *
+                    Math.Sin(dLon / 2) * Math.Sin(dLon / 2);
+            return EarthRadiusMeters * 2 * Math.Atan2(Math.Sqrt(a), Math.Sqrt(1 - a));
+        }
+
+        /// <summary>
+        /// True when the item was shot within the home radius.
+        /// </summary>
+        public bool IsAtHome(IOrphanTimelineItem item)
+        {
+            return HasLocation(item) && _settings.HomeLatitude.HasValue && _settings.HomeLongitude.HasValue &&
+                   DistanceFromHome(item) <= _settings.HomeRadiusMeters;
+        }
+
+        private double DistanceFromHome(IOrphanTimelineItem item)
+        {
+            return CalculateLocationDiffMeters(_settings.HomeLatitude.Value, _settings.HomeLongitude.Value,
+                item.Latitude.Value, item.Longitude.Value);
+        }
+    }
+}
