@@ -2,6 +2,9 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using Lumia.Location;
+using Lumia.Location.Here;
+using Lumia.Location.Phone.Here;
 using MediaMetadata;
 using Nokia.NAR;
 using Nokia.PureViewUtils;
@@ -19,6 +22,7 @@ namespace Example
     ///   orientation X Y                the page orientation for an accelerometer reading
     ///   metadata FILE                  print a JPEG's, MP4's or PNG's type, times and GPS position
     ///   set-gps FILE LAT LON [ALT]     set a JPEG's, MP4's or PNG's GPS position
+    ///   places TEXT LAT LON            places whose names match the text, and suggestions near the point
     /// </summary>
     public static class Program
     {
@@ -48,8 +52,11 @@ namespace Example
                 case "set-gps":
                     SetGps(args[1], Number(args[2]), Number(args[3]), args.Length > 4 ? Number(args[4]) : 0);
                     break;
+                case "places":
+                    Places(args[1], Number(args[2]), Number(args[3]));
+                    break;
                 default:
-                    Console.Error.WriteLine("usage: nar-pack OUT.nar FILE... | nar-list FILE.nar | relive OUT.nar FRAME.jpg... | latency | orientation X Y | metadata FILE | set-gps FILE LAT LON [ALT]");
+                    Console.Error.WriteLine("usage: nar-pack OUT.nar FILE... | nar-list FILE.nar | relive OUT.nar FRAME.jpg... | latency | orientation X Y | metadata FILE | set-gps FILE LAT LON [ALT] | places TEXT LAT LON");
                     return 2;
             }
             return 0;
@@ -58,6 +65,28 @@ namespace Example
         private static double Number(string text)
         {
             return double.Parse(text, CultureInfo.InvariantCulture);
+        }
+
+        private static void Places(string text, double latitude, double longitude)
+        {
+            var configuration = new Configuration(CultureInfo.CurrentCulture);
+            var endpoint = new Endpoint();
+            SearchResponse search;
+            using (Stream stream = endpoint.Send(new SearchRequest(configuration, text)).Result)
+            {
+                if (SearchResponse.TryParse(stream, out search))
+                {
+                    for (int i = 0; i < search.Count; i++)
+                        Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "place: {0} ({1}) at {2:0.####} {3:0.####}",
+                            search[i].Name, search[i].ToString(Granularity.Country), search.Locations[i].Latitude, search.Locations[i].Longitude));
+                }
+            }
+            SearchSuggestionsResponse suggestions;
+            using (Stream stream = endpoint.Send(new SearchSuggestionsRequest(configuration, new Location(latitude, longitude), text)).Result)
+            {
+                if (SearchSuggestionsResponse.TryParse(stream, out suggestions))
+                    Console.WriteLine("suggestions: " + string.Join(", ", suggestions));
+            }
         }
 
         private static BaseMedia OpenMedia(string path)

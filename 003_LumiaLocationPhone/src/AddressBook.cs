@@ -97,52 +97,60 @@ namespace Lumia.Location.Phone
                 return address;
             }
 
-            // Storage is consulted before the remote service so that a previously cached area
-            // never costs a network query.
-            var addr = _storage.Fetch(location);
-            if (addr == null)
-            {
-                addr = await _reverseGeocode(location);
-                if (addr != null)
-                {
-                    // Only non-null results are stored, so a location without an address is
-                    // queried again on the next request.
-                    _storage.Insert(location, addr);
-                }
-            }
-            // The address is published before the event is set, so every released waiter finds it
-            // in the dictionary.
-            if (addr != null)
-            {
-                _addresses.Add(location.QuadKey, addr);
-            }
-
-            waitingLine = null;
-            lockTaken = false;
+            IAddress addr = null;
             try
             {
-                // The event is removed under the lock so that a caller arriving later either sees
-                // the published address or starts a fresh lookup, never an event that will not be
-                // set again.
-                Monitor.Enter(_waitingLines, ref lockTaken);
-                if (_waitingLines.ContainsKey(location.QuadKey))
+                // Storage is consulted before the remote service so that a previously cached area
+                // never costs a network query.
+                addr = _storage.Fetch(location);
+                if (addr == null)
                 {
-                    waitingLine = _waitingLines[location.QuadKey];
-                    _waitingLines.Remove(location.QuadKey);
+                    addr = await _reverseGeocode(location);
+                    if (addr != null)
+                    {
+                        // Only non-null results are stored, so a location without an address is
+                        // queried again on the next request.
+                        _storage.Insert(location, addr);
+                    }
+                }
+                // The address is published before the event is set, so every released waiter finds it
+                // in the dictionary.
+                if (addr != null)
+                {
+                    _addresses.Add(location.QuadKey, addr);
                 }
             }
             finally
             {
-                if (lockTaken)
+                // Runs also when the lookup throws, so the waiters for this QuadKey are always
+                // released and a later caller starts a fresh lookup.
+                waitingLine = null;
+                lockTaken = false;
+                try
                 {
-                    Monitor.Exit(_waitingLines);
+                    // The event is removed under the lock so that a caller arriving later either sees
+                    // the published address or starts a fresh lookup, never an event that will not be
+                    // set again.
+                    Monitor.Enter(_waitingLines, ref lockTaken);
+                    if (_waitingLines.ContainsKey(location.QuadKey))
+                    {
+                        waitingLine = _waitingLines[location.QuadKey];
+                        _waitingLines.Remove(location.QuadKey);
+                    }
                 }
-            }
-            if (waitingLine != null)
-            {
-                // The event is set outside the lock, which releases every waiter for this QuadKey
-                // at once.
-                waitingLine.Set();
+                finally
+                {
+                    if (lockTaken)
+                    {
+                        Monitor.Exit(_waitingLines);
+                    }
+                }
+                if (waitingLine != null)
+                {
+                    // The event is set outside the lock, which releases every waiter for this QuadKey
+                    // at once.
+                    waitingLine.Set();
+                }
             }
 
             return addr;
