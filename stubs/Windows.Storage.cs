@@ -3,6 +3,7 @@
 using System;
 using System.IO;
 using System.IO.IsolatedStorage;
+using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using SkiaSharp;
@@ -65,6 +66,19 @@ namespace Windows.Storage
         }
     }
 
+    /// <summary>The user's libraries: the folder given by the setting PICTURES_FOLDER.</summary>
+    public static class KnownFolders
+    {
+        public static StorageFolder PicturesLibrary
+        {
+            get
+            {
+                string path = Environment.GetEnvironmentVariable("PICTURES_FOLDER");
+                return new StorageFolder(string.IsNullOrEmpty(path) ? Environment.GetFolderPath(Environment.SpecialFolder.MyPictures) : path);
+            }
+        }
+    }
+
     /// <summary>A folder given by its path.</summary>
     public sealed class StorageFolder
     {
@@ -107,17 +121,38 @@ namespace Windows.Storage
             get { return new StorageItemContentProperties(this); }
         }
 
-        /// <summary>The file at the path; fails with FileNotFoundException when there is none.</summary>
+        /// <summary>
+        /// The file at the path, whatever the case of its letters (the phone's file system ignores
+        /// it); fails with FileNotFoundException when there is none.
+        /// </summary>
         public static IAsyncOperation<StorageFile> GetFileFromPathAsync(string path)
         {
             return Task.Run(() =>
             {
-                if (!File.Exists(path))
+                string found = FindIgnoringCase(global::System.IO.Path.GetFullPath(path));
+                if (found == null || !File.Exists(found))
                 {
                     throw new FileNotFoundException("File not found", path);
                 }
-                return new StorageFile(path);
+                return new StorageFile(found);
             }).AsAsyncOperation();
+        }
+
+        private static string FindIgnoringCase(string path)
+        {
+            if (File.Exists(path) || Directory.Exists(path))
+            {
+                return path;
+            }
+            string parent = global::System.IO.Path.GetDirectoryName(path);
+            parent = parent == null ? null : FindIgnoringCase(parent);
+            if (parent == null || !Directory.Exists(parent))
+            {
+                return null;
+            }
+            string name = global::System.IO.Path.GetFileName(path);
+            return Directory.EnumerateFileSystemEntries(parent)
+                .FirstOrDefault(e => string.Equals(global::System.IO.Path.GetFileName(e), name, StringComparison.OrdinalIgnoreCase));
         }
 
         public IAsyncAction DeleteAsync(StorageDeleteOption option = StorageDeleteOption.Default)
@@ -188,29 +223,123 @@ namespace Windows.Storage.FileProperties
 
 namespace Windows.Storage.Streams
 {
+    public enum InputStreamOptions
+    {
+        None = 0,
+        Partial = 1,
+        ReadAhead = 2,
+    }
+
+    /// <summary>A block of bytes: its capacity and the length in use.</summary>
+    public interface IBuffer
+    {
+        uint Capacity { get; }
+
+        uint Length { get; set; }
+    }
+
+    /// <summary>A buffer over a byte array.</summary>
+    public sealed class Buffer : IBuffer
+    {
+        public Buffer(uint capacity)
+            : this(new byte[capacity], 0)
+        {
+        }
+
+        internal Buffer(byte[] data, uint length)
+        {
+            Data = data;
+            Length = length;
+        }
+
+        internal byte[] Data { get; private set; }
+
+        public uint Capacity
+        {
+            get { return (uint)Data.Length; }
+        }
+
+        public uint Length { get; set; }
+    }
+
+    public interface IInputStream : IDisposable
+    {
+        /// <summary>Reads up to count bytes into the buffer; its length tells how many came.</summary>
+        IAsyncOperation<IBuffer> ReadAsync(IBuffer buffer, uint count, InputStreamOptions options);
+    }
+
     /// <summary>A random access stream.</summary>
-    public interface IRandomAccessStream : IDisposable
+    public interface IRandomAccessStream : IInputStream
     {
         ulong Size { get; }
     }
 
-    internal sealed class RandomAccessStream : IRandomAccessStream
+    /// <summary>A random access stream over a .NET stream.</summary>
+    public sealed class RandomAccessStream : IRandomAccessStream
     {
-        private readonly Stream stream;
-
         public RandomAccessStream(Stream stream)
         {
-            this.stream = stream;
+            Stream = stream;
         }
+
+        internal Stream Stream { get; private set; }
 
         public ulong Size
         {
-            get { return (ulong)stream.Length; }
+            get { return (ulong)Stream.Length; }
+        }
+
+        public IAsyncOperation<IBuffer> ReadAsync(IBuffer buffer, uint count, InputStreamOptions options)
+        {
+            return Task.Run<IBuffer>(() =>
+            {
+                var target = (Buffer)buffer;
+                int read = 0, n;
+                while (read < count && (n = Stream.Read(target.Data, read, (int)count - read)) > 0)
+                {
+                    read += n;
+                }
+                target.Length = (uint)read;
+                return target;
+            }).AsAsyncOperation();
         }
 
         public void Dispose()
         {
-            stream.Dispose();
+            Stream.Dispose();
+        }
+    }
+
+    /// <summary>Reads bytes from an input stream.</summary>
+    public sealed class DataReader : IDisposable
+    {
+        private readonly IInputStream input;
+        private byte[] loaded = new byte[0];
+
+        public DataReader(IInputStream input)
+        {
+            this.input = input;
+        }
+
+        /// <summary>Loads count bytes from the stream; gives how many came.</summary>
+        public IAsyncOperation<uint> LoadAsync(uint count)
+        {
+            return Task.Run(async () =>
+            {
+                var buffer = new Buffer(count);
+                await input.ReadAsync(buffer, count, InputStreamOptions.None);
+                loaded = buffer.Data.Take((int)buffer.Length).ToArray();
+                return buffer.Length;
+            }).AsAsyncOperation();
+        }
+
+        public void ReadBytes(byte[] value)
+        {
+            Array.Copy(loaded, value, Math.Min(loaded.Length, value.Length));
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

@@ -97,7 +97,7 @@ namespace Tests
         /// An MP4: ftyp (mp42), moov with an mvhd (creation and modification time) and, when
         /// given, a udta with an ISO 6709 ©xyz position, then a small mdat.
         /// </summary>
-        public static byte[] Mp4(DateTime created, string xyz = null)
+        public static byte[] Mp4(DateTime created, string xyz = null, params byte[][] udtaBoxes)
         {
             var mvhd = new List<byte>();
             mvhd.AddRange(new byte[4]); // version and flags
@@ -114,11 +114,16 @@ namespace Tests
             mvhd.AddRange(new byte[24]);
             mvhd.AddRange(BigEndian(2)); // next track id
             byte[] moovContent = Box("mvhd", mvhd.ToArray());
+            var udta = udtaBoxes.SelectMany(b => b).ToList();
             if (xyz != null)
             {
                 byte[] text = Encoding.ASCII.GetBytes(xyz);
                 byte[] content = new byte[] { (byte)(text.Length >> 8), (byte)text.Length, 0x15, 0xC7 }.Concat(text).ToArray();
-                moovContent = moovContent.Concat(Box("udta", Box("\u00A9xyz", content))).ToArray();
+                udta.InsertRange(0, Box("\u00A9xyz", content));
+            }
+            if (udta.Count > 0)
+            {
+                moovContent = moovContent.Concat(Box("udta", udta.ToArray())).ToArray();
             }
             byte[] ftyp = Box("ftyp", Encoding.ASCII.GetBytes("mp42").Concat(new byte[4]).Concat(Encoding.ASCII.GetBytes("mp42isom")).ToArray());
             return ftyp.Concat(Box("moov", moovContent)).Concat(Box("mdat", new byte[64])).ToArray();

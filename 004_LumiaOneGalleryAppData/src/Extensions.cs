@@ -27,7 +27,7 @@ namespace Lumia.OneGallery.AppData
             {
                 result.Latitude = mediaFile.Location.Latitude;
                 result.Longitude = mediaFile.Location.Longitude;
-                result.LocationId = (new QuadKeyLocation(new Location(
+                result.LocationId = (new QuadKeyLocation(new Lumia.Location.Location(
                     (double)result.Latitude,(double)result.Longitude)))
                     .QuadKey;
             }

@@ -73,7 +73,7 @@ namespace Lumia.OneGallery.AppData
                 transactionId = persistentStorage.BeginTransaction();
                 try
                 {
-                    await persistentStorage.InsertItems(newItems, true);
+                    await persistentStorage.InsertItems(newItems, transactionId, true);
                     persistentStorage.Commit(transactionId);
                     // AllRefreshed is set only when every flagged photo was resolved. Otherwise
                     // the next call queries storage again.

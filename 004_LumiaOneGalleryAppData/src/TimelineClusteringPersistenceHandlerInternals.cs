@@ -5,9 +5,7 @@ namespace Lumia.OneGallery.AppData
     using System.Linq;
     using System.Threading.Tasks;
     using Common;
-    using AppLogic.SharedInternals;
     using AppLogic.TimelineClustering;
-    using AppLogic.PathfinderMode;
     using Persistence;
 
     /// <summary>

@@ -1,14 +1,9 @@
 using System;
 using System.Collections.Generic;
 using Windows.Foundation;
-using Windows.UI.Xaml;
-using Windows.UI.Xaml.Media.Imaging;
-using Lumia.Sharing.StoryTeller;
 using Lumia.OneGallery.AppLogic;
 using Lumia.OneGallery.Persistence;
 using Lumia.OneGallery.Common;
-using Lumia.OneGallery.Common.Threading;
-using Lumia.OneGallery.AppLogic.Threading;
 using Lumia.MediaPortal.Base;
 
 namespace Lumia.OneGallery.AppData.Media

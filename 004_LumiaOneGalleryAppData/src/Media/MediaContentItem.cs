@@ -251,8 +251,7 @@ namespace Lumia.OneGallery.AppData.Media
         public IMediaContentPlayableSource GetMediaContentPlayableSource()
         {
             // Only Nar containers get a playable source, and it is created once and cached. An
-            // unsupported source is still cached, so the first call returns null but later calls
-            // return the cached object.
+            // unsupported source is cached too, and every call returns null for it.
             if (_media != null && _media.ContainerType == MediaContainerType.Nar && _playableSource == null)
             {
                 // Create new playback source
@@ -264,7 +263,7 @@ namespace Lumia.OneGallery.AppData.Media
                 }
             }
 
-            return _playableSource;
+            return _playableSource != null && _playableSource.IsSupported() ? _playableSource : null;
         }
 
         /// <summary>

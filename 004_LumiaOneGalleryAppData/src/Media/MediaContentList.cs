@@ -126,7 +126,7 @@ namespace Lumia.OneGallery.AppData.Media
         /// Priority: the current SelectedId, then startId, then startIndex, then the current index.
         /// This keeps the selection on the same item after the list is rebuilt.
         /// </summary>
-        protected void Reselect(string startId, int startIndex)
+        protected void Reselect(string startId, int startIndex = -1)
         {
             if (!String.IsNullOrEmpty(SelectedId))
             {

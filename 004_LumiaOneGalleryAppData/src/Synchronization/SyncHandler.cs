@@ -65,11 +65,10 @@ namespace Lumia.OneGallery.AppData.Synchronization
 
             // Each pass moves at least one index forward, so the break always ends the loop.
             // Anything left over is handled by the two loops after it.
-            var maxLength = Math.Max(orderedStoredItems.Length, orderedMediaFiles.Length);
             int inCollectionIndex = 0, onDiskIndex = 0;
 
             // go through both lists until one of them runs out
-            for (int i = 0; i < maxLength; i++)
+            while (true)
             {
                 // we've gone through one of the lists, break to add or remove the rest of the items
                 if (inCollectionIndex >= orderedStoredItems.Length || onDiskIndex >= orderedMediaFiles.Length)

@@ -34,12 +34,12 @@ namespace Lumia.OneGallery.AppData.Synchronization
             {
             }
 
-            // The in-movie stamp is used only when it exists and the mp4 reader accepts it as
-            // valid.
-            if (mp4 != null && timeStamps.ContainsKey(TimeStampType.IN_MOVIE) && 
-                mp4.IsTimeStampValid(timeStamps[TimeStampType.IN_MOVIE]))
+            // The movie header's creation stamp is used only when it exists and the mp4 reader
+            // accepts it as valid.
+            if (mp4 != null && timeStamps.ContainsKey(TimeStampType.Creation) && 
+                mp4.IsTimeStampValid(timeStamps[TimeStampType.Creation]))
             {
-                result = timeStamps[TimeStampType.IN_MOVIE].ToLocalTime();
+                result = timeStamps[TimeStampType.Creation].ToLocalTime();
             }
             else
             {
