@@ -15,6 +15,7 @@ using Lumia.OneGallery.AppLogic.TimelineClustering;
 using Lumia.OneGallery.Common;
 using Lumia.OneGallery.Common.Settings;
 using Lumia.OneGallery.Persistence;
+using Lumia.OneGallery.Persistence.Upgrade;
 
 namespace Start
 {
@@ -78,13 +79,14 @@ namespace Start
         public async Task StartUp()
         {
             Settings = new OneGallerySettings();
+            Library = new MediaLibrary();
+            await Upgrade();
             Database = new TimelineDatabase(DatabaseFile);
             if (Database.Init() == InitResult.Fail)
             {
                 throw new InvalidOperationException("The database could not be opened.");
             }
             Storage = new PersistentStorage(Database);
-            Library = new MediaLibrary();
 
             var culture = CultureInfo.CurrentCulture;
             AddressBook = new AddressBook(culture, ReverseGeocoder.Query(new Endpoint(), new Configuration(culture)));
@@ -113,6 +115,24 @@ namespace Start
 
             Manipulator = new TimelineManipulator(Library, Storage, this);
             await LoadTimeline();
+        }
+
+        /// <summary>
+        /// Carries the settings of an older version over, and its database when one is there: its
+        /// files are matched to the library's by their paths. The old database goes afterwards.
+        /// </summary>
+        private async Task Upgrade()
+        {
+            var settings = new IsoStorage();
+            await settings.Initialise();
+            var upgrade = new UpgradeTool();
+            if (upgrade.OldDatabase80Exist())
+            {
+                var files = Library.GetMediaFiles().ToDictionary(f => f.FilePath.ToLower(), f => f.Id);
+                upgrade.Upgrade(files);
+                await upgrade.DeleteDatabase();
+            }
+            settings.TimesAppUsed = settings.TimesAppUsed + 1;
         }
 
         /// <summary>

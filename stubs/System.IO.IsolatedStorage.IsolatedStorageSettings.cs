@@ -1,7 +1,6 @@
 // Stand-in for the phone's application settings (System.IO.IsolatedStorage.IsolatedStorageSettings): a dictionary
 // kept as JSON, each value with its type, in the file ApplicationSettings.json in the local folder.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
@@ -51,7 +50,7 @@ namespace System.IO.IsolatedStorage
             set { lock (values) { values[key] = value; } }
         }
 
-        public ICollection Keys
+        public ICollection<string> Keys
         {
             get { lock (values) { return new List<string>(values.Keys); } }
         }

@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using SQLite;
 using Windows.Storage;
-using Windows.Storage.Search;
-using Windows.Storage.Pickers;
 using System.Security.Cryptography;
 using System.Runtime.Serialization.Json;
 using Windows.Storage.Streams;
@@ -107,7 +105,7 @@ namespace Lumia.OneGallery.Persistence.Upgrade
         /// <summary>
         /// Represents most sensible date for the photo or video. Taken date is preferred over modified date.
         /// </summary>
-        public DateTime BestDate { get; private set; }
+        public DateTime BestDate { get; set; }
         public double Latitude { get; set; }
         public double Longitude { get; set; }
         /// <summary>

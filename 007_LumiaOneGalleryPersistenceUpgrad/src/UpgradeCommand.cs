@@ -43,7 +43,7 @@ namespace Lumia.OneGallery.Persistence.Upgrade
 
                 TimelineDatabase db = new TimelineDatabase("appdatabase.db");
                 InitResult result = db.Init();
-                if (result == InitResult.None)
+                if (result == InitResult.None || result == InitResult.Fail)
                 {                    
                     return false;
                 }
@@ -133,12 +133,13 @@ namespace Lumia.OneGallery.Persistence.Upgrade
                                 item.Source = SourceType.File;
                                 item.Id = id;
                                 item.ParentId = 0;
-                                item.Latitude = file.Latitude;
-                                item.Longitude = file.Longitude;
-                                // Latitude.Value throws if the old file has no latitude. The
-                                // exception reaches the outer catch and rolls back the whole
-                                // upgrade.
-                                item.LocationId = new QuadKeyLocation(new Location(item.Latitude.Value, item.Longitude.Value)).QuadKey;
+                                // A file without a position (InvalidLocation) gets none.
+                                if (HasLocation(file))
+                                {
+                                    item.Latitude = file.Latitude;
+                                    item.Longitude = file.Longitude;
+                                    item.LocationId = new QuadKeyLocation(new Lumia.Location.Location(item.Latitude.Value, item.Longitude.Value)).QuadKey;
+                                }
                                 item.Timestamp = file.BestDate;
                                 item.FavoriteTimestamp = file.FavoritesUpdated;
                                 item.IsFavorite = false;
@@ -217,9 +218,12 @@ namespace Lumia.OneGallery.Persistence.Upgrade
                         item.Source = SourceType.File;
                         item.Id = id;
                         item.ParentId = 0;
-                        item.Latitude = file.Latitude;
-                        item.Longitude = file.Longitude;
-                        item.LocationId = new QuadKeyLocation(new Location(item.Latitude.Value, item.Longitude.Value)).QuadKey;
+                        if (HasLocation(file))
+                        {
+                            item.Latitude = file.Latitude;
+                            item.Longitude = file.Longitude;
+                            item.LocationId = new QuadKeyLocation(new Lumia.Location.Location(item.Latitude.Value, item.Longitude.Value)).QuadKey;
+                        }
                         item.Timestamp = file.BestDate;
                         item.FavoriteTimestamp = file.FavoritesUpdated;
                         item.IsFavorite = false;
@@ -263,9 +267,9 @@ namespace Lumia.OneGallery.Persistence.Upgrade
 
         private static void CheckFileData(StoryDB_File file, Item item)
         {
-            // A 0,0 position counts as "no location", so such files are stored only if they have a
-            // caption or are favourites.
-            if (file.Latitude != 0 || file.Longitude != 0 || string.IsNullOrEmpty(item.Caption) == false || item.IsFavorite)
+            // A 0,0 position and InvalidLocation count as "no location", so such files are stored
+            // only if they have a caption or are favourites.
+            if ((HasLocation(file) && (file.Latitude != 0 || file.Longitude != 0)) || string.IsNullOrEmpty(item.Caption) == false || item.IsFavorite)
             {
                 try
                 {
@@ -290,6 +294,11 @@ namespace Lumia.OneGallery.Persistence.Upgrade
         /// <returns>
         /// Album ID, or a new Guid
         /// </returns>
+        private static bool HasLocation(StoryDB_File file)
+        {
+            return file.Latitude != StoryDB.InvalidLocation && file.Longitude != StoryDB.InvalidLocation;
+        }
+
         public static Guid StoryVideoAlbumId(string fileName)
         {
             try
