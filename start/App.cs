@@ -16,6 +16,8 @@ using Lumia.OneGallery.Common;
 using Lumia.OneGallery.Common.Settings;
 using Lumia.OneGallery.Persistence;
 using Lumia.OneGallery.Persistence.Upgrade;
+using Lumia.Sharing.BackendAuthentication;
+using Lumia.Sharing.StoryTeller;
 
 namespace Start
 {
@@ -59,6 +61,11 @@ namespace Start
 
         public OneGallerySettings Settings { get; private set; }
 
+        public SharingAPI Sharing { get; private set; }
+
+        /// <summary>The online stories; they ended on 2015-10-30, so they stay off.</summary>
+        public SharedStoriesData SharedStories { get; private set; }
+
         /// <summary>The stories of the timeline, newest first.</summary>
         public IList<IStoryTimelineItem> Stories { get; private set; }
 
@@ -74,7 +81,7 @@ namespace Start
 
         /// <summary>
         /// Creates the parts and runs the start-up flow: sync with the pictures folder, cluster,
-        /// story videos, locations, then favourites and places.
+        /// story videos, locations, then favourites, places and the online stories.
         /// </summary>
         public async Task StartUp()
         {
@@ -112,6 +119,10 @@ namespace Start
             Favorites = new FavoriteData();
             Favorites.Initialize(new Favorites(DatabaseFile), Library, Settings);
             await Favorites.Refresh(files.ToDictionary(f => f.Id));
+
+            Sharing = new SharingAPI(new SharingAuthClient());
+            SharedStories = new SharedStoriesData();
+            SharedStories.Initialize(Sharing, Settings, "{0}");
 
             Manipulator = new TimelineManipulator(Library, Storage, this);
             await LoadTimeline();

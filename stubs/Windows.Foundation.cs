@@ -2,6 +2,7 @@
 // turn one into the other (System.WindowsRuntimeSystemExtensions).
 using System;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using System.Threading.Tasks;
 using Windows.Foundation;
 
@@ -19,6 +20,9 @@ namespace Windows.Foundation
     public interface IAsyncOperation<TResult>
     {
         Task<TResult> AsTask();
+
+        /// <summary>The operation's task, which ends early when the token is cancelled.</summary>
+        Task<TResult> AsTask(CancellationToken cancellationToken);
 
         TaskAwaiter<TResult> GetAwaiter();
     }
@@ -55,6 +59,11 @@ namespace Windows.Foundation
         public Task<TResult> AsTask()
         {
             return task;
+        }
+
+        public Task<TResult> AsTask(CancellationToken cancellationToken)
+        {
+            return task.WaitAsync(cancellationToken);
         }
 
         public TaskAwaiter<TResult> GetAwaiter()

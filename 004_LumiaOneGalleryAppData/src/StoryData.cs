@@ -8,10 +8,11 @@ using Lumia.OneGallery.Common.Places;
 using Lumia.OneGallery.Common.Utils;
 using Lumia.OneGallery.Persistence;
 using Lumia.MediaPortal.Base;
+using Lumia.Sharing.Interface;
 
 namespace Lumia.OneGallery.AppData
 {
-    public class StoryData : NotifyPropertyChanged, IStoryData
+    public class StoryData : NotifyPropertyChanged, IStoryData, IStory
     {
         private readonly IPersistentStorage _storage;
         private readonly IMediaPortal _mediaPortal;
@@ -188,5 +189,47 @@ namespace Lumia.OneGallery.AppData
             }
         }
 
+        /// <summary>
+        /// The story's id on the story service: its own Guid.
+        /// </summary>
+        public string StoryId
+        {
+            get { return _story.StoryGuid.ToString(); }
+        }
+
+        public string Caption
+        {
+            get { return _story.Caption; }
+        }
+
+        /// <summary>
+        /// The story's photos and videos in time order, with their files.
+        /// </summary>
+        public IList<IStoryMedia> Media
+        {
+            get
+            {
+                return (from item in Items
+                        let file = _mediaPortal.GetMediaFileById(item.Id)
+                        where file != null
+                        select (IStoryMedia)new StoryMedia(item.Id, item.Timestamp, file.FilePath)).ToList();
+            }
+        }
+
+        private sealed class StoryMedia : IStoryMedia
+        {
+            public StoryMedia(string id, DateTime timestamp, string filePath)
+            {
+                Id = id;
+                Timestamp = timestamp;
+                FilePath = filePath;
+            }
+
+            public string Id { get; private set; }
+
+            public DateTime Timestamp { get; private set; }
+
+            public string FilePath { get; private set; }
+        }
     }
 }

@@ -1,4 +1,5 @@
-// The outside servers' stand-ins, as one web program bound to 127.0.0.1 (port 5080 unless --urls says otherwise).
+// The outside servers' stand-ins, the geocoder and the story service, as one web program bound to 127.0.0.1 (port 5080
+// unless --urls says otherwise).
 using System;
 using System.IO;
 using Microsoft.AspNetCore.Builder;
@@ -23,6 +24,7 @@ namespace Servers
             }
             WebApplication app = builder.Build();
             Geocoder.Map(app, Gazetteer.Load(Path.Combine(AppContext.BaseDirectory, "gazetteer.csv")));
+            StoryServer.Map(app);
             return app;
         }
     }
