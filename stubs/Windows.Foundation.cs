@@ -27,6 +27,26 @@ namespace Windows.Foundation
         TaskAwaiter<TResult> GetAwaiter();
     }
 
+    /// <summary>An asynchronous action that reports progress.</summary>
+    public interface IAsyncActionWithProgress<TProgress>
+    {
+        Task AsTask(CancellationToken cancellationToken, IProgress<TProgress> progress);
+
+        TaskAwaiter GetAwaiter();
+    }
+
+    /// <summary>The types of property values.</summary>
+    public enum PropertyType
+    {
+        Empty = 0,
+        UInt8 = 1,
+        Int16 = 2,
+        UInt16 = 3,
+        Int32 = 4,
+        UInt32 = 5,
+        String = 12,
+    }
+
     internal sealed class TaskAction : IAsyncAction
     {
         private readonly Task task;

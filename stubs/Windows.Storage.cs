@@ -1,6 +1,7 @@
 // Stand-in for WinRT's file system (Windows.Storage): files and folders over System.IO. The app's local folder is
 // the application's isolated store, as on the phone, kept under the folder given by the setting LOCAL_FOLDER.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
@@ -79,8 +80,45 @@ namespace Windows.Storage
         }
     }
 
+    public enum CreationCollisionOption
+    {
+        GenerateUniqueName = 0,
+        ReplaceExisting = 1,
+        FailIfExists = 2,
+        OpenIfExists = 3,
+    }
+
+    public enum NameCollisionOption
+    {
+        GenerateUniqueName = 0,
+        ReplaceExisting = 1,
+        FailIfExists = 2,
+    }
+
+    public interface IStorageItem
+    {
+        string Name { get; }
+
+        string Path { get; }
+
+        IAsyncAction DeleteAsync(StorageDeleteOption option);
+    }
+
+    public interface IStorageFile : IStorageItem, IRandomAccessStreamReference
+    {
+        IAsyncOperation<StorageFile> CopyAsync(StorageFolder destinationFolder, string desiredNewName, NameCollisionOption option);
+
+        IAsyncOperation<IRandomAccessStream> OpenAsync(FileAccessMode accessMode);
+    }
+
+    /// <summary>Properties of an item beyond its name and path.</summary>
+    public interface IStorageItemExtraProperties
+    {
+        IAsyncOperation<IDictionary<string, object>> RetrievePropertiesAsync(IEnumerable<string> propertiesToRetrieve);
+    }
+
     /// <summary>A folder given by its path.</summary>
-    public sealed class StorageFolder
+    public sealed class StorageFolder : IStorageItem
     {
         internal StorageFolder(string path)
         {
@@ -99,12 +137,81 @@ namespace Windows.Storage
         {
             return StorageFile.GetFileFromPathAsync(global::System.IO.Path.Combine(Path, name));
         }
+
+        public IAsyncOperation<StorageFile> CreateFileAsync(string desiredName, CreationCollisionOption option)
+        {
+            return Task.Run(() =>
+            {
+                string path = Target(desiredName, option == CreationCollisionOption.GenerateUniqueName, option == CreationCollisionOption.FailIfExists);
+                if (option != CreationCollisionOption.OpenIfExists || !File.Exists(path))
+                {
+                    File.WriteAllBytes(path, new byte[0]);
+                }
+                return new StorageFile(path);
+            }).AsAsyncOperation();
+        }
+
+        public IAsyncOperation<StorageFolder> CreateFolderAsync(string desiredName, CreationCollisionOption option)
+        {
+            return Task.Run(() =>
+            {
+                string path = global::System.IO.Path.Combine(Path, desiredName);
+                if (option == CreationCollisionOption.ReplaceExisting && Directory.Exists(path))
+                {
+                    Directory.Delete(path, true);
+                }
+                else if (option == CreationCollisionOption.FailIfExists && Directory.Exists(path))
+                {
+                    throw new IOException("The folder exists: " + path);
+                }
+                Directory.CreateDirectory(path);
+                return new StorageFolder(path);
+            }).AsAsyncOperation();
+        }
+
+        /// <summary>The folder of that name in this folder; fails with FileNotFoundException when there is none.</summary>
+        public IAsyncOperation<StorageFolder> GetFolderAsync(string name)
+        {
+            return Task.Run(() =>
+            {
+                string path = global::System.IO.Path.Combine(Path, name);
+                if (!Directory.Exists(path))
+                {
+                    throw new FileNotFoundException("Folder not found", path);
+                }
+                return new StorageFolder(path);
+            }).AsAsyncOperation();
+        }
+
+        public IAsyncAction DeleteAsync(StorageDeleteOption option = StorageDeleteOption.Default)
+        {
+            return Task.Run(() => Directory.Delete(Path, true)).AsAsyncAction();
+        }
+
+        /// <summary>
+        /// The path for a new item of that name: a free "name (2).ext" when asked for a unique one.
+        /// </summary>
+        internal string Target(string desiredName, bool unique, bool failIfExists)
+        {
+            string path = global::System.IO.Path.Combine(Path, desiredName);
+            if (File.Exists(path) && failIfExists)
+            {
+                throw new IOException("The file exists: " + path);
+            }
+            string stem = global::System.IO.Path.GetFileNameWithoutExtension(desiredName);
+            string extension = global::System.IO.Path.GetExtension(desiredName);
+            for (int n = 2; unique && File.Exists(path); n++)
+            {
+                path = global::System.IO.Path.Combine(Path, stem + " (" + n + ")" + extension);
+            }
+            return path;
+        }
     }
 
     /// <summary>A file given by its path.</summary>
-    public sealed class StorageFile
+    public sealed class StorageFile : IStorageFile
     {
-        private StorageFile(string path)
+        internal StorageFile(string path)
         {
             Path = path;
         }
@@ -165,6 +272,49 @@ namespace Windows.Storage
             return Task.FromResult<IRandomAccessStream>(new RandomAccessStream(
                 new FileStream(Path, FileMode.Open, accessMode == FileAccessMode.Read ? FileAccess.Read : FileAccess.ReadWrite))).AsAsyncOperation();
         }
+
+        public IAsyncOperation<IRandomAccessStreamWithContentType> OpenReadAsync()
+        {
+            return Task.FromResult<IRandomAccessStreamWithContentType>(new RandomAccessStream(
+                new FileStream(Path, FileMode.Open, FileAccess.Read), ContentTypeOf(Path))).AsAsyncOperation();
+        }
+
+        public IAsyncOperation<StorageFile> CopyAsync(StorageFolder destinationFolder, string desiredNewName, NameCollisionOption option)
+        {
+            return Task.Run(() =>
+            {
+                string target = destinationFolder.Target(desiredNewName, option == NameCollisionOption.GenerateUniqueName, option == NameCollisionOption.FailIfExists);
+                File.Copy(Path, target, true);
+                return new StorageFile(target);
+            }).AsAsyncOperation();
+        }
+
+        /// <summary>Renames the file in its folder; fails when the name is taken.</summary>
+        public IAsyncAction RenameAsync(string desiredName)
+        {
+            return Task.Run(() =>
+            {
+                string target = global::System.IO.Path.Combine(global::System.IO.Path.GetDirectoryName(Path), desiredName);
+                File.Move(Path, target);
+                Path = target;
+            }).AsAsyncAction();
+        }
+
+        private static string ContentTypeOf(string path)
+        {
+            switch (global::System.IO.Path.GetExtension(path).ToLowerInvariant())
+            {
+                case ".jpg":
+                case ".jpeg":
+                    return "image/jpeg";
+                case ".png":
+                    return "image/png";
+                case ".mp4":
+                    return "video/mp4";
+                default:
+                    return "application/octet-stream";
+            }
+        }
     }
 }
 
@@ -193,6 +343,12 @@ namespace Windows.Storage.FileProperties
         }
 
         /// <summary>The pixel size of an image file, read from its header.</summary>
+        /// <summary>The pixel size and bitrate of an MP4 video, read from its boxes; zero where unknown.</summary>
+        public IAsyncOperation<VideoProperties> GetVideoPropertiesAsync()
+        {
+            return Task.Run(() => VideoProperties.Read(file.Path)).AsAsyncOperation();
+        }
+
         public IAsyncOperation<ImageProperties> GetImagePropertiesAsync()
         {
             return Task.Run(() =>
@@ -204,6 +360,107 @@ namespace Windows.Storage.FileProperties
                         : new ImageProperties((uint)codec.Info.Width, (uint)codec.Info.Height);
                 }
             }).AsAsyncOperation();
+        }
+    }
+
+    /// <summary>EXIF orientations, with the EXIF codes.</summary>
+    public enum PhotoOrientation
+    {
+        Unspecified = 0,
+        Normal = 1,
+        FlipHorizontal = 2,
+        Rotate180 = 3,
+        FlipVertical = 4,
+        Transpose = 5,
+        Rotate270 = 6,
+        Transverse = 7,
+        Rotate90 = 8,
+    }
+
+    public sealed class VideoProperties
+    {
+        public uint Width { get; private set; }
+
+        public uint Height { get; private set; }
+
+        public uint Bitrate { get; private set; }
+
+        /// <summary>
+        /// Width and height from the first track header with a picture (moov/trak/tkhd), the
+        /// bitrate from the file size and the movie header's duration (moov/mvhd).
+        /// </summary>
+        internal static VideoProperties Read(string path)
+        {
+            var properties = new VideoProperties();
+            byte[] data = File.ReadAllBytes(path);
+            var moov = Mp4.Child(data, 0, data.Length, "moov");
+            if (moov == null)
+            {
+                return properties;
+            }
+            foreach (var trak in Mp4.Children(data, moov.Item1, moov.Item2, "trak"))
+            {
+                var tkhd = Mp4.Child(data, trak.Item1, trak.Item2, "tkhd");
+                if (tkhd != null && properties.Width == 0)
+                {
+                    // The size is 16.16 fixed point at the end of the box.
+                    properties.Width = Mp4.UInt32(data, tkhd.Item2 - 8) >> 16;
+                    properties.Height = Mp4.UInt32(data, tkhd.Item2 - 4) >> 16;
+                }
+            }
+            var mvhd = Mp4.Child(data, moov.Item1, moov.Item2, "mvhd");
+            if (mvhd != null && data[mvhd.Item1] == 0)
+            {
+                uint scale = Mp4.UInt32(data, mvhd.Item1 + 12);
+                uint duration = Mp4.UInt32(data, mvhd.Item1 + 16);
+                if (scale > 0 && duration > 0)
+                {
+                    properties.Bitrate = (uint)Math.Min(uint.MaxValue, data.Length * 8.0 * scale / duration);
+                }
+            }
+            return properties;
+        }
+    }
+
+    /// <summary>Finds ISO media boxes: each as the start and end of its content.</summary>
+    internal static class Mp4
+    {
+        public static uint UInt32(byte[] data, int offset)
+        {
+            return (uint)((data[offset] << 24) | (data[offset + 1] << 16) | (data[offset + 2] << 8) | data[offset + 3]);
+        }
+
+        public static IEnumerable<Tuple<int, int>> Children(byte[] data, int start, int end, string name)
+        {
+            int offset = start;
+            while (offset + 8 <= end)
+            {
+                long size = UInt32(data, offset);
+                int header = 8;
+                if (size == 1 && offset + 16 <= end)
+                {
+                    size = ((long)UInt32(data, offset + 8) << 32) | UInt32(data, offset + 12);
+                    header = 16;
+                }
+                else if (size == 0)
+                {
+                    size = end - offset;
+                }
+                if (size < header || offset + size > end)
+                {
+                    yield break;
+                }
+                if (global::System.Text.Encoding.ASCII.GetString(data, offset + 4, 4) == name)
+                {
+                    yield return Tuple.Create(offset + header, (int)(offset + size));
+                }
+                offset += (int)size;
+            }
+        }
+
+        public static Tuple<int, int> Child(byte[] data, int start, int end, string name)
+        {
+            return Children(data, start, end, name).FirstOrDefault();
         }
     }
 
@@ -272,14 +529,35 @@ namespace Windows.Storage.Streams
     public interface IRandomAccessStream : IInputStream
     {
         ulong Size { get; }
+
+        IAsyncOperation<bool> FlushAsync();
+    }
+
+    public interface IRandomAccessStreamWithContentType : IRandomAccessStream
+    {
+        string ContentType { get; }
+    }
+
+    /// <summary>Something a stream can be opened on.</summary>
+    public interface IRandomAccessStreamReference
+    {
+        IAsyncOperation<IRandomAccessStreamWithContentType> OpenReadAsync();
     }
 
     /// <summary>A random access stream over a .NET stream.</summary>
-    public sealed class RandomAccessStream : IRandomAccessStream
+    public sealed class RandomAccessStream : IRandomAccessStreamWithContentType
     {
-        public RandomAccessStream(Stream stream)
+        public RandomAccessStream(Stream stream, string contentType = "application/octet-stream")
         {
             Stream = stream;
+            ContentType = contentType;
+        }
+
+        public string ContentType { get; private set; }
+
+        public IAsyncOperation<bool> FlushAsync()
+        {
+            return Stream.FlushAsync().ContinueWith(t => true).AsAsyncOperation();
         }
 
         internal Stream Stream { get; private set; }

@@ -23,7 +23,7 @@ namespace Lumia.Sharing.Transcoder
         public override async Task Prepare()
         {
             // Only when the ending appears inside the name but not at its end; a name already
-            // ending with it keeps the output chosen by the base class.
+            // ending with it, or not holding it, keeps the output chosen by the base class.
             if (FileName.Contains(videoFileEnding) && !FileName.EndsWith(videoFileEnding))
             {
                 var index = FileName.LastIndexOf(videoFileEnding);
@@ -32,6 +32,10 @@ namespace Lumia.Sharing.Transcoder
                 index = index += videoFileEnding.Length;
                 var newVideoName = FileName.Remove(index);
                 this.OutputFile = await this.Folder.CreateFileAsync(newVideoName, CreationCollisionOption.ReplaceExisting);
+            }
+            else
+            {
+                await base.Prepare();
             }
 
             if (InputFile != null)

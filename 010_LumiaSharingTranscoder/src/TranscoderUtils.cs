@@ -1,6 +1,5 @@
 namespace Lumia.Sharing.Transcoder
 {
-    using Windows.Media.Capture;
     using Windows.Media.MediaProperties;
     using Windows.Storage;
 

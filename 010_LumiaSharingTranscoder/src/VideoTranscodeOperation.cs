@@ -8,8 +8,6 @@ using System.Threading;
 using System.Collections.Generic;
 using Windows.Storage.Streams;
 using Windows.Storage.FileProperties;
-using Windows.Media.Core;
-using Windows.Media.Editing;
 
 namespace Lumia.Sharing.Transcoder
 {
@@ -154,7 +152,7 @@ namespace Lumia.Sharing.Transcoder
                 }
                 else
                 {
-                    failureReason = preparedTranscode.FailureReason;
+                    failureReason = (FailureReason)preparedTranscode.FailureReason;
                 }
             }
             catch (OperationCanceledException)

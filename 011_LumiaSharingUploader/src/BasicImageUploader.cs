@@ -69,6 +69,8 @@ namespace Lumia.Sharing.Uploader
                 for (int i = 0; i < uploadCollection.Count; i++)
                 {
                     var data = uploadCollection[i];
+                    // Each task keeps its own index for the progress it reports.
+                    var index = i;
 
                     tasks.Add(Task.Run(async () =>
                     {
@@ -110,7 +112,7 @@ namespace Lumia.Sharing.Uploader
                             {
                                 if (OnUploadProgress != null)
                                 {
-                                    double progress = (double) i/(double) uploadCollection.Count;
+                                    double progress = (double) (100*index)/(double) uploadCollection.Count;
                                     args = new UploadEventArgs(progress, UploadState.NetworkError, extraInfo);
                                 }
 
@@ -125,7 +127,7 @@ namespace Lumia.Sharing.Uploader
                             {
                                 if (OnUploadProgress != null)
                                 {
-                                    double progress = (double) i/(double) uploadCollection.Count;
+                                    double progress = (double) (100*index)/(double) uploadCollection.Count;
                                     args = new UploadEventArgs(progress, UploadState.Cancelled, extraInfo);
                                 }
 
@@ -138,7 +140,7 @@ namespace Lumia.Sharing.Uploader
                             // every time they occur.
                             if (OnUploadProgress != null)
                             {
-                                double progress = (double) i/(double) uploadCollection.Count;
+                                double progress = (double) (100*index)/(double) uploadCollection.Count;
                                 args = new UploadEventArgs(progress, UploadState.Error, extraInfo);
                             }
                         }
