@@ -23,6 +23,7 @@ namespace Example
     ///   metadata FILE                  print a JPEG's, MP4's or PNG's type, times and GPS position
     ///   set-gps FILE LAT LON [ALT]     set a JPEG's, MP4's or PNG's GPS position
     ///   places TEXT LAT LON            places whose names match the text, and suggestions near the point
+    ///   story-files FILE...            whether each file can go into a story, and which file plays for it
     /// </summary>
     public static class Program
     {
@@ -55,8 +56,15 @@ namespace Example
                 case "places":
                     Places(args[1], Number(args[2]), Number(args[3]));
                     break;
+                case "story-files":
+                    foreach (string file in args.Skip(1))
+                    {
+                        Console.WriteLine(file + ": " + (StoryRendererController.StoryRendererInterface.IsFileSupported(file) ? "can go into a story" : "not for a story")
+                            + ", plays " + (StoryRendererController.FileDetection.DecidePlaybackFile(file) ?? "nothing"));
+                    }
+                    break;
                 default:
-                    Console.Error.WriteLine("usage: nar-pack OUT.nar FILE... | nar-list FILE.nar | relive OUT.nar FRAME.jpg... | latency | orientation X Y | metadata FILE | set-gps FILE LAT LON [ALT] | places TEXT LAT LON");
+                    Console.Error.WriteLine("usage: nar-pack OUT.nar FILE... | nar-list FILE.nar | relive OUT.nar FRAME.jpg... | latency | orientation X Y | metadata FILE | set-gps FILE LAT LON [ALT] | places TEXT LAT LON | story-files FILE...");
                     return 2;
             }
             return 0;

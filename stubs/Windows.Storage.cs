@@ -78,6 +78,17 @@ namespace Windows.Storage
                 return new StorageFolder(string.IsNullOrEmpty(path) ? Environment.GetFolderPath(Environment.SpecialFolder.MyPictures) : path);
             }
         }
+
+        /// <summary>The "Saved Pictures" folder of the pictures folder.</summary>
+        public static StorageFolder SavedPictures
+        {
+            get
+            {
+                var folder = new StorageFolder(global::System.IO.Path.Combine(PicturesLibrary.Path, "Saved Pictures"));
+                Directory.CreateDirectory(folder.Path);
+                return folder;
+            }
+        }
     }
 
     public enum CreationCollisionOption
@@ -100,6 +111,8 @@ namespace Windows.Storage
         string Name { get; }
 
         string Path { get; }
+
+        IAsyncAction DeleteAsync();
 
         IAsyncAction DeleteAsync(StorageDeleteOption option);
     }
@@ -183,7 +196,12 @@ namespace Windows.Storage
             }).AsAsyncOperation();
         }
 
-        public IAsyncAction DeleteAsync(StorageDeleteOption option = StorageDeleteOption.Default)
+        public IAsyncAction DeleteAsync()
+        {
+            return DeleteAsync(StorageDeleteOption.Default);
+        }
+
+        public IAsyncAction DeleteAsync(StorageDeleteOption option)
         {
             return Task.Run(() => Directory.Delete(Path, true)).AsAsyncAction();
         }
@@ -262,7 +280,12 @@ namespace Windows.Storage
                 .FirstOrDefault(e => string.Equals(global::System.IO.Path.GetFileName(e), name, StringComparison.OrdinalIgnoreCase));
         }
 
-        public IAsyncAction DeleteAsync(StorageDeleteOption option = StorageDeleteOption.Default)
+        public IAsyncAction DeleteAsync()
+        {
+            return DeleteAsync(StorageDeleteOption.Default);
+        }
+
+        public IAsyncAction DeleteAsync(StorageDeleteOption option)
         {
             return Task.Run(() => File.Delete(Path)).AsAsyncAction();
         }

@@ -99,6 +99,12 @@ namespace Tests
         /// </summary>
         public static byte[] Mp4(DateTime created, string xyz = null, params byte[][] udtaBoxes)
         {
+            return Mp4(created, 0, 0, xyz, udtaBoxes);
+        }
+
+        /// <summary>The same, with a picture track of the given size when it is not zero.</summary>
+        public static byte[] Mp4(DateTime created, uint width, uint height, string xyz = null, params byte[][] udtaBoxes)
+        {
             var mvhd = new List<byte>();
             mvhd.AddRange(new byte[4]); // version and flags
             uint seconds = (uint)(created - new DateTime(1904, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
@@ -114,6 +120,12 @@ namespace Tests
             mvhd.AddRange(new byte[24]);
             mvhd.AddRange(BigEndian(2)); // next track id
             byte[] moovContent = Box("mvhd", mvhd.ToArray());
+            if (width > 0)
+            {
+                // tkhd version 0: its last eight bytes are the size in 16.16 fixed point.
+                var tkhd = new byte[76].Concat(BigEndian(width << 16)).Concat(BigEndian(height << 16)).ToArray();
+                moovContent = moovContent.Concat(Box("trak", Box("tkhd", tkhd))).ToArray();
+            }
             var udta = udtaBoxes.SelectMany(b => b).ToList();
             if (xyz != null)
             {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Resources;
 using System.Runtime.InteropServices.WindowsRuntime;
 using Microsoft.Phone.Controls;
-using Windows.UI.Popups;
 using StoryRendererComponent;
 
 namespace StoryRendererController
@@ -67,13 +66,13 @@ namespace StoryRendererController
             // Lowercased before lookup, so ".MP4" and ".mp4" are checked alike.
             fileExtension = fileExtension.ToLower();
 
-            if (Settings.SupportedImageFileExtensions.Contains(fileExtension))
+            if (Settings.SupportedImageFileExtensions.Any(filePath.ToLower().EndsWith))
             {
                 // Images are accepted with no size check.
                 return true;
             }
 
-            if (!Settings.SupportedVideoFileExtensions.Contains(fileExtension))
+            if (!Settings.SupportedVideoFileExtensions.Any(filePath.ToLower().EndsWith))
             {
                 return false;
             }
