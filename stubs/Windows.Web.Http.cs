@@ -51,12 +51,12 @@ namespace Windows.Web.Http
         IAsyncOperation<string> ReadAsStringAsync();
     }
 
-    /// <summary>A text body.</summary>
-    public sealed class HttpStringContent : IHttpContent
+    /// <summary>A body over a System.Net.Http body.</summary>
+    public class HttpContent : IHttpContent
     {
-        public HttpStringContent(string content, UnicodeEncoding encoding, string mediaType)
+        internal HttpContent(global::System.Net.Http.HttpContent content)
         {
-            Content = new global::System.Net.Http.StringContent(content, global::System.Text.Encoding.UTF8, mediaType);
+            Content = content;
         }
 
         internal global::System.Net.Http.HttpContent Content { get; private set; }
@@ -69,47 +69,24 @@ namespace Windows.Web.Http
         public void Dispose()
         {
             Content.Dispose();
+        }
+    }
+
+    /// <summary>A text body.</summary>
+    public sealed class HttpStringContent : HttpContent
+    {
+        public HttpStringContent(string content, UnicodeEncoding encoding, string mediaType)
+            : base(new global::System.Net.Http.StringContent(content, global::System.Text.Encoding.UTF8, mediaType))
+        {
         }
     }
 
     /// <summary>A body read from a stream.</summary>
-    public sealed class HttpStreamContent : IHttpContent
+    public sealed class HttpStreamContent : HttpContent
     {
         public HttpStreamContent(IInputStream content)
+            : base(new global::System.Net.Http.StreamContent(((RandomAccessStream)content).Stream))
         {
-            Content = new global::System.Net.Http.StreamContent(((RandomAccessStream)content).Stream);
-        }
-
-        internal global::System.Net.Http.HttpContent Content { get; private set; }
-
-        public IAsyncOperation<string> ReadAsStringAsync()
-        {
-            return Content.ReadAsStringAsync().AsAsyncOperation();
-        }
-
-        public void Dispose()
-        {
-            Content.Dispose();
-        }
-    }
-
-    internal sealed class ResponseContent : IHttpContent
-    {
-        private readonly global::System.Net.Http.HttpContent content;
-
-        public ResponseContent(global::System.Net.Http.HttpContent content)
-        {
-            this.content = content;
-        }
-
-        public IAsyncOperation<string> ReadAsStringAsync()
-        {
-            return content.ReadAsStringAsync().AsAsyncOperation();
-        }
-
-        public void Dispose()
-        {
-            content.Dispose();
         }
     }
 
@@ -141,7 +118,7 @@ namespace Windows.Web.Http
         {
             StatusCode = (HttpStatusCode)(int)response.StatusCode;
             ReasonPhrase = response.ReasonPhrase;
-            Content = new ResponseContent(response.Content);
+            Content = new HttpContent(response.Content);
         }
 
         public HttpStatusCode StatusCode { get; private set; }
@@ -252,9 +229,8 @@ namespace Windows.Web.Http.Filters
         {
             using (var message = new global::System.Net.Http.HttpRequestMessage(new global::System.Net.Http.HttpMethod(request.Method.Method), request.RequestUri))
             {
-                var content = request.Content as HttpStringContent;
-                var stream = request.Content as HttpStreamContent;
-                message.Content = content != null ? content.Content : stream != null ? stream.Content : null;
+                var content = request.Content as Windows.Web.Http.HttpContent;
+                message.Content = content != null ? content.Content : null;
                 foreach (var header in request.Headers)
                 {
                     message.Headers.TryAddWithoutValidation(header.Key, header.Value);

@@ -8,7 +8,7 @@ namespace Lumia.OneGallery.AppLogic.TimelineClustering
     /// </summary>
     public class Location
     {
-        private const double EarthRadiusMeters = 6371000;
+        private const double MetersPerNauticalMile = 1852;
 
         private readonly IClusteringSettings _settings;
 
@@ -46,12 +46,7 @@ namespace Lumia.OneGallery.AppLogic.TimelineClustering
         /// </summary>
         public double CalculateLocationDiffMeters(double lat1, double lon1, double lat2, double lon2)
         {
-            var dLat = Lumia.Location.Location.DegreesToRadians(lat2 - lat1);
-            var dLon = Lumia.Location.Location.DegreesToRadians(lon2 - lon1);
-            var a = Math.Sin(dLat / 2) * Math.Sin(dLat / 2) +
-                    Math.Cos(Lumia.Location.Location.DegreesToRadians(lat1)) * Math.Cos(Lumia.Location.Location.DegreesToRadians(lat2)) *
-                    Math.Sin(dLon / 2) * Math.Sin(dLon / 2);
-            return EarthRadiusMeters * 2 * Math.Atan2(Math.Sqrt(a), Math.Sqrt(1 - a));
+            return new Lumia.Location.Location(lat1, lon1).DistanceApart(new Lumia.Location.Location(lat2, lon2)) * MetersPerNauticalMile;
         }
 
         /// <summary>
