@@ -182,7 +182,7 @@ namespace Start
                     // Without the geocoder the story keeps its date caption.
                     continue;
                 }
-                var caption = story.Caption;
+                // Reading the place starts the story's own lookup, which the address book now answers.
                 for (int i = 0; i < 40 && story.Place == null; i++)
                 {
                     await Task.Delay(50);

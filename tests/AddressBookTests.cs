@@ -14,6 +14,11 @@ using Xunit;
 
 namespace Tests
 {
+    /// <summary>
+    /// The address book keeps its language in the settings that the app's own address book uses
+    /// too, so these tests do not run beside the app's.
+    /// </summary>
+    [Collection("App")]
     public class AddressBookTests
     {
         private static readonly CultureInfo English = new CultureInfo("en-US");
