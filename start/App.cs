@@ -37,7 +37,13 @@ namespace Start
         {
             Environment.SetEnvironmentVariable("PICTURES_FOLDER", picturesFolder);
             Environment.SetEnvironmentVariable("LOCAL_FOLDER", localFolder);
+            // The isolated store, which the settings use directly, is the local folder: fixed here
+            // before anything opens it.
+            LocalFolder = Windows.Storage.ApplicationData.Current.LocalFolder.Path;
         }
+
+        /// <summary>The app's local folder: the isolated store under the given folder.</summary>
+        public string LocalFolder { get; private set; }
 
         public MediaLibrary Library { get; private set; }
 

@@ -34,7 +34,9 @@ namespace Tests
 
         private static string Line(string output, string pattern)
         {
-            return output.Split('\n').Single(l => Regex.IsMatch(l, pattern));
+            var lines = output.Split('\n').Where(l => Regex.IsMatch(l, pattern)).ToList();
+            Assert.True(lines.Count == 1, pattern + " in:\n" + output);
+            return lines[0];
         }
 
         private static string Id(string line)
