@@ -68,10 +68,7 @@ namespace MetaDataLibrary
     {
         public MetaData(MetaDataLib library)
         {
-            Library = library;
         }
-
-        public MetaDataLib Library { get; private set; }
     }
 
     /// <summary>
