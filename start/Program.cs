@@ -17,7 +17,7 @@ namespace Start
     public static class Program
     {
         private const string Usage = "usage: start PICTURES_FOLDER LOCAL_FOLDER [delete ID | merge STORY ID... | split STORY ITEM... | " +
-            "favorite ID | unfavorite ID | caption ITEM TEXT | places ZOOM | story STORY]";
+            "favorite ID | unfavorite ID | caption ID TEXT | places ZOOM | story STORY]";
 
         public static int Main(string[] args)
         {
@@ -71,6 +71,13 @@ namespace Start
                     await app.Favorites.Remove(await Find(app, ids[0]));
                     break;
                 case "caption":
+                    var captioned = await Find(app, ids[0]) as IStoryTimelineItem;
+                    if (captioned != null)
+                    {
+                        captioned.Caption = string.Join(" ", ids.Skip(1));
+                        await app.Manipulator.Update(captioned);
+                        break;
+                    }
                     var written = new TaskCompletionSource<string>();
                     var list = ContentListHelper.Create(app.Library, app.Storage, id => written.TrySetResult(id), 0, null, ids[0], false);
                     await list.Initialize();
@@ -163,11 +170,21 @@ namespace Start
         private static async Task PrintStory(App app, int storyId)
         {
             await app.ResolvePlaces();
-            var story = app.Stories.First(s => s.StoryId == storyId);
+            var story = app.Stories.FirstOrDefault(s => s.StoryId == storyId);
+            if (story == null)
+            {
+                throw new ArgumentException("No story or item " + storyId);
+            }
             Console.WriteLine(StoryLine(story));
-            foreach (var item in await app.Storage.GetItemsForStory(storyId))
+            var page = new StoryData(app.Storage, app.Library, app.StoryVideos);
+            await page.Refresh(storyId);
+            foreach (var item in page.Items)
             {
                 Console.WriteLine("  " + ItemLine(app, item));
+            }
+            foreach (var video in page.StoryVideos)
+            {
+                Console.WriteLine("  story video: " + System.IO.Path.GetFileName(app.Library.GetMediaFileById(video.Id).FilePath) + " \"" + video.Caption + "\"");
             }
             var list = ContentListHelper.Create(app.Library, app.Storage, null, storyId, null, null, true);
             await list.Initialize();
@@ -179,7 +196,7 @@ namespace Start
                 if (content.IsCinemagraph) kinds.Add("cinemagraph");
                 if (content.IsRichContent) kinds.Add("rich content");
                 if (content.GetRelatedVideoItem() != null) kinds.Add("related video");
-                if (content.GetNarFile != null) kinds.Add("relive " + System.IO.Path.GetFileName(content.GetNarFile));
+                if (content.GetMediaContentPlayableSource() != null) kinds.Add("relive");
                 Console.WriteLine(string.Format("  content {0}: {1} [{2}] {3}", i, System.IO.Path.GetFileName(content.Path),
                     string.Join(", ", kinds), content.GetSource() == null ? "" : content.GetSource().MimeType));
             }

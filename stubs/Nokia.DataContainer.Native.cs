@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using Windows.Storage;
 
 namespace Nokia.DataContainer.Native
 {
@@ -12,10 +13,13 @@ namespace Nokia.DataContainer.Native
     {
         private ZipArchive archive;
 
-        /// <summary>Opens the container; throws when the file is missing or not a container.</summary>
+        /// <summary>
+        /// Opens the container, found whatever the case of its path as on the phone; throws when the
+        /// file is missing or not a container.
+        /// </summary>
         public void Init(string filename)
         {
-            archive = ZipFile.OpenRead(filename);
+            archive = ZipFile.OpenRead(StorageFile.GetFileFromPathAsync(filename).AsTask().GetAwaiter().GetResult().Path);
         }
 
         public void GetFileList(out string[] files)

@@ -44,7 +44,8 @@ namespace Tests
         [Fact]
         public void CloseItemsBecomeOneStory()
         {
-            var items = new List<IOrphanTimelineItem> { At("a", 0), At("b", 1), At("c", 2), At("d", 2.5) };
+            // The first item has no location, like a video: it neither splits the story nor fails the run.
+            var items = new List<IOrphanTimelineItem> { At("a", 0, null, null), At("b", 1), At("c", 2), At("d", 2.5) };
             var result = Run(items);
             var story = Assert.Single(result.NewStories);
             Assert.Equal(4, story.ChildrenCount);

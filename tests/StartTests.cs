@@ -47,8 +47,11 @@ namespace Tests
         [Fact]
         public void TimelineOfTwoTripsAndThePageActions()
         {
-            string pictures = TestApp.Pictures("hel1.jpg", 0, 60.17, 24.94, "hel2.jpg", 1, 60.17, 24.94, "hel3.jpg", 2, 60.17, 24.94,
-                "tre1.jpg", 48, 61.50, 23.76, "tre2.jpg", 49, 61.50, 23.76, "tre3.jpg", 50, 61.50, 23.76);
+            // A folder and a file named with capitals, as the phone's file system found them whatever the case.
+            string pictures = Path.Combine(TestMedia.TempFolder(), "Pictures");
+            Directory.Move(TestApp.Pictures("hel1.jpg", 0, 60.17, 24.94, "hel2.jpg", 1, 60.17, 24.94, "Hel3_Cinemagraph.jpg", 2, 60.17, 24.94,
+                "tre1.jpg", 48, 61.50, 23.76, "tre2.jpg", 49, 61.50, 23.76, "tre3.jpg", 50, 61.50, 23.76), pictures);
+            File.WriteAllBytes(Path.Combine(pictures, "Hel3_Cinemagraph.mp4.thm"), TestMedia.Mp4(TestApp.Day.ToUniversalTime()));
             File.WriteAllBytes(Path.Combine(pictures, "clip.mp4"), TestMedia.Mp4(TestApp.Day.AddDays(10).ToUniversalTime()));
             string local = Path.Combine(TestMedia.TempFolder(), "local");
 
@@ -64,11 +67,22 @@ namespace Tests
             Assert.EndsWith("favourite", Line(output, "place: Tampere").Trim());
             Assert.Contains("  story " + tampere + " Tampere", output);
 
-            string hel1 = Id(Line(Run(pictures, local, "story", helsinki), "item .* hel1.jpg"));
+            string database = Directory.GetFiles(local, Start.App.DatabaseFile, SearchOption.AllDirectories).Single();
+            using (var db = new SQLite.SQLiteConnection(database))
+            {
+                var guid = Guid.Parse(db.ExecuteScalar<string>("SELECT StoryGuid FROM Story WHERE StoryId = ?", helsinki));
+                File.WriteAllBytes(Path.Combine(pictures, "tour.mp4"), TestMedia.Mp4(TestApp.Day.ToUniversalTime(), null,
+                    TestMedia.Box("SVID", guid.ToByteArray()), TestMedia.Box("SVNM", System.Text.Encoding.UTF8.GetBytes("Old town tour"))));
+            }
+            output = Run(pictures, local, "story", helsinki);
+            string hel1 = Id(Line(output, "item .* hel1.jpg"));
+            Line(output, @"content \d: Hel3_Cinemagraph.jpg \[cinemagraph\] video/mp4");
+            Line(output, "story video: tour.mp4 \"Old town tour\"");
+            Run(pictures, local, "caption", helsinki, "Old", "town");
             Run(pictures, local, "split", helsinki, hel1);
             output = Run(pictures, local);
             Assert.Equal(hel1, Id(Line(output, "hel1.jpg")));
-            Line(output, "place: Helsinki, 2 items");
+            Line(output, "\"Old town\" place: Helsinki, 2 items");
 
             Run(pictures, local, "merge", tampere, helsinki);
             output = Run(pictures, local);

@@ -321,7 +321,7 @@ namespace Lumia.OneGallery.AppData.Media
                     // Replace swaps every ".jpg" in the path, not only the extension, so a folder
                     // name containing ".jpg" would also change.
                     string richImageFile = filePath.ToLower().Replace(".jpg", "__highres.jpg");
-                    if (File.Exists(richImageFile) && CheckIfReliveContentShouldPlay(editStatus, filePath, richImageFile))
+                    if (OnDisk(richImageFile) != null && CheckIfReliveContentShouldPlay(editStatus, filePath, richImageFile))
                     {
                         container.RichContent = richImageFile;
                     }
@@ -401,12 +401,28 @@ namespace Lumia.OneGallery.AppData.Media
         {
             // ChangeExtension replaces only the last extension: "a.mp4.thm" becomes "a.mp4.nar".
             string narFile = Path.ChangeExtension(file, ".nar");
-            if (!File.Exists(narFile))
+            if (OnDisk(narFile) == null)
             {
                 return null;
             }
 
             return narFile;
+        }
+
+        /// <summary>
+        /// The file on disk at the path, whatever the case of its letters, as the phone's file
+        /// system finds it; null when there is none.
+        /// </summary>
+        internal static string OnDisk(string file)
+        {
+            try
+            {
+                return StorageFile.GetFileFromPathAsync(file).AsTask().GetAwaiter().GetResult().Path;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
         }
 
         /// <summary>
@@ -473,7 +489,8 @@ namespace Lumia.OneGallery.AppData.Media
             // Remove those file paths which do not point to real files
             for (int i = (associatedFiles.Count - 1); i >= 0; i--)
             {
-                if (!File.Exists(associatedFiles[i]))
+                associatedFiles[i] = OnDisk(associatedFiles[i]);
+                if (associatedFiles[i] == null)
                 {
                     associatedFiles.RemoveAt(i);
                 }
@@ -498,7 +515,7 @@ namespace Lumia.OneGallery.AppData.Media
             JpegEditDetection.EditDetectionResult result = JpegEditDetection.EditDetectionResult.RemoveEditMark;
             try
             {
-                using (FileStream stream = new FileStream(file, FileMode.Open, FileAccess.Read))
+                using (FileStream stream = new FileStream(OnDisk(file), FileMode.Open, FileAccess.Read))
                 {
                     result = JpegEditDetection.Detect(stream);
                 }
@@ -547,14 +564,14 @@ namespace Lumia.OneGallery.AppData.Media
 
             // Check if there's any Relive content associated with this image
             string reliveContentPath = Path.ChangeExtension(file, ".mp4.thm");
-            if (File.Exists(reliveContentPath) && CheckIfReliveContentShouldPlay(editStatus, file, reliveContentPath))
+            if (OnDisk(reliveContentPath) != null && CheckIfReliveContentShouldPlay(editStatus, file, reliveContentPath))
             {
                 relatedVideoPath = reliveContentPath;
                 returnBool = true;
 
                 string reliveContentPreviewPath = Path.ChangeExtension(file, ".mp4.tnl");
 
-                if (File.Exists(reliveContentPreviewPath))
+                if (OnDisk(reliveContentPreviewPath) != null)
                 {
                     previewVideoPath = reliveContentPreviewPath;
                 }
@@ -580,14 +597,14 @@ namespace Lumia.OneGallery.AppData.Media
 
             // Check if there's any Relive content associated with this image
             string reliveContentPath = Path.ChangeExtension(file, ".mp4.thm");
-            if (File.Exists(reliveContentPath) && CheckIfReliveContentShouldPlay(editStatus, file, reliveContentPath))
+            if (OnDisk(reliveContentPath) != null && CheckIfReliveContentShouldPlay(editStatus, file, reliveContentPath))
             {
                 relatedVideoPath = reliveContentPath;
                 returnBool = true;
 
                 string reliveContentPreviewPath = Path.ChangeExtension(file, ".mp4.tnl");
 
-                if (File.Exists(reliveContentPreviewPath))
+                if (OnDisk(reliveContentPreviewPath) != null)
                 {
                     previewVideoPath = reliveContentPreviewPath;
                 }
@@ -627,8 +644,8 @@ namespace Lumia.OneGallery.AppData.Media
         {
             try
             {
-                DateTime originalTime = File.GetLastWriteTime(fileName);
-                DateTime livingImageTime = File.GetLastWriteTime(livingFileName);
+                DateTime originalTime = File.GetLastWriteTime(OnDisk(fileName));
+                DateTime livingImageTime = File.GetLastWriteTime(OnDisk(livingFileName));
 
                 // Absolute seconds between times.
                 double diffSeconds = Math.Abs((livingImageTime - originalTime).TotalSeconds);

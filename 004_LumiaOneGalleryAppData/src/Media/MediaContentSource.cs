@@ -220,7 +220,7 @@ namespace Lumia.OneGallery.AppData.Media
             if (!_hasReadROIAndSharpening && fileName.Contains("__highres"))
             {
                 using (
-                    Stream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read)
+                    Stream stream = new FileStream(MediaContainer.OnDisk(fileName), FileMode.Open, FileAccess.Read, FileShare.Read)
                 )
                 {
                     this.GetROIAndSharpening(stream);

@@ -36,9 +36,12 @@ namespace Lumia.OneGallery.AppLogic.TimelineClustering
             return _settings.TimeSpanHome + TimeSpan.FromTicks((long)((_settings.TimeSpanAway - _settings.TimeSpanHome).Ticks * ratio));
         }
 
+        /// <summary>
+        /// False for no item too: the author asks it of the last located item before there is one.
+        /// </summary>
         public bool HasLocation(IOrphanTimelineItem item)
         {
-            return item.Latitude.HasValue && item.Longitude.HasValue;
+            return item != null && item.Latitude.HasValue && item.Longitude.HasValue;
         }
 
         /// <summary>
