@@ -50,7 +50,20 @@ namespace Tests
             var api = SharingTests.Api();
             var progress = new List<double>();
             api.PreparingEventHandler += (sender, e) => { lock (progress) progress.Add(e.Progress); };
-            var published = await api.SyncStoryAsync(story);
+            // East of UTC, the stored UTC times reach the service as they are.
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            IStoryInformation published;
+            try
+            {
+                published = await api.SyncStoryAsync(story);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
             Assert.Equal(3, published.ItemCount);
             Assert.Equal(3, published.ItemsUploaded);
             Assert.Equal(SharingStoryState.Standard, published.StoryState);
@@ -59,6 +72,8 @@ namespace Tests
 
             var held = await Held(story.StoryId);
             Assert.Equal("ok", (string)held["status"]);
+            var times = held["items"].AsArray().ToDictionary(i => (string)i["iid"], i => DateTimeOffset.FromUnixTimeMilliseconds((long)i["time"]).UtcDateTime);
+            Assert.All(story.Media, m => Assert.Equal(m.Timestamp, times[m.Id]));
             var sources = held["items"].AsArray().ToDictionary(i => (string)i["iid"], i => (string)i["media"][0]["source"]);
             using (var turned = SKBitmap.Decode(await Http.GetByteArrayAsync(sources[IdOf(app, "p-turned.jpg")])))
             {
@@ -81,12 +96,15 @@ namespace Tests
         public async Task CancellingStopsThePublish()
         {
             string folder = Pictures("c-a.jpg", 0, 60.17, 24.94, "c-b.jpg", 1, 60.17, 24.94, "c-c.jpg", 2, 60.17, 24.94);
+            // A large video, still uploading when the first photo has arrived.
+            File.WriteAllBytes(Path.Combine(folder, "c-d.mp4"), TestMedia.Mp4(Day.AddHours(3).ToUniversalTime(), null, TestMedia.Box("free", new byte[20000000])));
             var app = await StartApp(folder);
             var story = await SharingTests.Story(app);
             var api = SharingTests.Api();
+            SharingStoryState? stopWhen = SharingStoryState.Preparing;
             api.PreparingEventHandler += (sender, e) =>
             {
-                if (e.Progress > 0)
+                if (e.Progress > 0 && e.State == stopWhen)
                     api.CancelPrepare(e.StoryId);
             };
             SharingStoryEventArgs state = null;
@@ -94,6 +112,15 @@ namespace Tests
             Assert.Null(await api.SyncStoryAsync(story));
             Assert.Equal(SharingStoryState.Error, state.State);
             Assert.Empty((await Held(story.StoryId))["items"].AsArray());
+
+            // Stopped during the upload, the next publish uploads what the service does not hold yet and sets the cover.
+            stopWhen = SharingStoryState.Uploading;
+            Assert.Null(await api.SyncStoryAsync(story));
+            stopWhen = null;
+            var published = await api.SyncStoryAsync(story);
+            Assert.Equal(SharingStoryState.Standard, published.StoryState);
+            Assert.Equal(4, published.ItemsUploaded);
+            Assert.Equal(story.Media[0].Id, (string)(await Held(story.StoryId))["hero"]);
         }
 
         [Fact]

@@ -45,8 +45,11 @@ namespace Lumia.Sharing.StoryTeller
             {
                 RaisePreparing(story.StoryId, 0, SharingStoryState.Preparing);
                 var response = await CreateOrUpdateStoryAsync(story, cancel.Token);
-                var held = new HashSet<string>((response.Items ?? new StoryItemResponse[0]).Select(i => i.ItemId));
-                var media = story.Media.Where(m => !held.Contains(m.Id)).ToList();
+                // An item that a stopped publish registered without its file is not held yet.
+                var registered = response.Items ?? new StoryItemResponse[0];
+                var held = new HashSet<string>(registered.Where(IsUploaded).Select(i => i.ItemId));
+                var all = story.Media;
+                var media = all.Where(m => !held.Contains(m.Id)).ToList();
 
                 folder = await ApplicationData.Current.LocalFolder.CreateFolderAsync(story.StoryId, CreationCollisionOption.OpenIfExists);
                 var prepared = new List<MediaOperationResult>();
@@ -61,11 +64,11 @@ namespace Lumia.Sharing.StoryTeller
                     prepared.Add(result);
                 }
 
-                var uploads = await RegisterAsync(response.ServerId, media, prepared, cancel.Token);
+                var uploads = await RegisterAsync(response.ServerId, media, prepared, registered, cancel.Token);
                 await UploadAsync(story.StoryId, response.ServerId, uploads, cancel);
-                if (response.HeroImageId == null && media.Any())
+                if (response.HeroImageId == null && all.Any())
                 {
-                    await _server.UpdateStoryAsync(story.StoryId, new StoryRequest { HeroImageId = media[0].Id }, cancel.Token, true);
+                    await _server.UpdateStoryAsync(story.StoryId, new StoryRequest { HeroImageId = all[0].Id }, cancel.Token, true);
                 }
 
                 var published = ToInformation(await _server.GetStoryAsync(story.StoryId, cancel.Token, true));
@@ -124,17 +127,21 @@ namespace Lumia.Sharing.StoryTeller
         }
 
         /// <summary>
-        /// Adds the items and their media to the story on the service; gives what to upload where.
+        /// Adds the items and their media to the story on the service, unless they were registered
+        /// already; gives what to upload where.
         /// </summary>
-        private async Task<List<BasicUploadData>> RegisterAsync(string serverId, List<IStoryMedia> media, List<MediaOperationResult> prepared, CancellationToken token)
+        private async Task<List<BasicUploadData>> RegisterAsync(string serverId, List<IStoryMedia> media, List<MediaOperationResult> prepared,
+            StoryItemResponse[] registered, CancellationToken token)
         {
             var uploads = new List<BasicUploadData>();
             if (media.Count == 0)
             {
                 return uploads;
             }
-            var items = media.Select(m => new StoryItem { ItemId = m.Id, Time = new DateTimeOffset(m.Timestamp).ToUnixTimeMilliseconds() }).ToArray();
-            var added = await _server.AddStoryItemsAsync(serverId, items, token);
+            // The items that the service does not know yet; the stored times are UTC.
+            var items = media.Where(m => !registered.Any(r => r.ItemId == m.Id))
+                .Select(m => new StoryItem { ItemId = m.Id, Time = new DateTimeOffset(DateTime.SpecifyKind(m.Timestamp, DateTimeKind.Utc)).ToUnixTimeMilliseconds() }).ToArray();
+            var added = items.Length == 0 ? registered : registered.Concat(await _server.AddStoryItemsAsync(serverId, items, token)).ToArray();
             for (int i = 0; i < media.Count; i++)
             {
                 var item = added.First(a => a.ItemId == media[i].Id);
@@ -151,8 +158,8 @@ namespace Lumia.Sharing.StoryTeller
                     Size = new FileInfo(output.Path).Length,
                     Resolution = await ResolutionOf(output, mime),
                 };
-                var registered = await _server.AddMediaItemAsync(serverId, item.ServerId, mediaItem, token);
-                var uploadUri = await _server.GetUploadUri(serverId, item.ServerId, registered.ServerId, token);
+                var registeredMedia = item.Media != null && item.Media.Length > 0 ? item.Media[0] : await _server.AddMediaItemAsync(serverId, item.ServerId, mediaItem, token);
+                var uploadUri = await _server.GetUploadUri(serverId, item.ServerId, registeredMedia.ServerId, token);
                 uploads.Add(new BasicUploadData { Id = media[i].Id, UploadUri = new Uri(uploadUri), File = output });
             }
             return uploads;

@@ -213,6 +213,14 @@ namespace Lumia.Sharing.StoryTeller
             return existing;
         }
 
+        /// <summary>
+        /// True when the service received every media of the item.
+        /// </summary>
+        private static bool IsUploaded(StoryItemResponse item)
+        {
+            return item.Media != null && item.Media.Length > 0 && item.Uploaded != null && item.Uploaded.Length >= item.Media.Length;
+        }
+
         private static StoryInformation ToInformation(StoryResponse story)
         {
             var items = story.Items ?? new StoryItemResponse[0];
@@ -230,7 +238,7 @@ namespace Lumia.Sharing.StoryTeller
                 StartTimeStamp = times.Any() ? times.Min() : story.CreationTime,
                 EndTimeStamp = times.Any() ? times.Max() : story.CreationTime,
                 ItemCount = items.Length,
-                ItemsUploaded = items.Count(i => i.Media != null && i.Media.Length > 0 && i.Uploaded != null && i.Uploaded.Length >= i.Media.Length),
+                ItemsUploaded = items.Count(IsUploaded),
                 HeroImageUri = hero == null ? null : hero.DownloadUri,
                 StoryState = story.UploadStatus == StoryResponse.StoryStatus.uploading ? SharingStoryState.Uploading
                     : story.UploadStatus == StoryResponse.StoryStatus.removed ? SharingStoryState.Deleted : SharingStoryState.Standard,
