@@ -44,7 +44,7 @@ namespace Example
                     Latency();
                     break;
                 case "orientation":
-                    Accelerometer.GetDefault().SetCurrentReading(new AccelerometerReading(double.Parse(args[1]), double.Parse(args[2]), 0));
+                    Accelerometer.GetDefault().SetCurrentReading(new AccelerometerReading(Number(args[1]), Number(args[2]), 0));
                     Console.WriteLine(OrientationProvider.GetPageOrientationFromAccelerometer());
                     break;
                 case "metadata":

@@ -58,7 +58,7 @@ namespace Tests
             var later = new DateTime(2014, 1, 2, 3, 4, 5);
             using (var jpeg = new JpegImage(path, true))
             {
-                Assert.True(jpeg.SetGPSLocation(48.8584, 2.2945, 35));
+                Assert.True(jpeg.SetGPSLocation(48.8584, 2.2945, -430));
                 Assert.True(jpeg.SetTimeStamps(TimeStampType.ExifDigitized, later));
                 Assert.True(jpeg.SetTimeStamps(TimeStampType.TiffDateTime, later));
                 Assert.True(jpeg.WriteStream());
@@ -70,6 +70,7 @@ namespace Tests
                 var location = jpeg.GetGPSLocation();
                 Assert.Equal(48.8584, location.Latitude, 4);
                 Assert.Equal(2.2945, location.Longitude, 4);
+                Assert.Equal(-430, location.Altitude, 2);
                 var times = jpeg.GetTimeStamps();
                 Assert.Equal(Taken, times[TimeStampType.ExifOriginal]);
                 Assert.Equal(later, times[TimeStampType.ExifDigitized]);
@@ -159,16 +160,16 @@ namespace Tests
             using (var video = new Mp4Video(path))
             {
                 // Updates of the existing boxes survive the save.
-                Assert.True(video.SetGPSLocation(-33.8568, 151.2153, 5));
+                Assert.True(video.SetGPSLocation(48.8584, 2.2945, 35));
                 Assert.True(video.SetApplicationInfo("Other", "2.0.0.0", Guid.Empty.ToString()));
                 Assert.True(video.WriteStream());
             }
             using (var video = new Mp4Video(path))
             {
                 var location = video.GetGPSLocation();
-                Assert.Equal(-33.8568, location.Latitude, 4);
-                Assert.Equal(151.2153, location.Longitude, 4);
-                Assert.Equal(5, location.Altitude);
+                Assert.Equal(48.8584, location.Latitude, 4);
+                Assert.Equal(2.2945, location.Longitude, 4);
+                Assert.Equal(35, location.Altitude);
                 Assert.Contains("Other", string.Join(",", video.GetApplicationInfo().Values));
             }
         }
@@ -198,26 +199,37 @@ namespace Tests
         [Fact]
         public void PngTextTimeAndGps()
         {
-            string path = Write(TestMedia.Png(32, 24), "image.png");
-            var time = new DateTime(2015, 3, 4, 5, 6, 7);
-            using (var png = new PngImage(path))
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            try
             {
-                Assert.Equal(32, png.GetDimensions().Width);
-                Assert.Equal(24, png.GetDimensions().Height);
-                Assert.True(png.SetKeywords(new Dictionary<string, string> { { "Title", "Sea" }, { "Creation_Time", "today" } }));
-                png.SetGPSLocation(new System.Device.Location.GeoCoordinate(60.5, 24.25, 3));
-                Assert.True(png.SetTimeStamps(TimeStampType.PngOriginal, time));
-                Assert.True(png.WriteStream());
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                string path = Write(TestMedia.Png(32, 24), "image.png");
+                var time = new DateTime(2015, 3, 4, 5, 6, 7);
+                using (var png = new PngImage(path))
+                {
+                    Assert.Equal(32, png.GetDimensions().Width);
+                    Assert.Equal(24, png.GetDimensions().Height);
+                    Assert.True(png.SetKeywords(new Dictionary<string, string> { { "Title", "Sea" }, { "Creation_Time", "today" } }));
+                    png.SetGPSLocation(new System.Device.Location.GeoCoordinate(60.5, 24.25, 3));
+                    Assert.True(png.SetTimeStamps(TimeStampType.PngOriginal, time));
+                    Assert.True(png.WriteStream());
+                }
+                using (var png = new PngImage(path))
+                {
+                    var text = (Dictionary<string, string>)png.GetMetadata(WinPRT.Chunk.tEXt);
+                    Assert.Equal("Sea", text["Title"]);
+                    Assert.Equal("today", text["Creation Time"]);
+                    // The position is written in the invariant culture, whatever the user's.
+                    Assert.Equal("GPS:60.5:24.25:3", text["Comment"]);
+                    Assert.Equal(60.5, png.GetGPSLocation().Latitude);
+                    Assert.Equal(time, png.GetTimeStamps()[TimeStampType.PngOriginal]);
+                }
+                Assert.NotNull(SkiaSharp.SKBitmap.Decode(path));
             }
-            using (var png = new PngImage(path))
+            finally
             {
-                var text = (Dictionary<string, string>)png.GetMetadata(WinPRT.Chunk.tEXt);
-                Assert.Equal("Sea", text["Title"]);
-                Assert.Equal("today", text["Creation Time"]);
-                Assert.Equal(60.5, png.GetGPSLocation().Latitude);
-                Assert.Equal(time, png.GetTimeStamps()[TimeStampType.PngOriginal]);
+                Thread.CurrentThread.CurrentCulture = culture;
             }
-            Assert.NotNull(SkiaSharp.SKBitmap.Decode(path));
         }
     }
 }

@@ -64,6 +64,8 @@ namespace Tests
             Assert.Contains("UI_ShutterKeyPressed", log);
             Assert.Contains("0000000600000010", log);
             Assert.Single(log.Split('{').Skip(1));
+            // A 24-hour clock: the startup event that was not logged shows midnight.
+            Assert.Contains(System.DateTime.MinValue.ToString(" HH:mm:ss.fff "), log);
         }
 
         [Theory]

@@ -494,9 +494,9 @@ namespace MediaMetadata
 
                     // Each value, always with a decimal point, is cut or zero-padded to a fixed width,
                     // 8 characters for latitude and altitude and 9 for longitude, counting the sign.
-                    var latStr = latitude .ToString("0.0#######", CultureInfo.InvariantCulture).Length >= 8 ? latitude .ToString("0.0#######", CultureInfo.InvariantCulture).Substring(0, (8-latLead.Length)) : latitude .ToString("0.0#######", CultureInfo.InvariantCulture).PadRight(8, '0');
-                    var lonStr = longitude.ToString("0.0#######", CultureInfo.InvariantCulture).Length >= 9 ? longitude.ToString("0.0#######", CultureInfo.InvariantCulture).Substring(0, (9-lonLead.Length)) : longitude.ToString("0.0#######", CultureInfo.InvariantCulture).PadRight(9, '0');
-                    var altStr = altitude .ToString("0.0#######", CultureInfo.InvariantCulture).Length >= 8 ? altitude .ToString("0.0#######", CultureInfo.InvariantCulture).Substring(0, (8-altLead.Length)) : altitude .ToString("0.0#######", CultureInfo.InvariantCulture).PadRight(8, '0');
+                    var latStr = latitude .ToString("0.0#######", CultureInfo.InvariantCulture).Length >= 8 ? latitude .ToString("0.0#######", CultureInfo.InvariantCulture).Substring(0, (8-latLead.Length)) : latitude .ToString("0.0#######", CultureInfo.InvariantCulture).PadRight(8 - latLead.Length, '0');
+                    var lonStr = longitude.ToString("0.0#######", CultureInfo.InvariantCulture).Length >= 9 ? longitude.ToString("0.0#######", CultureInfo.InvariantCulture).Substring(0, (9-lonLead.Length)) : longitude.ToString("0.0#######", CultureInfo.InvariantCulture).PadRight(9 - lonLead.Length, '0');
+                    var altStr = altitude .ToString("0.0#######", CultureInfo.InvariantCulture).Length >= 8 ? altitude .ToString("0.0#######", CultureInfo.InvariantCulture).Substring(0, (8-altLead.Length)) : altitude .ToString("0.0#######", CultureInfo.InvariantCulture).PadRight(8 - altLead.Length, '0');
 
                     // Bytes 8 and 9 hold the big-endian length of the coordinate string, which
                     // starts at byte 12.

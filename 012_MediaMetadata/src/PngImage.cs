@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Device.Location;
+using System.Globalization;
 using System.Threading.Tasks;
 using System.Windows;
 
@@ -140,13 +141,11 @@ namespace MediaMetadata
                 // ignored and NaN is returned.
                 if (gps.Length == 4 && gps[0] == "GPS")
                 {
-                    // Double.Parse uses the current culture, the same culture the writer's string
-                    // concatenation used, so a file written under a comma decimal culture reads
-                    // back only under a matching one.
+                    // The numbers are written and read in the invariant culture.
                     returnValue = new GeoCoordinate(
-                                        Double.Parse(gps[1]),
-                                        Double.Parse(gps[2]),
-                                        Double.Parse(gps[3]));
+                                        Double.Parse(gps[1], CultureInfo.InvariantCulture),
+                                        Double.Parse(gps[2], CultureInfo.InvariantCulture),
+                                        Double.Parse(gps[3], CultureInfo.InvariantCulture));
                 }
             }
             return returnValue;
@@ -170,7 +169,8 @@ namespace MediaMetadata
             // Writes the Comment keyword as Comment¤GPS:lat:lon:alt, e.g.
             // Comment¤GPS:60.17:24.94:12.
             m_libraryPng.SetKeywords(TextKeyword.Comment.ToString() + "¤" + "GPS"
-                                            + ":" + geoCoordinate.Latitude + ":" + geoCoordinate.Longitude + ":" + geoCoordinate.Altitude);
+                                            + ":" + geoCoordinate.Latitude.ToString(CultureInfo.InvariantCulture) + ":" + geoCoordinate.Longitude.ToString(CultureInfo.InvariantCulture)
+                                            + ":" + geoCoordinate.Altitude.ToString(CultureInfo.InvariantCulture));
             if (AutoTimeStamp)
             {
                 SetTimeStamps(TimeStampType.PngOriginal, DateTime.UtcNow);

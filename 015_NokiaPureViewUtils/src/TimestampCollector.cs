@@ -195,7 +195,7 @@ namespace Nokia.PureViewUtils
                 {
                     // X16 prints the high-resolution tick count as 16 hex digits. A startup event
                     // that was never logged shows 0 and DateTime.MinValue.
-                    log += String.Format("{0:X16} : {1:MM/dd/yyyy hh:mm:ss.fff} : {2}\r\n", startupEvents[i].timestamp, startupEvents[i].datetime, (StartupEvent)i);
+                    log += String.Format("{0:X16} : {1:MM/dd/yyyy HH:mm:ss.fff} : {2}\r\n", startupEvents[i].timestamp, startupEvents[i].datetime, (StartupEvent)i);
                 }
 
                 int iteration = 0;
@@ -208,7 +208,7 @@ namespace Nokia.PureViewUtils
                     {
                         if (iteration < captureEvents[i].Count)
                         {
-                            log += String.Format("\t{0:X16} : {1:MM/dd/yyyy hh:mm:ss.fff} : {2}\r\n", captureEvents[i].ElementAt(iteration).timestamp, captureEvents[i].ElementAt(iteration).datetime, (CaptureEvent)i);
+                            log += String.Format("\t{0:X16} : {1:MM/dd/yyyy HH:mm:ss.fff} : {2}\r\n", captureEvents[i].ElementAt(iteration).timestamp, captureEvents[i].ElementAt(iteration).datetime, (CaptureEvent)i);
                         }
                     }
                     log += "},\r\n";

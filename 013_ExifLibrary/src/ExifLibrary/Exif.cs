@@ -445,7 +445,7 @@ namespace ExifLibrary
 
                 // Altitude
                 uint altitudeReference = 0;
-                if (!Double.IsNaN(altitude) && altitude < 0) { altitudeReference = 0x00000001; }
+                if (!Double.IsNaN(altitude) && altitude < 0) { altitudeReference = 0x01000000; }
 
                 List<IfdField> ifdList = new List<IfdField>();
                 ifdList.Add(new Exif.IfdField((UInt16)Advanced.GPSVERSIONID, 1/*BYTE*/, 4, 0x02020000));
