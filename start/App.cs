@@ -136,7 +136,8 @@ namespace Start
 
         /// <summary>
         /// Carries the settings of an older version over, and its database when one is there: its
-        /// files are matched to the library's by their paths. The old database goes afterwards.
+        /// files are matched to the library's by their paths, and its favourite photos become the
+        /// library's. The old database goes once the upgrade succeeded.
         /// </summary>
         private async Task Upgrade()
         {
@@ -145,9 +146,20 @@ namespace Start
             var upgrade = new UpgradeTool();
             if (upgrade.OldDatabase80Exist())
             {
-                var files = Library.GetMediaFiles().ToDictionary(f => f.FilePath.ToLower(), f => f.Id);
-                upgrade.Upgrade(files);
-                await upgrade.DeleteDatabase();
+                var files = Library.GetMediaFiles();
+                if (upgrade.Upgrade(files.ToDictionary(f => f.FilePath.ToLower(), f => f.Id)))
+                {
+                    foreach (var file in files)
+                    {
+                        var data = UpgradeCommand.FileData(file.FilePath);
+                        if (data != null && data.Favorite)
+                        {
+                            file.IsFavorite = true;
+                        }
+                    }
+                    UpgradeCommand.Clean();
+                    await upgrade.DeleteDatabase();
+                }
             }
             settings.TimesAppUsed = settings.TimesAppUsed + 1;
         }

@@ -21,7 +21,7 @@ namespace System.IO.IsolatedStorage
             {
                 foreach (KeyValuePair<string, JsonNode> entry in JsonNode.Parse(File.ReadAllText(path)).AsObject())
                 {
-                    Type type = Type.GetType((string)entry.Value["type"]);
+                    Type type = entry.Value["type"] == null ? null : Type.GetType((string)entry.Value["type"]);
                     values[entry.Key] = type == null ? null : entry.Value["value"].Deserialize(type);
                 }
             }

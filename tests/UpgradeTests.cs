@@ -58,7 +58,9 @@ namespace Tests
                 db.Insert(OldFile(at("u-a2.jpg"), holiday, 1, 60.17, 24.94, "Beach"));
                 db.Insert(OldFile(at("u-gone.jpg"), holiday, 2, 60.17, 24.94));
                 db.Insert(OldFile(at("u-b1.jpg"), other.Id, 30, 60.17, 24.94));
-                db.Insert(OldFile(at("u-paris.jpg"), 0, 60, 48.85, 2.35, "Paris"));
+                var favourite = OldFile(at("u-paris.jpg"), 0, 60, 48.85, 2.35, "Paris");
+                favourite.State = StoryDB.State.Favorite;
+                db.Insert(favourite);
                 db.Insert(OldFile(at("u-none.jpg"), 0, 70, StoryDB.InvalidLocation, StoryDB.InvalidLocation, "Somewhere"));
                 // The old schema had no BestDate yet: the upgrade adds and fills it.
                 db.Execute("ALTER TABLE StoryDB_File DROP COLUMN BestDate");
@@ -85,10 +87,7 @@ namespace Tests
             Assert.Null(none.Latitude);
             Assert.Null(none.LocationId);
 
-            Assert.Equal(2.35, UpgradeCommand.FileData(at("u-paris.jpg")).Longitude);
-            Assert.Equal("Somewhere", UpgradeCommand.FileData(at("u-none.jpg")).Caption);
-            Assert.Null(UpgradeCommand.FileData(at("u-a1.jpg").Replace("a1", "zz")));
-            Assert.Equal(story.StoryGuid, UpgradeCommand.StoryVideoAlbumId("WP_" + holiday.ToString("D7") + ".mp4"));
+            Assert.Contains(app.Favorites.Items, f => f.Id == IdOf(app, "u-paris.jpg"));
 
             var settings = IsolatedStorageSettings.ApplicationSettings;
             Assert.Equal(6, (int)settings["timesAppUsed"]);
@@ -100,6 +99,19 @@ namespace Tests
             File.WriteAllText(Path.Combine(local, "__ApplicationSettings"), LegacySettings(40));
             await StartApp(folder, false);
             Assert.Equal(7, (int)settings["timesAppUsed"]);
+        }
+
+        [Fact]
+        public async Task FirstVersionsDatabaseIsRemovedAndTheCountStartsAgain()
+        {
+            string local = TestEnvironment.LocalFolder;
+            File.Delete(Path.Combine(local, "SettingsUpdateDone"));
+            File.WriteAllText(Path.Combine(local, "pomo.s3db"), "");
+            var start = Task.Run(() => StartApp(Pictures("v-a.jpg", 0, 60.17, 24.94)));
+            Assert.Same(start, await Task.WhenAny(start, Task.Delay(TimeSpan.FromSeconds(20))));
+            await start;
+            Assert.False(File.Exists(Path.Combine(local, "pomo.s3db")));
+            Assert.Equal(1, (int)IsolatedStorageSettings.ApplicationSettings["timesAppUsed"]);
         }
     }
 }

@@ -83,7 +83,7 @@ namespace Lumia.OneGallery.Persistence.Upgrade
             //
             bool hadVersion = await IsFirstVersion();
             if (hadVersion)
-                TimesAppUsed = 0;
+                AddOrUpdateSettingsValue(ConstTimesAppUsed, 0);
 
             // The marker is written last, so a run that stops early repeats the whole migration
             // next time.

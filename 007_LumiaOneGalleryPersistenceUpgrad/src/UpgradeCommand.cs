@@ -30,7 +30,7 @@ namespace Lumia.OneGallery.Persistence.Upgrade
 
         /// <summary>
         /// Any existing appdatabase.db is deleted first, so every upgrade run starts from an empty
-        /// schema. Returns false if Init reports None or throws.
+        /// schema. Returns false if Init reports None or Fail, or throws.
         /// </summary>
         private static bool CreateDatabase()
         {
@@ -287,6 +287,11 @@ namespace Lumia.OneGallery.Persistence.Upgrade
             }
         }
 
+        private static bool HasLocation(StoryDB_File file)
+        {
+            return file.Latitude != StoryDB.InvalidLocation && file.Longitude != StoryDB.InvalidLocation;
+        }
+
         /// <summary>
         /// Returns new album ID for video file which was previously in the album.
         /// </summary>
@@ -294,11 +299,6 @@ namespace Lumia.OneGallery.Persistence.Upgrade
         /// <returns>
         /// Album ID, or a new Guid
         /// </returns>
-        private static bool HasLocation(StoryDB_File file)
-        {
-            return file.Latitude != StoryDB.InvalidLocation && file.Longitude != StoryDB.InvalidLocation;
-        }
-
         public static Guid StoryVideoAlbumId(string fileName)
         {
             try
