@@ -25,7 +25,7 @@ namespace Lumia.JpegEditDetectionLibrary
         /// </summary>
         private static readonly string[] Editors =
         {
-            "Photoshop", "GIMP", "Lightroom", "Paint", "Photo Editor", "Photos", "Creative Studio",
+            "Photoshop", "GIMP", "Lightroom", "Paint", "Photo Editor", "Photos",
             "Snapseed", "Picasa", "Fhotoroom", "PhotoFunia", "Instagram", "Editor",
         };
 

@@ -183,8 +183,8 @@ namespace Lumia.MediaPortal.Base
             public DateTime Modified { get; private set; }
 
             /// <summary>
-            /// Reads the file's time, place, size and orientation: from the EXIF of a JPEG, from the
-            /// movie header of an MP4, else the file's own time.
+            /// Reads the file's time, place, size and orientation from the EXIF of a JPEG and the place
+            /// of an MP4 from its boxes; other times are the file's own (the sync reads a video's).
             /// </summary>
             public static MediaFile Read(MediaLibrary library, string id, string path, MediaType type)
             {
@@ -220,6 +220,12 @@ namespace Lumia.MediaPortal.Base
 
             private void ReadJpeg()
             {
+                var exif = new ExifTagReader.Exif(FilePath);
+                Orientation = exif.Orientation;
+                if (exif.LocationAvailable)
+                {
+                    Location = new BasicGeoposition { Latitude = exif.Latitude, Longitude = exif.Longitude };
+                }
                 var metaData = new MetaDataLib();
                 using (var stream = new FileStream(FilePath, FileMode.Open, FileAccess.Read))
                 {
@@ -229,27 +235,12 @@ namespace Lumia.MediaPortal.Base
                     }
                 }
                 Dimensions = new Size(metaData.Width, metaData.Height);
-                if (!metaData.HasExif())
-                {
-                    return;
-                }
-                Orientation = metaData.GetExifOrientation();
                 DateTime taken;
-                var original = metaData.GetIFDValue(ExifLibrary.ExifTag.DateTimeOriginal) as string;
+                var original = metaData.HasExif() ? metaData.GetIFDValue(ExifLibrary.ExifTag.DateTimeOriginal) as string : null;
                 if (original != null && DateTime.TryParseExact(original.TrimEnd('\0', ' '), "yyyy:MM:dd HH:mm:ss",
                     CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out taken))
                 {
                     DateCreated = new DateTimeOffset(taken);
-                }
-                var position = metaData.GetGPSLocation();
-                if (position != null && !double.IsNaN(position.Latitude) && !double.IsNaN(position.Longitude))
-                {
-                    Location = new BasicGeoposition
-                    {
-                        Latitude = position.Latitude,
-                        Longitude = position.Longitude,
-                        Altitude = double.IsNaN(position.Altitude) ? 0 : position.Altitude,
-                    };
                 }
             }
 
@@ -257,11 +248,6 @@ namespace Lumia.MediaPortal.Base
             {
                 using (var video = new Mp4Video(FilePath))
                 {
-                    DateTime created;
-                    if (video.GetTimeStamps().TryGetValue(TimeStampType.Creation, out created) && video.IsTimeStampValid(created))
-                    {
-                        DateCreated = new DateTimeOffset(DateTime.SpecifyKind(created, DateTimeKind.Utc));
-                    }
                     var position = video.GetGPSLocation();
                     if (position != null && !double.IsNaN(position.Latitude))
                     {

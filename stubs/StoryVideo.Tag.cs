@@ -3,7 +3,9 @@
 // 0 when found.
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
+using Windows.Storage.FileProperties;
 
 namespace StoryVideo
 {
@@ -38,50 +40,15 @@ namespace StoryVideo
             try
             {
                 byte[] data = File.ReadAllBytes(path);
-                byte[] moov = Child(data, 0, data.Length, "moov");
-                byte[] udta = moov == null ? null : Child(moov, 0, moov.Length, "udta");
-                return udta == null ? null : Child(udta, 0, udta.Length, name);
+                var moov = Mp4.Child(data, 0, data.Length, "moov");
+                var udta = moov == null ? null : Mp4.Child(data, moov.Item1, moov.Item2, "udta");
+                var box = udta == null ? null : Mp4.Child(data, udta.Item1, udta.Item2, name);
+                return box == null ? null : data.Skip(box.Item1).Take(box.Item2 - box.Item1).ToArray();
             }
             catch (IOException)
             {
                 return null;
             }
-        }
-
-        private static byte[] Child(byte[] data, int start, int end, string name)
-        {
-            int offset = start;
-            while (offset + 8 <= end)
-            {
-                long size = ((long)data[offset] << 24) | ((long)data[offset + 1] << 16) | ((long)data[offset + 2] << 8) | data[offset + 3];
-                string type = Encoding.ASCII.GetString(data, offset + 4, 4);
-                int header = 8;
-                if (size == 1 && offset + 16 <= end)
-                {
-                    size = 0;
-                    for (int i = 8; i < 16; i++)
-                    {
-                        size = (size << 8) | data[offset + i];
-                    }
-                    header = 16;
-                }
-                else if (size == 0)
-                {
-                    size = end - offset;
-                }
-                if (size < header || offset + size > end)
-                {
-                    return null;
-                }
-                if (type == name)
-                {
-                    byte[] content = new byte[size - header];
-                    Array.Copy(data, offset + header, content, 0, content.Length);
-                    return content;
-                }
-                offset += (int)size;
-            }
-            return null;
         }
     }
 }

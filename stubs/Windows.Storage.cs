@@ -365,13 +365,13 @@ namespace Windows.Storage.FileProperties
             this.file = file;
         }
 
-        /// <summary>The pixel size of an image file, read from its header.</summary>
         /// <summary>The pixel size and bitrate of an MP4 video, read from its boxes; zero where unknown.</summary>
         public IAsyncOperation<VideoProperties> GetVideoPropertiesAsync()
         {
             return Task.Run(() => VideoProperties.Read(file.Path)).AsAsyncOperation();
         }
 
+        /// <summary>The pixel size of an image file, read from its header.</summary>
         public IAsyncOperation<ImageProperties> GetImagePropertiesAsync()
         {
             return Task.Run(() =>

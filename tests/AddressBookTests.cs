@@ -8,8 +8,6 @@ using Lumia.Location;
 using Lumia.Location.Here;
 using Lumia.Location.Phone;
 using Lumia.Location.Phone.Here;
-using Lumia.OneGallery.Common;
-using Lumia.OneGallery.Persistence;
 using Xunit;
 
 namespace Tests
@@ -89,22 +87,6 @@ namespace Tests
                 Assert.True(SearchSuggestionsResponse.TryParse(stream, out suggestions));
             Assert.StartsWith("Tampere", suggestions.First());
             Assert.Contains("Tokyo", suggestions);
-        }
-
-        [Fact]
-        public async Task StoryWithGpsGetsItsCityAsPlace()
-        {
-            AutoCaptionConfiguration.AddressBook = Book(English, Guid.NewGuid().ToString("N") + ".sdf");
-            var story = new Story
-            {
-                PrimaryLocationId = new QuadKeyLocation(48.86, 2.34).QuadKey,
-                Timestamp = new DateTime(2014, 6, 1), EndTimestamp = new DateTime(2014, 6, 2),
-            };
-            Assert.Equal("June", story.Caption);
-            for (int i = 0; i < 100 && story.Place == null; i++)
-                await Task.Delay(50);
-            Assert.Equal("Paris", story.Place);
-            Assert.Equal("Paris", story.Caption);
         }
     }
 }

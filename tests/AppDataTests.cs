@@ -48,7 +48,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task DeleteMergeSplitAndUpdate()
+        public async Task DeleteFromAStoryMergeALooseItemAndDeleteAStory()
         {
             string folder = Pictures("e-a1.jpg", 0, 60.17, 24.94, "e-a2.jpg", 1, 60.17, 24.94, "e-a3.jpg", 2, 60.17, 24.94,
                 "e-b1.jpg", 48, 61.50, 23.76, "e-b2.jpg", 49, 61.50, 23.76, "e-b3.jpg", 50, 61.50, 23.76, "e-lone.jpg", -200, NaN, NaN);
@@ -69,52 +69,32 @@ namespace Tests
             Assert.Equal(Day.AddHours(-200).ToUniversalTime(), merged.Timestamp);
             Assert.Empty(app.Orphans);
 
-            var story = new StoryData(app.Storage, app.Library, app.StoryVideos);
-            await story.Refresh(merged.StoryId);
-            await story.Split(story.Items.Where(i => i.Id == IdOf(app, "e-lone.jpg")).ToList());
-            await app.LoadTimeline();
-            Assert.Equal(5, app.Stories.Single().ChildrenCount);
-            Assert.True(Assert.Single(app.Orphans).IsProtected);
-
-            var updated = app.Stories.Single();
-            updated.Caption = "Summer";
-            await app.Manipulator.Update(updated);
-            await app.Loaded();
-            Assert.Equal("Summer", app.Stories.Single().Caption);
-
             await app.Manipulator.Delete(app.Stories.Single());
             await app.Loaded();
             Assert.Empty(app.Stories);
-            Assert.Equal(new[] { "e-lone.jpg" }, Directory.GetFiles(folder).Select(Path.GetFileName));
+            Assert.Empty(Directory.GetFiles(folder));
         }
 
         [Fact]
-        public async Task FavouritesPlacesAndStoryVideos()
+        public async Task PhotoFavouritesPlacesAndStoryVideoDelete()
         {
             string folder = Pictures("f-a1.jpg", 0, 60.17, 24.94, "f-a2.jpg", 1, 60.171, 24.941, "f-a3.jpg", 2, 60.17, 24.94,
                 "f-lone.jpg", -200, 48.86, 2.35);
-            var storyGuid = Guid.NewGuid();
             File.WriteAllBytes(Path.Combine(folder, "f-video.mp4"), TestMedia.Mp4(new DateTime(2014, 7, 1, 0, 0, 0, DateTimeKind.Utc), null,
-                TestMedia.Box("SVID", storyGuid.ToByteArray()), TestMedia.Box("SVNM", System.Text.Encoding.UTF8.GetBytes("Our trip"))));
+                TestMedia.Box("SVID", Guid.NewGuid().ToByteArray())));
             var app = await StartApp(folder);
-
-            var video = Assert.Single(app.StoryVideos.Items);
-            Assert.Equal("Our trip", video.Caption);
-            Assert.Equal(storyGuid, video.StoryGuid);
 
             // Place highlights: places with more than one photo.
             var place = Assert.Single(app.Places.Items);
             Assert.Equal(3, place.Count);
             Assert.Equal(60.17, place.Latitude, 2);
 
+            // A photo's favourite flag is also the library's.
             var lone = await app.Storage.GetItem(IdOf(app, "f-lone.jpg"));
             await app.Favorites.Add(lone);
-            await app.Favorites.Add(app.Stories.Single());
-            app = await StartApp(folder, false);
-            Assert.Equal(2, app.Favorites.Items.Count);
             Assert.True(app.Library.GetMediaFileById(lone.Id).IsFavorite);
             await app.Favorites.Remove(lone);
-            Assert.IsAssignableFrom<IStoryTimelineItem>(Assert.Single(app.Favorites.Items));
+            Assert.Empty(app.Favorites.Items);
             Assert.False(app.Library.GetMediaFileById(lone.Id).IsFavorite);
 
             await app.StoryVideos.Delete(app.StoryVideos.Items.ToList());

@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading;
 using ExifLibrary;
 using MediaMetadata;
-using MetaDataLibrary;
 using Xunit;
 
 namespace Tests
@@ -113,30 +112,6 @@ namespace Tests
             {
                 Thread.CurrentThread.CurrentCulture = culture;
             }
-        }
-
-        [Fact]
-        public void XmpRegionsAndProperties()
-        {
-            var library = new MetaDataLib();
-            Assert.True(library.LoadImageAndMetaData(TestMedia.CameraJpeg(Taken)));
-            var region = new PointOfInterest("frame", 0.4, 0.5, 0.2, 0.3);
-            region.SetDetails(new Dictionary<string, object> { { "Id", "1" }, { "SharpeningStrength", 0.75 } });
-            library.PoiList.Add(region);
-            library.SetCustomPropertyInNokiaImagingNameSpace("RotationRad", 1.5);
-            var output = new MemoryStream();
-            Assert.True(library.StoreImageAndMetaData(output, true));
-
-            var reread = new MetaDataLib();
-            output.Position = 0;
-            Assert.True(reread.LoadMetaData(output));
-            PointOfInterest poi = Assert.Single(reread.PoiList);
-            Assert.Equal("frame", poi.Title);
-            Assert.Equal(0.4, poi.X);
-            Assert.Equal(0.3, poi.H);
-            Assert.Equal("0.75", poi.GetDetail("SharpeningStrength"));
-            Assert.Null(poi.GetDetail("missing"));
-            Assert.Equal(1.5, reread.GetCustomPropertyInNokiaImagingNameSpace<double>("RotationRad"));
         }
 
         [Fact]

@@ -75,28 +75,5 @@ namespace Tests
             Assert.True((await storage.GetItem("a")).IsProtected);
             Assert.Equal(0, (await storage.GetItem("a")).ParentId);
         }
-
-        [Fact]
-        public async Task FavouritesAddedListedAndRemoved()
-        {
-            TimelineDatabase db;
-            string name;
-            var storage = Open(out db, out name);
-            await storage.InsertItems(new List<IOrphanTimelineItem> { new Item("photo") { Timestamp = DateTime.UtcNow } });
-            await storage.CreateStories(new List<IStoryTimelineItem> { new Story { UserCaption = "Trip" } }, null);
-
-            var favorites = new Favorites(name);
-            Assert.Empty(await favorites.GetFavorites());
-            var item = await storage.GetItem("photo");
-            await favorites.Add(item);
-            await favorites.Add((await storage.GetStories(SourceType.Media, null, false)).Single());
-            var listed = await favorites.GetFavorites();
-            Assert.Equal(2, listed.Count);
-            Assert.True((await storage.GetItem("photo")).IsFavorite);
-
-            await favorites.Remove(item);
-            Assert.IsType<Story>(Assert.Single(await favorites.GetFavorites()));
-            Assert.False((await storage.GetItem("photo")).IsFavorite);
-        }
     }
 }

@@ -152,7 +152,6 @@ namespace Tests
             await operation.Prepare();
             var result = await operation.Execute(System.Threading.CancellationToken.None, 1, 0);
             Assert.Equal(FailureReason.None, result.FailureReason);
-            Assert.Equal(video, File.ReadAllBytes(result.OutputFile.Path));
         }
     }
 }

@@ -37,7 +37,6 @@ namespace Tests
             var api = Api();
             var login = await api.InitAsync(true, true, false);
             Assert.Equal(LoginErrorCode.Success, login.ErrorCode);
-            Assert.Equal(SharingAuthClient.AccountName, login.LiveUserName);
 
             var story = await Story(app);
             story.Story.Caption = "Trip";

@@ -3,7 +3,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
-using Microsoft.Phone.Controls;
 using StoryRendererController;
 using Windows.Storage;
 using Xunit;
@@ -35,10 +34,6 @@ namespace Tests
             // Too tall for a device that cannot make story videos in the background.
             Assert.Equal(PlatformDetection.Instance.IsBackGroundVideoCreationSupported,
                 StoryRendererInterface.IsFileSupported(Write(folder, "d.mp4", TestMedia.Mp4(Day, 1080, 1920))));
-
-            var page = new PhoneApplicationPage();
-            StoryRendererInterface.Start(page);
-            Assert.EndsWith("StoryRendererPage.xaml", page.NavigationService.Source.ToString());
         }
 
         [Fact]

@@ -11,13 +11,7 @@ namespace Lumia.OneGallery.Persistence
     /// </summary>
     public interface IDb
     {
-        InitResult Init();
-
-        InitResult CreateDbFile();
-
         Task CreateItem(IList<IOrphanTimelineItem> items, string transactionId = null);
-
-        Task<IList<ItemId>> ReadItemId(SourceType source);
 
         Task<IList<StoryItemId>> ReadStoryItemId();
 
@@ -27,13 +21,7 @@ namespace Lumia.OneGallery.Persistence
 
         Task UpdateItem(IList<IOrphanTimelineItem> items, string transactionId = null);
 
-        bool InsertItems(IList<Item> items, string transactionId = null);
-
-        void InsertStory(Story story, string transactionId = null);
-
         Task DeleteItem(IList<IOrphanTimelineItem> items, string transactionId = null);
-
-        Task<IList<IOrphanTimelineItem>> ReadLocationItems(string locationId);
 
         Task<IList<IOrphanTimelineItem>> ReadWaitLocationRefreshItems();
 
@@ -42,8 +30,6 @@ namespace Lumia.OneGallery.Persistence
         Task<IStoryTimelineItem> ReadStory(int storyId, string transactionId = null);
 
         Task<int> CreateStory(IList<IStoryTimelineItem> stories, string transactionId = null);
-
-        Task<IStoryTimelineItem> CreateStory(string transactionId = null);
 
         Task<IList<IOrphanTimelineItem>> ReadStoryItems(int storyId, string transactionId = null);
 
@@ -54,8 +40,6 @@ namespace Lumia.OneGallery.Persistence
         Task DeleteStory(IList<IStoryTimelineItem> stories, string transactionId = null);
 
         Task DeleteStory(IStoryTimelineItem story, string transactionId = null);
-
-        Task<int> ItemCount();
 
         string BeginTransaction();
 

@@ -8,9 +8,11 @@ namespace Lumia.Sharing.Transcoder
 {
     /// <summary>
     /// Defines the basic interface for all media operations.
+    /// </summary>
+    /// <remarks>
     /// One media item to prepare for sharing; Prepare must run before Execute, since Execute uses
     /// the output file that Prepare creates.
-    /// </summary>
+    /// </remarks>
     public interface IMediaOperation
     {
         IStorageFile InputFile { get; }

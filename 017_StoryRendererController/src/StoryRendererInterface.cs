@@ -63,9 +63,6 @@ namespace StoryRendererController
                 return false;
             }
 
-            // Lowercased before lookup, so ".MP4" and ".mp4" are checked alike.
-            fileExtension = fileExtension.ToLower();
-
             if (Settings.SupportedImageFileExtensions.Any(filePath.ToLower().EndsWith))
             {
                 // Images are accepted with no size check.

@@ -75,13 +75,6 @@ namespace Servers
                     return Results.Json(added.Select(i => ItemJson(c, i)).ToList());
                 });
             });
-            app.MapGet("/api/story/{id}/item/{item}", (HttpContext c, string id, string item) =>
-                WithItem(c, id, item, (s, i) => Results.Json(ItemJson(c, i))));
-            app.MapPut("/api/story/{id}/item/{item}", async (HttpContext c, string id, string item) =>
-            {
-                var body = await Body(c);
-                return WithItem(c, id, item, (s, i) => { i.Time = (long?)body["time"] ?? i.Time; return Results.Ok(); });
-            });
             app.MapPost("/api/story/{id}/item/{item}/media", async (HttpContext c, string id, string item) =>
             {
                 var body = await Body(c);
