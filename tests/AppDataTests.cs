@@ -48,6 +48,19 @@ namespace Tests
         }
 
         [Fact]
+        public void SyncWalksInterleavedIds()
+        {
+            // Stored and on-disk ids alternate and end with the same one, which stays.
+            var sync = new Lumia.OneGallery.AppData.Synchronization.SyncHandler(() => new Item(),
+                (deleted, added) => new Lumia.OneGallery.AppData.Synchronization.SyncResult(deleted, added));
+            var stored = new[] { "a", "c", "e", "g" }.Select(id => (IItemId)new ItemId { Id = id }).ToList();
+            var files = new[] { "b", "d", "f", "g" }.Select(id => (IMediaFile)new File_(id, id)).ToList();
+            var result = sync.Synchronize(stored, files, SourceType.Media);
+            Assert.Equal(new[] { "a", "c", "e" }, result.DeletedFiles.Select(i => i.Id));
+            Assert.Equal(new[] { "b", "d", "f" }, result.NewFiles.Select(i => i.Id));
+        }
+
+        [Fact]
         public async Task DeleteFromAStoryMergeALooseItemAndDeleteAStory()
         {
             string folder = Pictures("e-a1.jpg", 0, 60.17, 24.94, "e-a2.jpg", 1, 60.17, 24.94, "e-a3.jpg", 2, 60.17, 24.94,
@@ -82,7 +95,14 @@ namespace Tests
                 "f-lone.jpg", -200, 48.86, 2.35);
             File.WriteAllBytes(Path.Combine(folder, "f-video.mp4"), TestMedia.Mp4(new DateTime(2014, 7, 1, 0, 0, 0, DateTimeKind.Utc), null,
                 TestMedia.Box("SVID", Guid.NewGuid().ToByteArray())));
+            var filmed = new DateTime(2014, 7, 2, 0, 0, 0, DateTimeKind.Utc);
+            File.WriteAllBytes(Path.Combine(folder, "f-clip.mp4"), TestMedia.Mp4(filmed));
             var app = await StartApp(folder);
+
+            // A video's time comes from its movie header, in UTC like the photos' times.
+            var clip = app.Sync.LastResult.NewFiles.Single(i => i.Id == IdOf(app, "f-clip.mp4"));
+            Assert.Equal(DateTimeKind.Utc, clip.Timestamp.Kind);
+            Assert.Equal(filmed, clip.Timestamp);
 
             // Place highlights: places with more than one photo.
             var place = Assert.Single(app.Places.Items);

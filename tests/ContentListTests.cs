@@ -127,6 +127,11 @@ namespace Tests
             Assert.Equal(0.3, framed.Size.Height);
             Assert.Equal(0.5f, framed.Angle);
             Assert.Equal(7, await rich.GetRichContentSource().GetSharpeningStrengthAsync());
+            // Without the strength in its metadata, the default strength.
+            File.WriteAllBytes(at("l-rich__highres.jpg"), TestMedia.CameraJpeg(Day));
+            var again = ContentListHelper.Create(app.Library, app.Storage, null, story.StoryId, null, rich.Id, true);
+            await again.Initialize();
+            Assert.Equal(1, await (await again.GetAtAsync(again.SelectedIndex)).GetRichContentSource().GetSharpeningStrengthAsync());
 
             // A custom list, and a caption set through one of its items. Story videos stay out of
             // the timeline.

@@ -92,14 +92,13 @@ namespace Lumia.OneGallery.AppData
 
         /// <summary>
         /// Both lists are sorted by Id and walked as a merge join. Ids present in only one list are
-        /// skipped. The ordering uses the default comparer while the walk compares ordinally, so
-        /// the two must agree for matches to be found.
+        /// skipped. The ordering and the walk both compare ordinally, so matches are always found.
         /// </summary>
         public static async Task ReadFromFiles(IList<IOrphanTimelineItem> oList, IList<IMediaFile> fList)
         {
 
-            var orphans = oList.OrderBy(o => o.Id).ToList();
-            var media = fList.OrderBy(o => o.Id).ToList();
+            var orphans = oList.OrderBy(o => o.Id, StringComparer.Ordinal).ToList();
+            var media = fList.OrderBy(o => o.Id, StringComparer.Ordinal).ToList();
 
             const int BatchSize = 6;
             int iO = 0, iM = 0;

@@ -184,7 +184,10 @@ namespace Lumia.OneGallery.AppData
             if (connections == null || connections.GetNetworkConnectivityLevel() != NetworkConnectivityLevel.InternetAccess)
             {
                 State = SharingState.Offline;
-                _items.Clear();
+                lock (_items)
+                {
+                    _items.Clear();
+                }
                 return;
             }
 
@@ -199,10 +202,10 @@ namespace Lumia.OneGallery.AppData
                     State = SharingState.Initialized;
                 }
                 //Otherwise, set the sate to what it was before going offline.
-                else 
+                else if (_state == SharingState.Offline)
                 {
-                    // If the last change was not to Offline, for example the network changed while
-                    // still online, the state goes back to whatever came before the last change.
+                    // A network change while still online keeps the state, so a Ready list is
+                    // refreshed again rather than put back to the Preparing it came from.
                     State = _previousState;
                 }
                 // Not awaited: the event handler returns at once and the refresh runs on its own,

@@ -113,8 +113,11 @@ namespace Lumia.OneGallery.AppData.Media
 
         public void RemoveAt(int index)
         {
-            // Throws if index is outside the list; no lock is taken here.
-            _itemList.RemoveAt(index);
+            // Throws if index is outside the list; taken under the lock the readers hold.
+            lock (_itemList)
+            {
+                _itemList.RemoveAt(index);
+            }
 
             // SelectedIndex needs to be reset because the list may be virtualized
             // and the removed item may be in the virtualized items, 

@@ -253,8 +253,8 @@ namespace Lumia.OneGallery.AppData.Media
                 }
                 else
                 {
-                    // Fallback strength used when the tag is absent from metadata that was read.
-                    _sharpening = 0x03000A14;
+                    // The default strength when the tag is absent from metadata that was read.
+                    _sharpening = 1;
                 }
 
                 if (poi != null)

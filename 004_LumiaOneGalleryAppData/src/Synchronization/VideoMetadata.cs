@@ -39,7 +39,7 @@ namespace Lumia.OneGallery.AppData.Synchronization
             if (mp4 != null && timeStamps.ContainsKey(TimeStampType.Creation) && 
                 mp4.IsTimeStampValid(timeStamps[TimeStampType.Creation]))
             {
-                result = timeStamps[TimeStampType.Creation].ToLocalTime();
+                result = timeStamps[TimeStampType.Creation];
             }
             else
             {
