@@ -74,6 +74,15 @@ namespace Tests
             Assert.Empty(await storage.GetStories(SourceType.Media, null, false));
             Assert.True((await storage.GetItem("a")).IsProtected);
             Assert.Equal(0, (await storage.GetItem("a")).ParentId);
+
+            // A story deleted on its own, as a split of all but one item does, frees its items too.
+            var single = new Story { Timestamp = when, EndTimestamp = when, ChildrenCount = 1 };
+            await storage.CreateStories(new List<IStoryTimelineItem> { single }, null);
+            var b = await storage.GetItem("b");
+            b.ParentId = single.StoryId;
+            await storage.InsertItems(new List<IOrphanTimelineItem> { b }, null, true);
+            await storage.DeleteStory(single, null);
+            Assert.Equal(0, (await storage.GetItem("b")).ParentId);
         }
     }
 }

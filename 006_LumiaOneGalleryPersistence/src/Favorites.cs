@@ -40,7 +40,7 @@ namespace Lumia.OneGallery.Persistence
             {
                 // A new connection is opened on each call on a worker thread; the true flag asks
                 // sqlite-net to store DateTime values as ticks.
-                var db          = new SQLiteConnection(_dbPath, true);
+                using var db    = new SQLiteConnection(_dbPath, true);
 
                 var stories     = db.Table<Story>().Where(s => s.IsFavorite).Cast<ITimelineItem>();
                 var items       = db.Table<Item>().Where(i => i.IsFavorite).Cast<ITimelineItem>();
@@ -62,7 +62,7 @@ namespace Lumia.OneGallery.Persistence
         {
             await Task.Run(() =>
             {
-                var db                  = new SQLiteConnection(_dbPath, true);
+                using var db            = new SQLiteConnection(_dbPath, true);
 
                 // The in-memory object is changed before the update, so the caller sees the new
                 // state even if the update fails.
@@ -84,7 +84,7 @@ namespace Lumia.OneGallery.Persistence
         {
             await Task.Run(() =>
             {
-                var db                  = new SQLiteConnection(_dbPath, true);
+                using var db            = new SQLiteConnection(_dbPath, true);
 
                 item.IsFavorite         = true;
                 // UTC is used so favorites sort the same way regardless of the device time zone.

@@ -110,9 +110,8 @@ namespace Lumia.OneGallery.Persistence
 
         private async Task<string> GetPlaceCaption()
         {
-            // Only the primary location is looked up, so when it is null and only the secondary is
-            // set, the lookup is given null.
-            var address = await AutoCaptionConfiguration.AddressBook.GetAddress(_primaryLocation);
+            // The primary location is looked up, or the secondary when there is no primary.
+            var address = await AutoCaptionConfiguration.AddressBook.GetAddress(_primaryLocation ?? _secondaryLocation);
 
             if (address != null)
             {

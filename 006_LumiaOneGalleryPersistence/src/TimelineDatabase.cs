@@ -139,12 +139,15 @@ namespace Lumia.OneGallery.Persistence
         {
             SQLiteConnectionContainer connectionContainer = null;
 
-            // This lookup is not under the _transactions lock, although BeginTransaction, Commit
-            // and Rollback change the dictionary under it.
-            if (transactionId != null &&
-                !_transactions.TryGetValue(transactionId, out connectionContainer))
+            // Looked up under the _transactions lock, as BeginTransaction, Commit and Rollback
+            // change the dictionary under it.
+            lock (_transactions)
             {
-                throw new ArgumentException("Illegal transaction id: " + transactionId);
+                if (transactionId != null &&
+                    !_transactions.TryGetValue(transactionId, out connectionContainer))
+                {
+                    throw new ArgumentException("Illegal transaction id: " + transactionId);
+                }
             }
 
             if (connectionContainer == null)
@@ -601,11 +604,19 @@ namespace Lumia.OneGallery.Persistence
         /// <param name="transactionId"></param>
         public async Task DeleteStory(IStoryTimelineItem story, string transactionId = null)
         {            
+            // As in the list overload, the story's items become protected orphans.
+            var newOrphans = await ReadStoryItems(story.StoryId, transactionId);
+            foreach (var i in newOrphans)
+            {
+                i.ParentId = 0;
+                i.IsProtected = true;
+            }
             SQLiteConnectionContainer conn = GetConnection(transactionId);
 
             await Task.Run(() =>
             {
                 UpdateRuntimeVersionIfNeeded(transactionId);
+                conn.Connection.UpdateAll(newOrphans);
                 // Deletes by the story's Id value rather than by the object, then reports the
                 // story itself in a one-element list.
                 conn.Connection.Delete<Story>(story.Id);

@@ -14,7 +14,7 @@ namespace Lumia.OneGallery.Persistence.Upgrade
     public class IsoStorage
     {
         private readonly object _synclock = new object();
-        private AutoResetEvent _autoEvent;
+        private ManualResetEvent _autoEvent;
         private bool _isInitialised = true;
 
         /// <summary>
@@ -32,7 +32,7 @@ namespace Lumia.OneGallery.Persistence.Upgrade
             // Getters and setters block on _autoEvent while _isInitialised is false, so callers
             // wait until the migration below finishes.
             _isInitialised = false;
-            _autoEvent = new AutoResetEvent(false);
+            _autoEvent = new ManualResetEvent(false);
 
             string data = await ReadAsync("__ApplicationSettings");
             if (!string.IsNullOrEmpty(data))

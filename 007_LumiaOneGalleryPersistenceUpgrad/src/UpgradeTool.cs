@@ -243,9 +243,9 @@ namespace Lumia.OneGallery.Persistence.Upgrade
         {
             StoryDB_Settings settings = GetSettings();
             GeoCoordinate location = new GeoCoordinate();
-            // Zero for both coordinates counts as "no home set", so a real home at exactly that
-            // point cannot be carried over.
-            if (settings.HomeLatitude == 0 && settings.HomeLongitude == 0)
+            // No settings, or zero for both coordinates, counts as "no home set", so a real home at
+            // exactly that point cannot be carried over.
+            if (settings == null || (settings.HomeLatitude == 0 && settings.HomeLongitude == 0))
                 return null;
             location.Latitude = settings.HomeLatitude;
             location.Longitude = settings.HomeLongitude;
