@@ -62,7 +62,11 @@ namespace Tests
             var first = Task.Run(() => book.GetAddress(helsinki));
             while (queries == 0)
                 await Task.Delay(10);
-            var second = Task.Run(() => book.GetAddress(helsinki));
+            // The second caller's own thread is not held while it waits, as a UI thread must not be.
+            Task<IAddress> second = null;
+            var caller = new Thread(() => second = book.GetAddress(helsinki));
+            caller.Start();
+            Assert.True(caller.Join(5000));
             await Task.Delay(100);
             release.SetException(new System.Net.WebException("server down"));
             await Assert.ThrowsAsync<System.Net.WebException>(() => first);
@@ -87,6 +91,12 @@ namespace Tests
                 Assert.True(SearchSuggestionsResponse.TryParse(stream, out suggestions));
             Assert.StartsWith("Tampere", suggestions.First());
             Assert.Contains("Tokyo", suggestions);
+
+            // The user's own "&", "+" and "#" stay part of the text.
+            var query = System.Web.HttpUtility.ParseQueryString(new SearchRequest(configuration, "Fish & Chips + Co #1").ToUri().Query);
+            Assert.Equal("Fish & Chips + Co #1", query["searchtext"]);
+            query = System.Web.HttpUtility.ParseQueryString(new SearchSuggestionsRequest(configuration, new Location(61.5, 23.8), "A&B #").ToUri().Query);
+            Assert.Equal("A&B #", query["q"]);
         }
     }
 }

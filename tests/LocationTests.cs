@@ -27,6 +27,8 @@ namespace Tests
             Assert.Equal(59, box.BottomRight.Latitude);
             Assert.Equal(25, box.BottomRight.Longitude);
             Assert.Throws<BoundingBoxException>(() => new BoundingBox(new ILocation[] { new Location(60, 24) }));
+            // Across the date line the middle is beside it, not on the far side of the globe.
+            Assert.Equal(-179, new BoundingBox(new ILocation[] { new Location(-17, 178), new Location(-18, -176) }).Center.Longitude, 6);
         }
 
         [Fact]

@@ -47,7 +47,12 @@ namespace Lumia.Location
         {
             get
             {
-                return new Location((_top + _bottom) / 2, (_left + _right) / 2);
+                // A box across the date line has left east of right, so its middle is half way
+                // round the globe from the plain average.
+                var longitude = (_left + _right) / 2;
+                if (_left > _right)
+                    longitude += longitude > 0 ? -180 : 180;
+                return new Location((_top + _bottom) / 2, longitude);
             }
         }
 

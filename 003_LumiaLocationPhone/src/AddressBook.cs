@@ -86,14 +86,18 @@ namespace Lumia.Location.Phone
             }
             if (waitingLine != null)
             {
-                // Blocks this thread until the owning caller signals. The event is never set while
-                // a different thread holds the lock, so waiting outside it cannot deadlock with
-                // the owner.
-                waitingLine.WaitOne();
+                // Waits on a pool thread until the owning caller signals, so the caller's thread
+                // stays free for the owner's continuation. The event is never set while a
+                // different thread holds the lock, so waiting outside it cannot deadlock with the
+                // owner.
+                await Task.Run(() => waitingLine.WaitOne());
                 IAddress address = null;
                 // TryGetValue is used because the owner adds nothing when no address was found, so
                 // waiters then return null.
-                _addresses.TryGetValue(location.QuadKey, out address);
+                lock (_waitingLines)
+                {
+                    _addresses.TryGetValue(location.QuadKey, out address);
+                }
                 return address;
             }
 
@@ -117,7 +121,10 @@ namespace Lumia.Location.Phone
                 // in the dictionary.
                 if (addr != null)
                 {
-                    _addresses.Add(location.QuadKey, addr);
+                    lock (_waitingLines)
+                    {
+                        _addresses.Add(location.QuadKey, addr);
+                    }
                 }
             }
             finally

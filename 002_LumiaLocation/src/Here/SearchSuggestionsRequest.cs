@@ -22,10 +22,10 @@ namespace Lumia.Location.Here
             var builder = new UriBuilder("http", Configuration.UseTestInstance ? "places.cit.api.here.com" : "places.api.here.com");
             builder.Path = "/places/v1/suggest";
             // Invariant culture keeps a dot as the decimal separator in the at value. The search
-            // text is placed in the query as given.
+            // text is escaped, so its own "&", "+" or "#" stay part of it.
             builder.Query = string.Format(System.Globalization.CultureInfo.InvariantCulture, 
                 "app_id={0}&app_code={1}&at={2},{3}&q={4}&accept=application/json",
-                Configuration.ApplicationId, Configuration.ApplicationCode, _location.Latitude, _location.Longitude, SearchText);
+                Configuration.ApplicationId, Configuration.ApplicationCode, _location.Latitude, _location.Longitude, Uri.EscapeDataString(SearchText));
 
             return builder.Uri;
         }
