@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using ExifLibrary;
@@ -45,6 +46,27 @@ namespace Tests
             var plain = new ExifTagReader.Exif(TestMedia.PlainJpeg());
             Assert.True(plain.FileOpenSucceeded);
             Assert.False(plain.LocationAvailable || plain.FlashTagExists);
+
+            // A JPEG whose first APP1 segment is XMP.
+            byte[] xmp = Encoding.ASCII.GetBytes("http://ns.adobe.com/xap/1.0/\0<x:xmpmeta xmlns:x='adobe:ns:meta/'/>");
+            byte[] pixels = TestMedia.PlainJpeg();
+            byte[] app1 = new byte[] { 0xFF, 0xE1, 0, (byte)(xmp.Length + 2) }.Concat(xmp).ToArray();
+            using (var image = new JpegImage(Write(pixels.Take(2).Concat(app1).Concat(pixels.Skip(2)).ToArray(), "xmp.jpg")))
+                Assert.Equal(FileType.HTTP, image.Filetype);
+
+            // The properties print the same each time.
+            var library = new MetaDataLibrary.MetaDataLib();
+            library.CreateBasicExif("Cam", 64, 48, 72);
+            Assert.True(library.LoadNewImageData(pixels));
+            var stored = new MemoryStream();
+            Assert.True(library.StoreImageAndMetaData(stored, false));
+            using (var image = new JpegImage(Write(stored.ToArray(), "basic.jpg")))
+            {
+                var properties = image.GetMetadata();
+                Assert.Contains("FlashPixVersion: 0100", properties.ToString());
+                Assert.Equal(properties.ToString(), properties.ToString());
+            }
+            Assert.Single(new HashSet<Rational> { new Rational(1, 2), new Rational(2, 4) });
         }
 
         [Fact]
@@ -131,12 +153,16 @@ namespace Tests
 
                 Assert.True(video.SetApplicationInfo("Tests", "1.2.3.4", Guid.Empty.ToString()));
                 Assert.True(video.WriteStream());
+                // A second save of the same video, which grows it again.
+                Assert.True(video.SetMetadata(AtomId._cinf, "A longer first comment"));
+                Assert.True(video.WriteStream());
             }
             using (var video = new Mp4Video(path))
             {
                 // Updates of the existing boxes survive the save.
                 Assert.True(video.SetGPSLocation(48.8584, 2.2945, 35));
-                Assert.True(video.SetApplicationInfo("Other", "2.0.0.0", Guid.Empty.ToString()));
+                Assert.True(video.SetApplicationInfo("Two", "2.0.0.0", Guid.Empty.ToString()));
+                Assert.True(video.SetMetadata(AtomId._cinf, "Sea"));
                 Assert.True(video.WriteStream());
             }
             using (var video = new Mp4Video(path))
@@ -145,8 +171,46 @@ namespace Tests
                 Assert.Equal(48.8584, location.Latitude, 4);
                 Assert.Equal(2.2945, location.Longitude, 4);
                 Assert.Equal(35, location.Altitude);
-                Assert.Contains("Other", string.Join(",", video.GetApplicationInfo().Values));
+                Assert.Equal("Two", video.GetApplicationInfo()[AtomId.appn]);
+                Assert.Equal("Sea", video.GetMetadata(AtomId._cinf));
             }
+            Assert.Equal(new byte[64], File.ReadAllBytes(path).Skip((int)new FileInfo(path).Length - 64));
+            Assert.Equal("dref", AtomId.dref.ToString());
+        }
+
+        [Fact]
+        public void Mp4TimesAndUuidBoxes()
+        {
+            // A creation time but no modification time.
+            byte[] data = TestMedia.Mp4(new DateTime(2014, 5, 6, 7, 8, 9, DateTimeKind.Utc));
+            int mvhd = Encoding.Latin1.GetString(data).IndexOf("mvhd");
+            Array.Clear(data, mvhd + 12, 4);
+            using (var video = new Mp4Video(Write(data, "times.mp4")))
+                Assert.Equal(new[] { TimeStampType.Creation, TimeStampType.Modification }, video.GetTimeStamps().Keys.OrderBy(k => k));
+
+            var id = Guid.NewGuid();
+            string path = Write(TestMedia.Mp4(DateTime.UtcNow), "uuid.mp4");
+            using (var video = new Mp4Video(path))
+            {
+                Assert.True(video.SetUuid(id, "Hämeenlinna"));
+                Assert.True(video.WriteStream());
+            }
+            using (var video = new Mp4Video(path))
+                Assert.Equal("Hämeenlinna", video.GetUuid(id));
+
+            // A uuid box before the media data stays there, and the media data is kept.
+            data = File.ReadAllBytes(path);
+            string text = Encoding.Latin1.GetString(data);
+            int mdat = text.IndexOf("mdat") - 4, uuid = text.LastIndexOf("uuid") - 4;
+            path = Write(data.Take(mdat).Concat(data.Skip(uuid)).Concat(data.Skip(mdat).Take(uuid - mdat)).ToArray(), "before.mp4");
+            using (var video = new Mp4Video(path))
+            {
+                Assert.True(video.SetGPSLocation(60.17, 24.94, 0));
+                Assert.True(video.WriteStream());
+            }
+            Assert.Equal(new byte[64], File.ReadAllBytes(path).Skip((int)new FileInfo(path).Length - 64));
+            using (var video = new Mp4Video(path))
+                Assert.Equal("Hämeenlinna", video.GetUuid(id));
         }
 
         [Fact]
@@ -185,7 +249,7 @@ namespace Tests
                     Assert.Equal(32, png.GetDimensions().Width);
                     Assert.Equal(24, png.GetDimensions().Height);
                     Assert.True(png.SetKeywords(new Dictionary<string, string> { { "Title", "Sea" }, { "Creation_Time", "today" } }));
-                    png.SetGPSLocation(new System.Device.Location.GeoCoordinate(60.5, 24.25, 3));
+                    Assert.True(png.SetGPSLocation(60.5, 24.25, 3));
                     Assert.True(png.SetTimeStamps(TimeStampType.PngOriginal, time));
                     Assert.True(png.WriteStream());
                 }

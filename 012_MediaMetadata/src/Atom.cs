@@ -203,6 +203,8 @@ namespace MediaMetadata
                     case AtomId._cinf:
                         parameters.Add("message", message);
                         sub.SetContent(parameters);
+                        // The changed box is written into this box and its parents.
+                        extend(0, sub);
                         break;
 
                     case AtomId.LOOP:
@@ -448,6 +450,9 @@ namespace MediaMetadata
                         {
                             case (AtomId.appn):
                                 s = (string)parameters["appName"];
+                                // Cleared first, as the comment is, so a shorter name keeps
+                                // nothing of the old one.
+                                Array.Clear(m_theBox, offset, (int)GetLabel(nId).Size);
                                 Encoding.UTF8.GetBytes(s, 0, s.Length, m_theBox, offset);
                                 break;
                             case (AtomId.appv):
@@ -562,17 +567,21 @@ namespace MediaMetadata
 
                 case (AtomId.uuid):
                     var address = (string)parameters["content"];
-                    var length = address.Length;
+                    var length = Encoding.UTF8.GetByteCount(address);
                     // The uuid box is resized to hold the text after its 24-byte header of size,
                     // name and 16-byte identifier, and its size field is updated to match.
                     Array.Resize(ref m_theBox, length + 24);
-                    Encoding.UTF8.GetBytes(address, 0, length, m_theBox, 24);
+                    Encoding.UTF8.GetBytes(address, 0, address.Length, m_theBox, 24);
                     this.Size = (UInt32)(length + 24);
                     break;
 
                 case (AtomId._cinf):
                     var message = (string)parameters["message"];
-                    Encoding.UTF8.GetBytes(message, 0, message.Length, m_theBox, 8);
+                    // The field is cleared first, so a shorter comment keeps nothing of the old
+                    // one, and a longer one is cut to the field.
+                    Array.Clear(m_theBox, 8, m_theBox.Length - 8);
+                    bytes = Encoding.UTF8.GetBytes(message);
+                    Array.Copy(bytes, 0, m_theBox, 8, Math.Min(bytes.Length, m_theBox.Length - 8));
                     break;
 
                 case (AtomId.LOOP):

@@ -74,7 +74,7 @@ namespace MediaMetadata
         dinf = trak | 0x33 << 8 | 0x20,
 
         // moov.trak.mdia.minf.dinf.dref
-        dref = trak | 0x33 << 8 | 0x20,
+        dref = trak | 0x33 << 8 | 0x20 | 1,
 
         // moov.trak.mdia.minf.stbl
         stbl = trak | 0x33 << 8 | 0x30,

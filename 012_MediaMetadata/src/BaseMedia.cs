@@ -43,7 +43,7 @@ namespace MediaMetadata
         public abstract bool WriteStream(string mediaPath);
 
         protected GeoCoordinate getLocationProperty() {
-            GeoCoordinateWatcher watcher = new GeoCoordinateWatcher();
+            using GeoCoordinateWatcher watcher = new GeoCoordinateWatcher();
             // This blocks for up to one second. If no fix arrives, Location can be
             // GeoCoordinate.Unknown.
             watcher.TryStart(false, TimeSpan.FromMilliseconds(1000));
@@ -123,9 +123,10 @@ namespace MediaMetadata
                 if (s[0] == 0) {
                     fileType = FileType.JPEG;
                 } else {
-                    // The trimmed name must match a FileType member, or Enum.Parse throws
-                    // ArgumentException out of the constructor.
-                    fileType = (FileType)Enum.Parse(typeof(FileType), s.ToUpper().Replace('\0', ' ').Trim());
+                    // The trimmed name, without the colon after an XMP segment's "http", must match
+                    // a FileType member, or Enum.Parse throws ArgumentException out of the
+                    // constructor.
+                    fileType = (FileType)Enum.Parse(typeof(FileType), s.ToUpper().Replace('\0', ' ').Replace(':', ' ').Trim());
                 }
             }
 

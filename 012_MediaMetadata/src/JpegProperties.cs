@@ -109,10 +109,9 @@ namespace MediaMetadata
                     else
                     {
                         // Version fields come from BitConverter.GetBytes in little-endian order;
-                        // reversing them restores the stored character order. This reverses the
-                        // array held in the field itself.
-                        Array.Reverse(byteTmp);
-                        foreach (byte tmp in byteTmp)
+                        // reading them backwards restores the stored character order, and leaves
+                        // the array held in the field as it is.
+                        foreach (byte tmp in Enumerable.Reverse(byteTmp))
                         {
                             value += (char)tmp;
                         }

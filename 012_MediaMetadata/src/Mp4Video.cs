@@ -137,6 +137,11 @@ namespace MediaMetadata
           compensatedTime = (DateTime)(timestamp.Value + TimeZoneInfo.Local.BaseUtcOffset);
           compensated.Add(timestamp.Key, compensatedTime);
         }
+        else
+        {
+          // A stamp that needs no compensation is returned as it is, beside the compensated ones.
+          compensated.Add(timestamp.Key, timestamp.Value);
+        }
       }
       if (compensated.Count > 0)
       {
@@ -363,7 +368,7 @@ namespace MediaMetadata
         // Write Top Atoms to File Stream
         foreach (AtomLabel label in m_topAtoms)
         {
-          int left = (int)label.Size;
+          long left = label.Size;
           m_fileStream.Seek(label.Offset, System.IO.SeekOrigin.Begin);
           do
           {
@@ -383,7 +388,7 @@ namespace MediaMetadata
         }
 
         // Update UUIDs
-        if (null != m_knownUuid)
+        if (null != m_knownUuid && uuidsEndFile)
         {
           fs.Seek(m_uuidsOffset + explicitIncrement, SeekOrigin.Begin);
           foreach (KeyValuePair<Guid, Atom> uuid in m_knownUuid)
@@ -432,7 +437,7 @@ namespace MediaMetadata
         // Write Top Atoms to File Stream
         foreach (AtomLabel label in m_topAtoms)
         {
-          int left = (int)label.Size;
+          long left = label.Size;
           m_fileStream.Seek(label.Offset, System.IO.SeekOrigin.Begin);
           do
           {
@@ -454,7 +459,7 @@ namespace MediaMetadata
         }
 
         // Update UUID
-        if (null != m_knownUuid)
+        if (null != m_knownUuid && uuidsEndFile)
         {
           fs.Seek(m_uuidsOffset + explicitIncrement, SeekOrigin.Begin);
           foreach (KeyValuePair<Guid, Atom> uuid in m_knownUuid)
@@ -738,7 +743,7 @@ namespace MediaMetadata
             continue;
           }
 
-          int size = (int)label.Size;
+          long size = label.Size;
           bool first = true;
           inOffset = label.Offset;
           offset = inOffset - outMoovSize;
@@ -824,7 +829,7 @@ namespace MediaMetadata
         fs.Write(m_moov.Box, 0, m_moov.Box.Length);
 
         // Addition to survive while writing uuids
-        if (null != m_knownUuid)
+        if (null != m_knownUuid && uuidsEndFile)
         {
           fs.Seek(m_uuidsOffset + outMoovSize, SeekOrigin.Begin);
           foreach (KeyValuePair<Guid, Atom> uuid in m_knownUuid)
@@ -839,6 +844,11 @@ namespace MediaMetadata
 
         // UpdateMetadata only macro atoms
         setExplicitSize(fs);
+
+        // The labels and the uuid offset follow the saved file, so a later save starts from
+        // where the atoms are now.
+        if (m_uuidsOffset > tempLabel.Offset) { m_uuidsOffset += outMoovSize; }
+        m_topAtoms = getTopAtoms(fs);
       }
       catch (Exception)
       {
@@ -884,7 +894,7 @@ namespace MediaMetadata
         await fs.WriteAsync(m_moov.Box, 0, m_moov.Box.Length);
 
         // Addition to survive while writing uuids
-        if (null != m_knownUuid)
+        if (null != m_knownUuid && uuidsEndFile)
         {
           fs.Seek(m_uuidsOffset + outMoovSize, SeekOrigin.Begin);
           foreach (KeyValuePair<Guid, Atom> uuid in m_knownUuid)
@@ -899,6 +909,11 @@ namespace MediaMetadata
 
         // UpdateMetadata only macro atoms
         await setExplicitSizeAsync(fs);
+
+        // The labels and the uuid offset follow the saved file, so a later save starts from
+        // where the atoms are now.
+        if (m_uuidsOffset > tempLabel.Offset) { m_uuidsOffset += outMoovSize; }
+        m_topAtoms = getTopAtoms(fs);
       }
       catch (Exception)
       {
@@ -950,6 +965,9 @@ namespace MediaMetadata
           {
             size = (uint)remaining;
           }
+          // The next atom starts after the whole 64-bit size, though the label keeps its low 32
+          // bits.
+          offset += (long)largeSize - size;
         }
 
         tempLabel = new AtomLabel
@@ -1011,6 +1029,15 @@ namespace MediaMetadata
       IRandomAccessStream fileStream = await file.OpenAsync(FileAccessMode.Read);
 
       return fileStream;
+    }
+
+    /// <summary>
+    /// True when no other top atom follows the first known uuid atom, so the uuids can be
+    /// rewritten, and the file cut after them, without overwriting the atoms that follow.
+    /// </summary>
+    private bool uuidsEndFile
+    {
+      get { return !m_topAtoms.Exists(x => x.Id != AtomId.uuid && x.Offset > m_uuidsOffset); }
     }
 
     private bool needTimeCompensation(DateTime datetime)

@@ -189,9 +189,7 @@ namespace MediaMetadata
         public override bool SetGPSLocation(double latitude, double longitude, double altitude)
         {
             GeoCoordinate geoCoordinate = new GeoCoordinate(latitude, longitude, altitude);
-            // The result of the set is not returned; this overload reports false regardless.
-            SetGPSLocation(geoCoordinate);
-            return false;
+            return SetGPSLocation(geoCoordinate);
         }
 
         /// <summary>

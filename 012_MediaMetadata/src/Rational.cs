@@ -110,7 +110,8 @@ namespace MediaMetadata
 
         public override int GetHashCode()
         {
-            return (int)(m_denominator + m_numerator) + (int)m_degree + (int)m_minute + (int)m_second;
+            // From the decimal value that Equals compares, so 1/2 and 2/4 hash alike.
+            return m_fraction.GetHashCode();
         }
 
         public string ToDegree()
