@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using ExifLibrary;
 using MediaMetadata;
@@ -101,6 +102,56 @@ namespace Tests
             }
             Assert.True(new FileInfo(path).Length > 0x10000);
             Assert.NotNull(SkiaSharp.SKBitmap.Decode(path));
+        }
+
+        private static void Patch(byte[] data, string entry, string to)
+        {
+            int at = Encoding.Latin1.GetString(data).IndexOf(entry, StringComparison.Ordinal);
+            Array.Copy(Encoding.Latin1.GetBytes(to), 0, data, at, to.Length);
+        }
+
+        [Fact]
+        public void ExifFieldsTextsAndFailedLoads()
+        {
+            // The digitized date has a type the EXIF table does not know, and the flash field is
+            // turned into a Microsoft comment in the Exif directory.
+            byte[] camera = TestMedia.CameraJpeg(Taken);
+            Patch(camera, "\u0004\u0090\u0002\u0000", "\u0004\u0090\u0063\u0000");
+            Patch(camera, "\u0009\u0092\u0003\u0000", "\u009C\u009C\u0001\u0000");
+            using (var jpeg = new JpegImage(Write(camera, "fields.jpg"), true))
+            {
+                Assert.Equal(Taken, jpeg.GetTimeStamps()[TimeStampType.ExifOriginal]);
+                Assert.True(jpeg.SetMetadata(ExifTag.XPComment, "Sea"));
+                Assert.Equal("Sea", Encoding.Unicode.GetString((byte[])jpeg.GetMetadata(ExifTag.XPComment)).TrimEnd('\0'));
+                // A signed value, and a text in UTF-8.
+                Assert.True(jpeg.SetMetadata(ExifTag.OffsetSchema, -3600));
+                Assert.Equal(-3600, jpeg.GetMetadata(ExifTag.OffsetSchema));
+                Assert.True(jpeg.SetMetadata(ExifTag.UserComment, "Hämeenlinna"));
+                Assert.Equal("Hämeenlinna", ((string)jpeg.GetMetadata(ExifTag.UserComment)).TrimEnd('\0'));
+            }
+
+            // Stored again, the custom XMP properties are replaced, not repeated.
+            var library = new MetaDataLibrary.MetaDataLib();
+            byte[] data = TestMedia.CameraJpeg(Taken);
+            foreach (int strength in new[] { 7, 9 })
+            {
+                Assert.True(library.LoadImageAndMetaData(data));
+                library.SetCustomPropertyInNokiaImagingNameSpace("SharpeningStrength", strength);
+                library.SetCustomPropertyInNokiaImagingNameSpace("Mode", "auto");
+                library.SetCustomPropertyInNokiaImagingNameSpace("Scene", "sea");
+                var stored = new MemoryStream();
+                Assert.True(library.StoreImageAndMetaData(stored, true));
+                data = stored.ToArray();
+            }
+            Assert.True(library.LoadMetaData(new MemoryStream(data)));
+            Assert.Equal(9, library.GetCustomPropertyInNokiaImagingNameSpace<int?>("SharpeningStrength"));
+            Assert.Equal(3, Regex.Matches(Encoding.UTF8.GetString(data), "<Nokia:").Count);
+
+            // What is not a JPEG does not load.
+            byte[] png = TestMedia.Png();
+            Assert.False(library.LoadMetaData(new MemoryStream(png)));
+            Assert.False(library.LoadImageAndMetaData(new MemoryStream(png)));
+            Assert.False(library.LoadNewImageData(png));
         }
 
         [Fact]

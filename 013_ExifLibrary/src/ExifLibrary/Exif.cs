@@ -537,7 +537,7 @@ namespace ExifLibrary
 
                         if (alti != null)
                         {
-                            altitude = ((altRef[0] == 1) ? -1 : 1) * ((double)alti[0] / (double)alti[1]);
+                            altitude = ((altRef != null && altRef[0] == 1) ? -1 : 1) * ((double)alti[0] / (double)alti[1]);
 
                             if (double.IsInfinity(altitude))
                             {
@@ -648,10 +648,11 @@ namespace ExifLibrary
                     {
                         ifd = CreateEmptyIfdField((UInt16)exifTag);
                     }
-
-                    byte[] unicodeData  = Encoding.Unicode.GetBytes((string)data);
-                    mExifData.SetTagValue(mExifData.IFD[0], (UInt16)exifTag, unicodeData, ExifType.Byte);
                 }
+
+                // Written to IFD0, where it is read, also when the tag was found in the Exif IFD.
+                byte[] unicodeData  = Encoding.Unicode.GetBytes((string)data);
+                mExifData.SetTagValue(mExifData.IFD[0], (UInt16)exifTag, unicodeData, ExifType.Byte);
             }
             else
                 if ((UInt16)exifTag > (UInt16)ExifTag.Copyright)

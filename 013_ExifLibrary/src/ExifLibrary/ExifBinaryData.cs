@@ -118,7 +118,8 @@ namespace ExifLibrary
                     UInt32 valueOffset;
                     byte[] data = null;
 
-                    if (count * ExifTypeInfo[type].Size <= TAG_MAX_INTERNAL_DATA_LENGTH)
+                    // A type outside the table is read as an offset here and skipped below.
+                    if (type < ExifTypeInfo.Count() && count * ExifTypeInfo[type].Size <= TAG_MAX_INTERNAL_DATA_LENGTH)
                     {
                         if (type == (Int32)ExifType.Ascii || type == (int)ExifType.Byte || type == (int)ExifType.Undefined)
                         {

@@ -117,7 +117,7 @@ namespace ExifLibrary
                 }
                 else if (exifType == ExifType.SLong || value.GetType() == typeof(Int32))
                 {
-                    field1 = new IfdField(tag, (UInt16)ExifType.SLong, 0x01, (UInt32)value);
+                    field1 = new IfdField(tag, (UInt16)ExifType.SLong, 0x01, (UInt32)Convert.ToInt64(value));
                 }
                 else if (exifType == ExifType.Rational || value.GetType() == typeof(Tuple<UInt32, UInt32>))
                 {
@@ -152,9 +152,8 @@ namespace ExifLibrary
                 }
                 else if (value.GetType() == typeof(String))
                 {
-                    Int32 length = ((String)value).Length;
-                    byte[] data = new byte[length];
-                    System.Text.Encoding.UTF8.GetBytes((String)value, 0, length, (Byte[])data, 0);
+                    byte[] data = System.Text.Encoding.UTF8.GetBytes((String)value);
+                    Int32 length = data.Length;
                     field1 = new IfdField(tag, (UInt16)ExifType.Undefined, (UInt32)length, 0x00, data);
                 }
                 else

@@ -454,8 +454,7 @@ namespace MetaDataLibrary
                 try
                 {
                     // Reads the whole stream at once, skipping the 64 KB first pass.
-                    Load(imageStream, true);    // Read full stream
-                    bSucceeded = true;
+                    bSucceeded = Load(imageStream, true);    // Read full stream
                 }
                 catch
                 {
@@ -505,8 +504,7 @@ namespace MetaDataLibrary
             {
                 try
                 {
-                    Load(imageStream); //Read full stream only if necessary
-                    bSucceeded = true;
+                    bSucceeded = Load(imageStream); //Read full stream only if necessary
                 }
                 catch
                 {
@@ -597,7 +595,8 @@ namespace MetaDataLibrary
                     // editing the old one.
                     mXmpByteArray = null;
 
-                    success = true;
+                    // Data that does not parse as a JPEG is reported, so nothing is stored from it.
+                    success = mJpegMarkerSet.Success;
                 }
             }
             catch
@@ -1596,9 +1595,9 @@ namespace MetaDataLibrary
                         docXmp.Descendants(NsMwg + "Regions").Remove();
 
                         IEnumerable<XElement> rdfDescriptions = docXmp.Descendants(NsRdf + "Description").Elements();
-                        // Removing elements while enumerating the lazy query can throw. The catch
-                        // then falls back to a new document.
-                        foreach (XElement rdfElement in rdfDescriptions)
+                        // The query is copied before the removals, so removing an element does not
+                        // end the walk early.
+                        foreach (XElement rdfElement in rdfDescriptions.ToList())
                         {
                             if (rdfElement.Name.Namespace == NsNokia)
                             {
