@@ -173,9 +173,11 @@ namespace Lumia.Sharing.ServerClient
                 httpFilter = filter;
             }
 
-            // Disposing the client after sending also disposes the filter it wraps, including one
-            // supplied at construction.
-            using (HttpClient httpClient = new HttpClient(httpFilter))
+            // Disposing the client after sending also disposes the filter it wraps, so a client
+            // over the filter supplied at construction, which serves the later requests too, is
+            // not disposed.
+            HttpClient httpClient = new HttpClient(httpFilter);
+            using (this.HttpFilter == null ? httpClient : null)
             {
                 HttpResponseMessage response;
 
@@ -200,7 +202,11 @@ namespace Lumia.Sharing.ServerClient
                     // so callers only receive successful responses.
                     if (response.IsSuccessStatusCode == false)
                     {
-                        throw new HttpRequestException(response.ReasonPhrase, response.StatusCode);
+                        // The failed response is released once its status is taken.
+                        using (response)
+                        {
+                            throw new HttpRequestException(response.ReasonPhrase, response.StatusCode);
+                        }
                     }
                 }
                 catch (HttpRequestException)

@@ -159,6 +159,14 @@ namespace Lumia.Sharing.Transcoder
                     failureReason = FailureReason.Unknown;
                 }
             }
+            finally
+            {
+                // The input stream is released in every outcome.
+                if (stream != null)
+                {
+                    stream.Dispose();
+                }
+            }
             // OutputFile is returned on failure and cancellation as well; callers should check
             // FailureReason before using it.
             return new MediaOperationResult()

@@ -45,6 +45,7 @@ namespace Lumia.Sharing.Transcoder
 
             PrepareTranscodeResult preparedTranscode = null;
             IRandomAccessStream tempStream = null;
+            IRandomAccessStream sourceStream = null;
 
             FailureReason failureReason = FailureReason.None;
 
@@ -127,11 +128,10 @@ namespace Lumia.Sharing.Transcoder
                 else if (this.InputStream != null)
                 {
                     tempStream = await OutputFile.OpenAsync(FileAccessMode.ReadWrite);
-                    using (var sourceStream = await this.InputStream.OpenReadAsync())
-                    {
-                        token.ThrowIfCancellationRequested();
-                        preparedTranscode = await currentTranscode.PrepareStreamTranscodeAsync(sourceStream, tempStream, this.Profile);
-                    }
+                    // Kept open until the transcode below has read it.
+                    sourceStream = await this.InputStream.OpenReadAsync();
+                    token.ThrowIfCancellationRequested();
+                    preparedTranscode = await currentTranscode.PrepareStreamTranscodeAsync(sourceStream, tempStream, this.Profile);
                 }
 
                 // Throws when neither input file nor stream is set, which the general catch turns
@@ -177,11 +177,15 @@ namespace Lumia.Sharing.Transcoder
             }
             finally
             {
-                // The output stream opened for stream input is released here in every outcome,
-                // including cancellation.
+                // The output and source streams opened for stream input are released here in every
+                // outcome, including cancellation.
                 if (tempStream != null)
                 {
                     tempStream.Dispose();
+                }
+                if (sourceStream != null)
+                {
+                    sourceStream.Dispose();
                 }
             }
             return new MediaOperationResult() { MediaOperation = this, FailureReason = failureReason, OutputFile = this.OutputFile };

@@ -92,8 +92,14 @@ namespace Lumia.Sharing.Uploader
                                         // Progress is a percentage of the whole batch. For
                                         // example, with 4 entries and 1 id removed,
                                         // uploadedItemCount is 1 and progress is 100*1/4 = 25.
-                                        currentCollection.Remove(data.Id);
-                                        int uploadedItemCount = uploadCollection.Count - currentCollection.Count;
+                                        int uploadedItemCount;
+                                        // The set is shared by the upload tasks, so it is
+                                        // changed and counted under its lock.
+                                        lock (currentCollection)
+                                        {
+                                            currentCollection.Remove(data.Id);
+                                            uploadedItemCount = uploadCollection.Count - currentCollection.Count;
+                                        }
                                         double progress = (double) (100*uploadedItemCount)/
                                                           (double) uploadCollection.Count;
                                         // Event args are built only when a listener is attached,
