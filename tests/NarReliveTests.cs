@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Microsoft.Phone.Controls;
@@ -31,7 +32,10 @@ namespace Tests
                 Assert.True(reader.ContainsThumbnail("0_thumb.jpg"));
                 Assert.Equal(new byte[] { 5, 6 }, reader.LoadFile("relive.xml"));
                 Assert.Equal(new byte[] { 1, 2, 3 }, reader.LoadImages().Single());
+                // Closed before the end of the using block, or never opened: disposing is quiet.
+                reader.Close();
             }
+            new NarReader().Dispose();
             File.Delete(path);
         }
 
@@ -48,6 +52,22 @@ namespace Tests
             Assert.Equal(410u, second.m_duration);
             Assert.Equal("1_rlv.jpg", second.m_backgroundImage.m_id);
             Assert.Equal("2_rlv.jpg", second.m_image.m_id);
+
+            // Written under a comma decimal culture and read under a point one, an opacity keeps
+            // its value.
+            second.m_image.m_transition.m_opacityTo = 0.75f;
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                byte[] written = ReliveXml.Write(xml);
+                CultureInfo.CurrentCulture = new CultureInfo("en-US");
+                Assert.Equal(0.75f, ReliveXml.Read(written).m_scenes[1].m_image.m_transition.m_opacityTo);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

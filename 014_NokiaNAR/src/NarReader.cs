@@ -217,8 +217,12 @@ namespace Nokia.NAR
         
         public void Dispose()
         {
-            // Dispose shares Close's behaviour, so disposing after an explicit Close throws too.
-            this.Close();
+            // Closes an open archive; after an explicit Close, or without Open, there is nothing
+            // left to release.
+            if (reader != null)
+            {
+                this.Close();
+            }
         }
 
         /// <summary>

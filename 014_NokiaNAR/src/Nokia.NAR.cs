@@ -199,7 +199,12 @@ namespace Nokia.NAR
         private string ReadNextTextValue(XmlReader reader)
         {
             // Only a Text node directly after the start tag counts. An empty element, CDATA or a
-            // nested element gives null, which can replace a default such as Version "1.1".
+            // nested element gives null, which can replace a default such as Version "1.1". An
+            // empty element is not read past, so the next element's start is left to the caller.
+            if (reader.IsEmptyElement)
+            {
+                return null;
+            }
             reader.Read();
             if (reader.NodeType == XmlNodeType.Text)
             {

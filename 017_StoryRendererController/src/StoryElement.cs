@@ -132,7 +132,7 @@ namespace StoryRendererController
                                 using (var stream = await tempMP4File.OpenAsync(FileAccessMode.ReadWrite))
                                 {
                                     var outputStream = stream.AsStream();
-                                    var videoStream = livingImageReader.GetVideo().AsStream();
+                                    using var videoStream = livingImageReader.GetVideo().AsStream();
                                     await videoStream.CopyToAsync(outputStream);
                                 }
 

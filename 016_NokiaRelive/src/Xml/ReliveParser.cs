@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -136,11 +137,11 @@ namespace Nokia.Relive.Xml
                                         // RegionOfInterest.
                                         transition.m_type = (subtree.GetAttribute(XML_ATTRIBUTE_TRANSITION_TYPE).Equals(TRANSITION_TYPE_OPACITY)) ? TransitionType.TransitionTypeOpacity
     : TransitionType.TransitionTypeRegionOfInterest;
-                                        // Parsed with the current culture, which matches the
-                                        // culture-dependent ToString in Write only when both run
-                                        // under the same culture.
-                                        transition.m_opacityFrom = float.Parse(subtree.GetAttribute(XML_ATTRIBUTE_TRANSITION_FROM));
-                                        transition.m_opacityTo = float.Parse(subtree.GetAttribute(XML_ATTRIBUTE_TRANSITION_TO));
+                                        // Parsed in the invariant culture that Write uses; a
+                                        // comma, as written under a comma decimal culture, reads
+                                        // as the decimal point.
+                                        transition.m_opacityFrom = float.Parse(subtree.GetAttribute(XML_ATTRIBUTE_TRANSITION_FROM).Replace(',', '.'), CultureInfo.InvariantCulture);
+                                        transition.m_opacityTo = float.Parse(subtree.GetAttribute(XML_ATTRIBUTE_TRANSITION_TO).Replace(',', '.'), CultureInfo.InvariantCulture);
                                         image.m_transition = transition;
                                     }
                                     scene.m_image = image;
@@ -204,8 +205,8 @@ namespace Nokia.Relive.Xml
                             {
                                 writer.WriteStartElement(XML_TAG_TRANSITION);
                                 writer.WriteAttributeString(XML_ATTRIBUTE_TRANSITION_TYPE, TRANSITION_TYPE_OPACITY);
-                                writer.WriteAttributeString(XML_ATTRIBUTE_TRANSITION_FROM, transition.m_opacityFrom.ToString());
-                                writer.WriteAttributeString(XML_ATTRIBUTE_TRANSITION_TO, transition.m_opacityTo.ToString());
+                                writer.WriteAttributeString(XML_ATTRIBUTE_TRANSITION_FROM, transition.m_opacityFrom.ToString(CultureInfo.InvariantCulture));
+                                writer.WriteAttributeString(XML_ATTRIBUTE_TRANSITION_TO, transition.m_opacityTo.ToString(CultureInfo.InvariantCulture));
                                 writer.WriteEndElement();
                             }
                         }
