@@ -513,7 +513,7 @@ namespace AlbumUserControl
             this.m_showUIPending = false;
         }
 
-        void InternalViewSystem_OnImageInteractionStarted(object _param0)
+        void InternalViewSystem_OnImageInteractionStarted(object sender)
         {
             // Native events may arrive off the UI thread, so the UI work is marshalled to the
             // dispatcher.
@@ -523,7 +523,7 @@ namespace AlbumUserControl
             });
         }
 
-        void InternalViewSystem_OnBeforeTearDown(object _param0, object state)
+        void InternalViewSystem_OnBeforeTearDown(object sender, object state)
         {
             if (state != null)
             {
@@ -545,7 +545,7 @@ namespace AlbumUserControl
             }
         }
 
-        private void InternalViewSystem_OnContentRemoved(object _param0, string uri)
+        private void InternalViewSystem_OnContentRemoved(object sender, string uri)
         {
             if (OnContentRemoved != null)
             {
@@ -553,7 +553,7 @@ namespace AlbumUserControl
             }
         }
 
-        void InternalViewSystem_OnFlickStarted(object _param0)
+        void InternalViewSystem_OnFlickStarted(object sender)
         {
             // Marks the flick so showUI defers itself. The flag is cleared in OnIndexSelected.
             base.Dispatcher.BeginInvoke(async () =>
@@ -683,9 +683,9 @@ namespace AlbumUserControl
 
         private Color getDominantColor(IMediaContentItem item)
         {
-            RGBColor nd = item.DominantColor.RGB;
+            RGBColor rgb = item.DominantColor.RGB;
             // The alpha is forced to opaque whatever the source colour holds.
-            return Color.FromArgb(255, nd.R, nd.G, nd.B);
+            return Color.FromArgb(255, rgb.R, rgb.G, rgb.B);
         }
 
         private void SendHideUI()
@@ -838,9 +838,9 @@ namespace AlbumUserControl
                     OverlayPlayButton.IsEnabled = true;
                     // The fade-in starts only when the button was collapsed, so repeated updates
                     // do not restart the animation.
-                    if (((UIElement)OverlayPlayButton).Visibility != Visibility.Visible)
+                    if (OverlayPlayButton.Visibility != Visibility.Visible)
                     {
-                        ((UIElement)OverlayPlayButton).Visibility = Visibility.Visible;
+                        OverlayPlayButton.Visibility = Visibility.Visible;
                         FadeInStoryboard.Begin();
                     }
                 }
@@ -875,12 +875,12 @@ namespace AlbumUserControl
                 }
                 else
                 {
-                    ((UIElement)OverlayPlayButton).Visibility = Visibility.Collapsed;
+                    OverlayPlayButton.Visibility = Visibility.Collapsed;
                 }
             }
             else
             {
-                ((UIElement)OverlayPlayButton).Visibility = Visibility.Collapsed;
+                OverlayPlayButton.Visibility = Visibility.Collapsed;
             }
         }
 
@@ -888,7 +888,7 @@ namespace AlbumUserControl
         {
             if (OverlayPlayButton != null)
             {
-                ((UIElement)OverlayPlayButton).Visibility = Visibility.Collapsed;
+                OverlayPlayButton.Visibility = Visibility.Collapsed;
             }
         }
 
@@ -1131,7 +1131,7 @@ namespace AlbumUserControl
             }
         }
 
-        void InternalViewSystem_OnSemanticZoomStateChanged(object _param0, bool active)
+        void InternalViewSystem_OnSemanticZoomStateChanged(object sender, bool active)
         {
             this.Dispatcher.BeginInvoke(async () =>
             {
@@ -1275,7 +1275,7 @@ namespace AlbumUserControl
         }
 
 
-        private async void ViewSystem_OnIndexChanged(object _param0, int index, string uri)
+        private async void ViewSystem_OnIndexChanged(object sender, int index, string uri)
         {
             EventHandler<IndexChangedEventArgs> eventHandler = this.OnIndexChanged;
             if (eventHandler != null)

@@ -99,8 +99,7 @@ namespace AlbumUserControl
                     {
                         if (userControl != null)
                         {
-                            int count = await userControl.ListCountAsync();
-                            int listCount = count;
+                            int listCount = await userControl.ListCountAsync();
                             // With zero or one photo there is nothing to page to, but the state
                             // still advances to the zoom steps.
                             if (listCount > 1)
