@@ -20,7 +20,7 @@ namespace Lumia.Location.Here
         /// </summary>
         protected static Address RecreateAddress(Primitives.Location location)
         {
-            var a = new Address {
+            return new Address {
                 City = location.Address.City,
                 Country = location.Address.CountryName,
                 Name = location.Name,
@@ -30,7 +30,6 @@ namespace Lumia.Location.Here
                 Street = location.Address.Street,
                 StreetNumber = location.Address.HouseNumber
             };
-            return a;
         }
 
         public virtual IAddress this[int index]

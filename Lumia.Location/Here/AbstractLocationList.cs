@@ -20,8 +20,7 @@ namespace Lumia.Location.Here
         protected static Location RecreateLocation(Primitives.Location location)
         {
             // DisplayPosition must be present, otherwise a NullReferenceException is thrown.
-            var l = new Location(location.DisplayPosition.Latitude, location.DisplayPosition.Longitude);
-            return l;
+            return new Location(location.DisplayPosition.Latitude, location.DisplayPosition.Longitude);
         }
 
         public virtual ILocation this[int index]

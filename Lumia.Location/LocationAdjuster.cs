@@ -12,12 +12,12 @@ namespace Lumia.Location
         /// <summary>
         /// Semi-major axis of the reference ellipsoid.
         /// </summary>
-        private const double A = 6378245.0;
+        private const double SemiMajorAxis = 6378245.0;
 
         /// <summary>
         /// Eccentricity squared of the reference ellipsoid.
         /// </summary>
-        private const double Ee = 0.00669342162296594323;
+        private const double EccentricitySquared = 0.00669342162296594323;
 
         public static BasicGeoposition GetAdjustedLocation(BasicGeoposition position)
         {
@@ -32,10 +32,10 @@ namespace Lumia.Location
             double dLon = TransformLongitude(longitude - 105.0, latitude - 35.0);
             double radLat = latitude / 180.0 * Math.PI;
             double magic = Math.Sin(radLat);
-            magic = 1 - Ee * magic * magic;
+            magic = 1 - EccentricitySquared * magic * magic;
             double sqrtMagic = Math.Sqrt(magic);
-            dLat = (dLat * 180.0) / ((A * (1 - Ee)) / (magic * sqrtMagic) * Math.PI);
-            dLon = (dLon * 180.0) / (A / sqrtMagic * Math.Cos(radLat) * Math.PI);
+            dLat = (dLat * 180.0) / ((SemiMajorAxis * (1 - EccentricitySquared)) / (magic * sqrtMagic) * Math.PI);
+            dLon = (dLon * 180.0) / (SemiMajorAxis / sqrtMagic * Math.Cos(radLat) * Math.PI);
 
             return new BasicGeoposition { Latitude = latitude + dLat, Longitude = longitude + dLon, Altitude = position.Altitude };
         }
