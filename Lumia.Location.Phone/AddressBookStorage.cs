@@ -18,7 +18,7 @@ namespace Lumia.Location.Phone
         /// Clears the cache when the stored language differs from the culture, or when the schema
         /// cannot be queried, then records the culture for the next start.
         /// </summary>
-        public AddressBookStorage(CachedAddressDataContext dataContext, CultureInfo culture, IsolatedStorageSettings settings, uint maxRows=10000)
+        public AddressBookStorage(CachedAddressDataContext dataContext, CultureInfo culture, IsolatedStorageSettings settings, uint maxRows=MaxRows)
         {
             _dataContext = dataContext;
             _maxRows = maxRows;
@@ -66,7 +66,7 @@ namespace Lumia.Location.Phone
             {
                 // Matches on the first 15 digits, so any cached address in the same area answers
                 // the request; the QuadKey must have at least 15 characters or Substring throws.
-                var addresses = from cachedAddress in _dataContext.Addresses where cachedAddress.QuadKey.StartsWith(location.QuadKey.Substring(0, 15)) select cachedAddress;
+                var addresses = from cachedAddress in _dataContext.Addresses where cachedAddress.QuadKey.StartsWith(location.QuadKey.Substring(0, CachedAddress.QuadKeyDigits)) select cachedAddress;
                 // With several rows sharing the prefix, the first one the query returns is used.
                 if (addresses.Any())
                 {

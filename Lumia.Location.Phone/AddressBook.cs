@@ -37,7 +37,7 @@ namespace Lumia.Location.Phone
         {   
             Culture = culture;
             _reverseGeocode = reverseGeocode;
-            _storage = storage ?? new AddressBookStorage(new CachedAddressDataContext("Data Source=isostore:/CachedAddresses.sdf"), culture, IsolatedStorageSettings.ApplicationSettings);
+            _storage = storage ?? new AddressBookStorage(new CachedAddressDataContext(CachedAddressDataContext.ConnectString), culture, IsolatedStorageSettings.ApplicationSettings);
             _addresses = new Dictionary<string, IAddress>();
             _waitingLines = new Dictionary<string, ManualResetEvent>();
         }
