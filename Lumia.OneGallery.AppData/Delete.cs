@@ -60,18 +60,18 @@ namespace Lumia.OneGallery.AppData
             {
                 // Delete items and stories in a specific order
                 // Remove orphans
-                await _storage.DeleteItems( (IList<IOrphanTimelineItem>) orphans, transaction.Id );
+                await _storage.DeleteItems( orphans, transaction.Id );
 
                 if (parentStoryIds.Count > 0)
                 {
                     foreach (var storyId in parentStoryIds)
                     {
                         // update the parent(s) of the story that is being removed
-                        var items2 = await _storage.GetItemsForStory( storyId, transaction.Id);
+                        var storyItems = await _storage.GetItemsForStory( storyId, transaction.Id);
 
                         // A story that keeps two or more items survives and has its location, time
                         // span, icon and child count recomputed from what is left.
-                        if (items2.Count > 1)
+                        if (storyItems.Count > 1)
                         {
                             var story = await _storage.GetStory(storyId, transaction.Id);
 
@@ -82,9 +82,9 @@ namespace Lumia.OneGallery.AppData
                         {
                             // With one item left, that item is detached and reinserted as a
                             // protected top-level item, and the story is then deleted.
-                            if (items2.Count > 0)
+                            if (storyItems.Count > 0)
                             {
-                                var orphansToInsert = items2 as IList<IOrphanTimelineItem>;
+                                var orphansToInsert = storyItems as IList<IOrphanTimelineItem>;
 
                                 foreach (var orphanToInsert in orphansToInsert)
                                 {

@@ -60,8 +60,7 @@ namespace Lumia.OneGallery.AppData
                 {
                     // Only videos that are not story videos replace the DateCreated timestamp with
                     // the restored creation time.
-                    var videoCreationTime = VideoMetadata.RestoreDateCreated(mediaFile);
-                    result.Timestamp = videoCreationTime;
+                    result.Timestamp = VideoMetadata.RestoreDateCreated(mediaFile);
                 }
             }
 

@@ -46,7 +46,7 @@ namespace Lumia.OneGallery.AppData
             }
             private set
             {
-                if ((_items != value))
+                if (_items != value)
                 {
                     _items = value;
                     OnPropertyChanged("Items");
@@ -119,9 +119,7 @@ namespace Lumia.OneGallery.AppData
                 }
                 return closest;
             });
-            var lat = nearest.Latitude.Value;
-            var lon = nearest.Longitude.Value;
-            return new Tuple<double, double>(lat, lon);
+            return new Tuple<double, double>(nearest.Latitude.Value, nearest.Longitude.Value);
         }
 
         #endregion

@@ -106,14 +106,13 @@ namespace Lumia.OneGallery.AppData
             var tasks = new List<Task>();
             while (iO < orphans.Count && iM < media.Count)
             {
-                Action action;
                 var listItem = orphans[iO];
                 var fileItem = media[iM];
                 if (listItem.Id == fileItem.Id)
                 {
                     // The item and path are captured per iteration, so each task reads its own
                     // pair.
-                    tasks.Add(Task.Run(action = () => ReadLocationFromJpgFileMetaDataEx(listItem, fileItem.FilePath)));
+                    tasks.Add(Task.Run(() => ReadLocationFromJpgFileMetaDataEx(listItem, fileItem.FilePath)));
                     ++iO;
                     ++iM;
                 }
@@ -155,7 +154,7 @@ namespace Lumia.OneGallery.AppData
                     item.Longitude = exif.Longitude;
                     // The coordinates are adjusted before LocationId is derived, so the quadkey
                     // matches the stored position.
-                    China(item);
+                    AdjustForChina(item);
                     item.LocationId = new QuadKeyLocation(new Lumia.Location.Location((double)item.Latitude, (double)item.Longitude)).QuadKey;
                 }
             }
@@ -164,7 +163,7 @@ namespace Lumia.OneGallery.AppData
             }
         }
 
-        static void China(IOrphanTimelineItem item)
+        static void AdjustForChina(IOrphanTimelineItem item)
         {
             // The (0,0) position is left as is, because it means no location.
             if (item.Latitude != 0 || item.Longitude != 0)

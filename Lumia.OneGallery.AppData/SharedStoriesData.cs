@@ -393,7 +393,7 @@ namespace Lumia.OneGallery.AppData
                         
             // Publishing needs a fresh login check; if it fails the state becomes Error and null
             // is returned.
-            IStoryInformation story1 = null;
+            IStoryInformation storyInformation = null;
             if (await Initialize())
             {
                 // Only the first cover image given for a story id is kept; later publishes of the
@@ -418,14 +418,14 @@ namespace Lumia.OneGallery.AppData
                     }
                 }
 
-                story1 = await _sharingApi.SyncStoryAsync(story);
+                storyInformation = await _sharingApi.SyncStoryAsync(story);
 
-                if (story1 != null)
+                if (storyInformation != null)
                 {
                     lock (_items)
                     {
                         // New stories go to the top of the list.
-                        Items.Insert(0, story1);
+                        Items.Insert(0, storyInformation);
                     }
                 }
 
@@ -438,7 +438,7 @@ namespace Lumia.OneGallery.AppData
             }
 
 
-            return story1;
+            return storyInformation;
         }
 
         /// <summary>
@@ -451,9 +451,7 @@ namespace Lumia.OneGallery.AppData
             {
                 // SharingApi.Init() should be called at least once before publish is called,
                 //  to ensure that we are logged in.
-                SharedStoriesData data = this;
-                LoginInformation results = await _sharingApi.InitAsync(true, true, true);
-                data.LoginInformation = results;
+                LoginInformation = await _sharingApi.InitAsync(true, true, true);
 
                 if (LoginInformation.ErrorCode != LoginErrorCode.Success)
                 {

@@ -143,10 +143,8 @@ namespace Lumia.OneGallery.AppData
 
         public async Task RefreshItem(string mediaId)
         {
-            // A stored item that is not an IOrphanTimelineItem becomes null here and is ignored by
-            // the overload below.
-            var item = await _storage.GetItem(mediaId) as IOrphanTimelineItem;
-            RefreshItem(item);
+            // An item not in storage is null here and is ignored by the overload below.
+            RefreshItem(await _storage.GetItem(mediaId));
         }
 
         public void RefreshItem(IOrphanTimelineItem storageItem)
@@ -181,9 +179,7 @@ namespace Lumia.OneGallery.AppData
 
                     if (StatusChanged != null)
                     {
-                        var e = new PlacesStatusChangedEventArgs {Status = value};
-
-                        StatusChanged(this, e);
+                        StatusChanged(this, new PlacesStatusChangedEventArgs {Status = value});
                     }
                 }
             }

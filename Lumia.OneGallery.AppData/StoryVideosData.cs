@@ -155,7 +155,7 @@ namespace Lumia.OneGallery.AppData
 
             // Looks up all removed items in parallel; with nothing removed this yields an empty
             // set and no files are deleted.
-            var mediaFiles = await Task.WhenAll(itemsToDelete.Select(this.GetMf));
+            var mediaFiles = await Task.WhenAll(itemsToDelete.Select(this.GetMediaFile));
 
             var filenames = mediaFiles.Select(filename => filename.FilePath);
 
@@ -190,7 +190,7 @@ namespace Lumia.OneGallery.AppData
                 _items.Remove(item);
                 itemsToDelete.Add(item);
 
-                var mediaFiles = await Task.WhenAll(itemsToDelete.Select(this.GetMf));
+                var mediaFiles = await Task.WhenAll(itemsToDelete.Select(this.GetMediaFile));
 
                 var filenames = mediaFiles.Select(filename => filename.FilePath);
 
@@ -238,7 +238,7 @@ namespace Lumia.OneGallery.AppData
         /// <summary>
         /// Resolves the item's media file by Id, used to find the paths to delete.
         /// </summary>
-        private Task<IMediaFile> GetMf(IOrphanTimelineItem item)
+        private Task<IMediaFile> GetMediaFile(IOrphanTimelineItem item)
         {
             return MediaPortal.GetMediaFileByIdAsync(item.Id).AsTask();
         }

@@ -64,7 +64,7 @@ namespace Lumia.OneGallery.AppData
 
                     // Do process every item that was deleted during sync and delete them
                     // from the clusters
-                    var result1 = _clustering.UpdateClusters(stories, notClusteredItems, newItems, result.DeletedFiles);
+                    var clusteringResult = _clustering.UpdateClusters(stories, notClusteredItems, newItems, result.DeletedFiles);
 
                     // The flag is set before the items are written again, so these items are saved
                     // as clustered.
@@ -78,7 +78,7 @@ namespace Lumia.OneGallery.AppData
                     try
                     {
                         clusteringSeverity =
-                            await _internals.PersistClusteringResult(result1, currentItems, trans.Id);
+                            await _internals.PersistClusteringResult(clusteringResult, currentItems, trans.Id);
                         // don't commit if database is reset
                         if (runtimeId != -1 && _storage.DataVersion != runtimeId)
                         {
@@ -121,10 +121,7 @@ namespace Lumia.OneGallery.AppData
         /// </summary>
         bool IsOldEnough(DateTime itemDate)
         {
-            var now = DateTime.Now;
-            var timeSpan = now - itemDate;
-
-            return timeSpan > _delayedClusteringTimeSpan;
+            return DateTime.Now - itemDate > _delayedClusteringTimeSpan;
         }
 
         public interface ITimelineClusteringPersistenceHandlerInternals

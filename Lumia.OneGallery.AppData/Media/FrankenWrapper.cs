@@ -55,8 +55,7 @@ namespace Lumia.OneGallery.AppData.Media
                 {
                     var reader = new ReliveReader(package.Relive);
                     // The relive file is looked up by name inside the package's relive record.
-                    var buffer = reader.GetFileAsBuffer(reliveFile);
-                    return buffer;
+                    return reader.GetFileAsBuffer(reliveFile);
                 }
 
                 return null;
@@ -80,8 +79,7 @@ namespace Lumia.OneGallery.AppData.Media
                 var package = await Lumia.Media.Packaging.MediaPackageFactory.OpenPackageAsync(storageFile);
                 if (package?.Relive != null)
                 {
-                    var reader = new ReliveReader(package.Relive);
-                    return reader;
+                    return new ReliveReader(package.Relive);
                 }
 
                 return null;
@@ -126,9 +124,7 @@ namespace Lumia.OneGallery.AppData.Media
                 var file = await StorageFile.GetFileFromPathAsync(fullPath);
 
                 // Opened read-only; the caller owns and disposes the stream.
-                var stream = await file.OpenAsync(FileAccessMode.Read);
-
-                return stream;
+                return await file.OpenAsync(FileAccessMode.Read);
             }
             catch
             {

@@ -168,7 +168,7 @@ namespace Lumia.OneGallery.AppData.Media
             container.SourcePreview = mediaFile.ThumbnailLargePath;
             container.Width = (int)mediaFile.Dimensions.Width;
             container.Height = (int)mediaFile.Dimensions.Height;
-            container.Orientation = (int)mediaFile.Orientation;
+            container.Orientation = mediaFile.Orientation;
 
             // Only "image/jpeg" gets edit detection; ".mp4.tnl" maps to "image/jpg" and keeps
             // EditStatusType.None, which lets its related content always play.

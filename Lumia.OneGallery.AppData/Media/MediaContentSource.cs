@@ -100,13 +100,11 @@ namespace Lumia.OneGallery.AppData.Media
                 if (_delegate.ContainerType == MediaContainerType.FrankenLivingImage
                     && _sourceType == SourceType.RelatedPreview)
                 {
-                    var buffer = await FrankenWrapper.LivingThumbBuffer(this.Path());
-                    return buffer;
+                    return await FrankenWrapper.LivingThumbBuffer(this.Path());
                 }
                 else
                 {
-                    var data = Filesystem.ReadFile(Path());
-                    return data;
+                    return Filesystem.ReadFile(Path());
                 }
             }).AsAsyncOperation();
         }
@@ -132,35 +130,15 @@ namespace Lumia.OneGallery.AppData.Media
                 // video path unless the container is a living image.
                 if (_sourceType == SourceType.Normal)
                 {
-                    Task<IRandomAccessStream> test = Task.Run(async () =>
-                    {
-                        var file = await FrankenWrapper.GetVideo(_delegate.Source);
-                        return file;
-                    });
-                    var ret2 = test.AsAsyncOperation();
-                    return ret2;
+                    return Task.Run(() => FrankenWrapper.GetVideo(_delegate.Source)).AsAsyncOperation();
                 }
 
                 if (_sourceType == SourceType.Related && _delegate.ContainerType != MediaContainerType.FrankenLivingImage)
                 {
-                    Task<IRandomAccessStream> test = Task.Run(async () =>
-                    {
-                        var file = await FrankenWrapper.GetVideo(_delegate.RelatedVideoPath);
-                        return file;
-                    });
-                    var ret2 = test.AsAsyncOperation();
-                    return ret2;
+                    return Task.Run(() => FrankenWrapper.GetVideo(_delegate.RelatedVideoPath)).AsAsyncOperation();
                 }
 
-                {
-                    Task<IRandomAccessStream> test = Task.Run(async () =>
-                    {
-                        var file = await FrankenWrapper.GetLivingVideo(_delegate.Source);
-                        return file;
-                    });
-                    var ret2 = test.AsAsyncOperation();
-                    return ret2;
-                }
+                return Task.Run(() => FrankenWrapper.GetLivingVideo(_delegate.Source)).AsAsyncOperation();
             }
             catch
             { }

@@ -38,10 +38,10 @@ namespace Lumia.OneGallery.AppData.Media
             Status = false;
             IList<IOrphanTimelineItem> timeLineMediaItems = await _storage.GetItemsForStory(_storyId);
 
-            // No sorting happens here; the list keeps storage order, despite the variable name.
-            var sorted = timeLineMediaItems.Select(item => MakeMediaContentItemFromOrphanItem(item));
+            // No sorting happens here; the list keeps storage order.
+            var contentItems = timeLineMediaItems.Select(item => MakeMediaContentItemFromOrphanItem(item));
 
-            ItemIds = sorted.ToList();
+            ItemIds = contentItems.ToList();
 
             // Reselect runs only after ItemIds is replaced, so the start item is looked up in the
             // new list.
