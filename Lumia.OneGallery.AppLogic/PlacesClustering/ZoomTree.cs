@@ -16,8 +16,7 @@ namespace Lumia.OneGallery.AppLogic.PlacesClustering
         public ZoomTree(int numLevels)
         {
             _numLevels = numLevels;
-            var area = new ZoomTreeArea();
-            _root = new ZoomTreeNode(area, 0);
+            _root = new ZoomTreeNode(new ZoomTreeArea(), 0);
         }
 
         /// <summary>

@@ -123,7 +123,7 @@ namespace Lumia.OneGallery.AppLogic.PlacesClustering
             public XYCoords(ILocation location)
             {
                 // limit the latitude to calculateable range
-                double latitude = Math.Min(Math.Max(location.Latitude, (-85.05112878)), 85.05112878);
+                double latitude = Math.Min(Math.Max(location.Latitude, QuadKeyLocation.MinLatitude), QuadKeyLocation.MaxLatitude);
 
                 // normalize longitude between -180..180 degrees,
                 // to ensure quad key won't have too high values for 180.000000001 -degree longitude

@@ -103,8 +103,8 @@ namespace Lumia.OneGallery.AppLogic.TimelineClustering
 
             // Each story appears once in _modifiedStories; later items only raise its count, and
             // every item still gets its own entry in _modifiedItems.
-            var storyIsAlreadyModified = _modifiedStories.FirstOrDefault(s => s.Id == story.Id);
-            if (storyIsAlreadyModified == null)
+            var modifiedStory = _modifiedStories.FirstOrDefault(s => s.Id == story.Id);
+            if (modifiedStory == null)
             {
                 story.ChildrenCount += 1;
                 _modifiedStories.Add(story);
@@ -112,8 +112,8 @@ namespace Lumia.OneGallery.AppLogic.TimelineClustering
             }
             else
             {
-                storyIsAlreadyModified.ChildrenCount += 1;
-                _modifiedItems.Add(new Tuple<IStoryTimelineItem, IOrphanTimelineItem>(storyIsAlreadyModified, item));
+                modifiedStory.ChildrenCount += 1;
+                _modifiedItems.Add(new Tuple<IStoryTimelineItem, IOrphanTimelineItem>(modifiedStory, item));
             }
 
         }
@@ -161,17 +161,17 @@ namespace Lumia.OneGallery.AppLogic.TimelineClustering
                     var parent = _modifiedStories.FirstOrDefault(s => s.StoryId == item.ParentId);
                     if (parent == null)
                     {
-                        var parent2 = _existingStories.FirstOrDefault(s => s.StoryId == item.ParentId);
-                        if (parent2 != null)
+                        var existingParent = _existingStories.FirstOrDefault(s => s.StoryId == item.ParentId);
+                        if (existingParent != null)
                         {
-                            parent2.ChildrenCount--;
-                            if (parent2.ChildrenCount == 0)
+                            existingParent.ChildrenCount--;
+                            if (existingParent.ChildrenCount == 0)
                             {
-                                _removedStories.Add(parent2);
+                                _removedStories.Add(existingParent);
                             }
                             else
                             {
-                                _modifiedStories.Add(parent2);
+                                _modifiedStories.Add(existingParent);
                             }
                         }
                     }
