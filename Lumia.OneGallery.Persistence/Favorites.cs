@@ -36,7 +36,7 @@ namespace Lumia.OneGallery.Persistence
         /// <returns>Task that on completion, return collection of ITimelineItems.</returns>
         public async Task<IList<ITimelineItem>> GetFavorites()
         {
-            var retVal = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 // A new connection is opened on each call on a worker thread; the true flag asks
                 // sqlite-net to store DateTime values as ticks.
@@ -49,8 +49,6 @@ namespace Lumia.OneGallery.Persistence
                 // the oldest favorite comes first; an empty table simply adds nothing.
                 return stories.Union(items).ToList().OrderBy(o => o.FavoriteTimestamp).ToList();
             });
-
-            return retVal;
         }
 
         /// <summary>

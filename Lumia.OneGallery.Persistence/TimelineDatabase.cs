@@ -65,9 +65,7 @@ namespace Lumia.OneGallery.Persistence
         private InitResult CreateFileIfNeeded()
         {
             // Checks the full path in the local folder, the file the connection below opens.
-            var exists = File.Exists(_dbPath);
-
-            if (!exists)
+            if (!File.Exists(_dbPath))
             {
                 return CreateDbFile();
             }
@@ -187,10 +185,9 @@ namespace Lumia.OneGallery.Persistence
             // Each async read opens its own connection outside any transaction, so it never sees
             // uncommitted writes.
             var conn = new SQLiteAsyncConnection(_dbPath, storeDateTimeAsTicks: true);
-            var itemIds = await conn.QueryAsync<ItemId>(
+            return await conn.QueryAsync<ItemId>(
                 itemsIdQuery,
                 source);
-            return itemIds;
         }
 
         /// <summary>
@@ -201,9 +198,8 @@ namespace Lumia.OneGallery.Persistence
         public async Task<IList<StoryItemId>> ReadStoryItemId()
         {
             var conn = new SQLiteAsyncConnection(_dbPath, storeDateTimeAsTicks: true);
-            var itemIds = await conn.QueryAsync<StoryItemId>(
+            return await conn.QueryAsync<StoryItemId>(
                 storyItemsIdQuery);
-            return itemIds;
         }
 
         /// <summary>
@@ -263,10 +259,9 @@ namespace Lumia.OneGallery.Persistence
         public async Task<IOrphanTimelineItem> ReadItem(string itemId)
         {
             var conn = new SQLiteAsyncConnection(_dbPath, storeDateTimeAsTicks: true);
-            var item = await conn.Table<Item>()
+            return await conn.Table<Item>()
                         .Where(i => i.Id == itemId)
                         .FirstOrDefaultAsync();
-            return item;
         }
 
         /// <summary>
@@ -355,15 +350,13 @@ namespace Lumia.OneGallery.Persistence
         {
             SQLiteConnection conn = new SQLiteConnection(_dbPath, storeDateTimeAsTicks: true);
 
-            List<IOrphanTimelineItem> items = await Task.Run<List<IOrphanTimelineItem>>(() =>
+            return await Task.Run<List<IOrphanTimelineItem>>(() =>
             {
                 // Prefix match: for location "12" the pattern is "12%", so ids such as "123" match
                 // as well as "12".
                 var c = conn.Query<Item>(_locationQueryString, locationId + "%");
                 return c.Cast<IOrphanTimelineItem>().ToList();
             });
-
-            return items;
         }
 
         /// <summary>
@@ -374,13 +367,11 @@ namespace Lumia.OneGallery.Persistence
         {
             SQLiteConnection conn = new SQLiteConnection(_dbPath, storeDateTimeAsTicks: true);
 
-            List<IOrphanTimelineItem> items = await Task.Run<List<IOrphanTimelineItem>>(() =>
+            return await Task.Run<List<IOrphanTimelineItem>>(() =>
             {
                 var c = conn.Query<Item>(_waitLocationRefreshQuery);
                 return c.Cast<IOrphanTimelineItem>().ToList();
             });
-
-            return items;
         }
 
         /// <summary>
@@ -429,12 +420,10 @@ namespace Lumia.OneGallery.Persistence
             {
                 var conn = GetConnection(transactionId).Connection;
 
-                IStoryTimelineItem item = await Task.Run(() =>
+                return await Task.Run(() =>
                 {
                     return conn.Table<Story>().FirstOrDefault(t => t.StoryId == storyId);
                 });
-
-                return item;
             }
             catch (Exception)
             {
@@ -451,14 +440,12 @@ namespace Lumia.OneGallery.Persistence
         public async Task<int> CreateStory(IList<IStoryTimelineItem> stories, string transactionId = null)
         {
             SQLiteConnection conn = GetConnection(transactionId).Connection;
-            int res = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 // Returns the number of rows sqlite-net reports as inserted. Unlike the other
                 // writes, this one does not bump DataVersion.
                 return conn.InsertAll(stories);
             });
-
-            return res;
         }
 
         public async Task<IStoryTimelineItem> CreateStory(string transactionId = null)
@@ -468,13 +455,12 @@ namespace Lumia.OneGallery.Persistence
             // A fresh Guid is set before the insert so each new story has its own StoryGuid;
             // Insert fills in the key of the returned object.
             story.StoryGuid = Guid.NewGuid();
-            Story result = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 UpdateRuntimeVersionIfNeeded(transactionId);
                 conn.Insert(story);
                 return story;
             });
-            return result;
         }
 
         /// <summary>
@@ -487,13 +473,11 @@ namespace Lumia.OneGallery.Persistence
         {
             var conn = GetConnection(transactionId).Connection;
 
-            List<IOrphanTimelineItem> items = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 var c = conn.Query<Item>("select * from Item where ParentId=? order by Timestamp" , storyId);
                 return c.Cast<IOrphanTimelineItem>().ToList();
             });
-
-            return items;
         }
 
         /// <summary>
@@ -653,8 +637,7 @@ namespace Lumia.OneGallery.Persistence
         /// <returns></returns>
         public string BeginTransaction()
         {
-            var guid = Guid.NewGuid();
-            var guidString = guid.ToString();
+            var guidString = Guid.NewGuid().ToString();
 
             // The connection is created and its transaction started under the lock, so the id is
             // visible to other callers only once the transaction is open.
