@@ -81,8 +81,7 @@ namespace Lumia.OneGallery.Persistence.Upgrade
             // upgraded from PublicRC version, otherwise it is
             // not incremented until time used is zero
             //
-            bool hadVersion = await IsFirstVersion();
-            if (hadVersion)
+            if (await IsFirstVersion())
                 AddOrUpdateSettingsValue(ConstTimesAppUsed, 0);
 
             // The marker is written last, so a run that stops early repeats the whole migration
@@ -136,8 +135,7 @@ namespace Lumia.OneGallery.Persistence.Upgrade
             {
                 if (!isoFile.FileExists(FileNameToIndicateSettingsUpdateDone))
                 {
-                    IsolatedStorageFileStream fileStream;
-                    fileStream = new IsolatedStorageFileStream(FileNameToIndicateSettingsUpdateDone, System.IO.FileMode.Create, isoFile);
+                    IsolatedStorageFileStream fileStream = new IsolatedStorageFileStream(FileNameToIndicateSettingsUpdateDone, System.IO.FileMode.Create, isoFile);
                     fileStream.Close();
                 }
             }

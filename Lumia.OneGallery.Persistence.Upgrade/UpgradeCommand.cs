@@ -71,8 +71,7 @@ namespace Lumia.OneGallery.Persistence.Upgrade
         /// </returns>
         public static bool UpgradeDatabase(Dictionary<string, string> currentFiles)
         {
-            bool resultCreate = CreateDatabase();
-            if (resultCreate == false)
+            if (CreateDatabase() == false)
             {
                 return false;
             }
@@ -317,7 +316,7 @@ namespace Lumia.OneGallery.Persistence.Upgrade
                     // end is 12, so 4 + 7 <= 12 holds and "0000042" parses to 42.
                     if (substringStartIndex + 7 <= substringEndIndex)
                     {
-                        albumId = int.Parse(fileName.Substring(fileName.LastIndexOf("_") + 1, 7));
+                        albumId = int.Parse(fileName.Substring(substringStartIndex, 7));
                         if (_albumIds.ContainsKey(albumId))
                         {
                             return _albumIds[albumId];

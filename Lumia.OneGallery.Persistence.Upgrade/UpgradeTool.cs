@@ -16,7 +16,7 @@ namespace Lumia.OneGallery.Persistence.Upgrade
         {
             try
             {
-                var file = await Windows.Storage.StorageFile.GetFileFromPathAsync(_databaseConnection);
+                var file = await Windows.Storage.StorageFile.GetFileFromPathAsync(_databasePath);
                 await file.DeleteAsync(StorageDeleteOption.PermanentDelete);
             }
             catch (Exception)
@@ -32,7 +32,7 @@ namespace Lumia.OneGallery.Persistence.Upgrade
                 _oldDatabaseName = _dbName8_1Version;
             }
 
-            _databaseConnection = Path.Combine(ApplicationData.Current.LocalFolder.Path, _oldDatabaseName);
+            _databasePath = Path.Combine(ApplicationData.Current.LocalFolder.Path, _oldDatabaseName);
         }
         public bool Upgrade(Dictionary<string, string> currentFiles)
         {
@@ -70,20 +70,19 @@ namespace Lumia.OneGallery.Persistence.Upgrade
         }
         public bool OldDatabase80Exist()
         {
-            return File.Exists(_databaseConnection);
+            return File.Exists(_databasePath);
         }
         
         private bool UpdateOldDatabase()
         {
-            return CheckDbVersion(_databaseConnection);
+            return CheckDbVersion(_databasePath);
         }
        
 
         private bool CheckDbVersion(string dbPath)
         {
-            // Kept equal to the last step in UpgradeDatabase; versions below it get migrated.
-            const int DatabaseVersion = 7;
-
+            // DatabaseVersion is kept equal to the last step in UpgradeDatabase; versions below it
+            // get migrated.
             StoryDB_Version currentVersion;
             try
             {
@@ -261,7 +260,7 @@ namespace Lumia.OneGallery.Persistence.Upgrade
 
         private const int DatabaseVersion = 7;
         
-        private readonly string _databaseConnection;
+        private readonly string _databasePath;
         private static string _oldDatabaseName = "st.s3db";
         private static StoryDB_Settings _settings;
         private static string _dbName8_1Version = "st_8_1.s3db";
