@@ -110,8 +110,7 @@ namespace Lumia.Sharing.ServerClient
         /// <returns>HttpRequestMessage</returns>
         protected HttpRequestMessage CreateHttpRequestMessage(HttpMethod httpMethod, Uri requestUri)
         {
-            HttpRequestMessage request = new HttpRequestMessage(httpMethod, requestUri);
-            return request;
+            return new HttpRequestMessage(httpMethod, requestUri);
         }
 
         /// <summary>

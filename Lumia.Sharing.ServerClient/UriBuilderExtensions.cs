@@ -4,23 +4,23 @@ namespace Lumia.Sharing.ServerClient
 {
     public static class UriBuilderExtensions
     {
-        public static Uri SetQueryParam(this UriBuilder baseUri, string key, string value)
+        public static Uri SetQueryParam(this UriBuilder uriBuilder, string key, string value)
         {
             string parameter = string.Format("{0}={1}", key, value);
 
             // Query includes a leading "?" when set, so a length of 1 or less means no parameters.
-            if (baseUri.Query != null && baseUri.Query.Length > 1)
+            if (uriBuilder.Query != null && uriBuilder.Query.Length > 1)
             {
                 // With Query "?a=1", this strips the "?" and gives "a=1&sid=true". The key is
                 // appended without checking for duplicates.
-                baseUri.Query = baseUri.Query.Substring(1) + "&" + parameter;
+                uriBuilder.Query = uriBuilder.Query.Substring(1) + "&" + parameter;
             }
             else
             {
-                baseUri.Query = parameter;
+                uriBuilder.Query = parameter;
             }
            
-            return baseUri.Uri;
+            return uriBuilder.Uri;
         }
     }
 }
