@@ -250,8 +250,7 @@ namespace Lumia.Sharing.StoryTeller.Server
             using (HttpResponseMessage response = await ExecuteAuthenticatedHttpRequest(request, cancellationToken))
             {
                 var dataRaw = await response.Content.ReadAsStringAsync();
-                var data = JsonConvert.DeserializeObject<StoryItemResponse[]>(dataRaw);
-                return data;
+                return JsonConvert.DeserializeObject<StoryItemResponse[]>(dataRaw);
             }
         }
 
