@@ -11,7 +11,7 @@ namespace Lumia.Sharing.Transcoder
         /// </summary>
         public static double CalculateAspectRatioFit(double srcWidth, double srcHeight, double maxWidth, double maxHeight)
         {
-            return Math.Min((double)maxWidth / srcWidth, (double)maxHeight / srcHeight);
+            return Math.Min(maxWidth / srcWidth, maxHeight / srcHeight);
         }
     }
 }

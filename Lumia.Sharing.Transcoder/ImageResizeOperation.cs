@@ -53,7 +53,7 @@ namespace Lumia.Sharing.Transcoder
                 if(InputStream != null)
                     stream = await InputStream.OpenReadAsync();
                 else if(InputFile != null)
-                    stream = await ((IRandomAccessStreamReference)InputFile).OpenReadAsync();
+                    stream = await InputFile.OpenReadAsync();
                 
                 if (stream != null)
                 {
@@ -87,8 +87,7 @@ namespace Lumia.Sharing.Transcoder
                             
                             
                             BitmapTypedValue propValue;
-                            var key = orientationPropertyKey;
-                            if (propertySet.TryGetValue(key, out propValue))
+                            if (propertySet.TryGetValue(orientationPropertyKey, out propValue))
                             {
                                 // The orientation is stored as an unsigned 16-bit value, so it is
                                 // unboxed as ushort before the enum cast.

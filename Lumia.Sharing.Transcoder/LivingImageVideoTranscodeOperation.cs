@@ -29,7 +29,7 @@ namespace Lumia.Sharing.Transcoder
                 var index = FileName.LastIndexOf(videoFileEnding);
                 // Moves the index past the ending so Remove keeps it, e.g. "a.mp4.jpg" becomes
                 // "a.mp4".
-                index = index += videoFileEnding.Length;
+                index += videoFileEnding.Length;
                 var newVideoName = FileName.Remove(index);
                 this.OutputFile = await this.Folder.CreateFileAsync(newVideoName, CreationCollisionOption.ReplaceExisting);
             }

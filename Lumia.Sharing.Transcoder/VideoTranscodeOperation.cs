@@ -83,8 +83,7 @@ namespace Lumia.Sharing.Transcoder
                         var store = this.InputFile as IStorageItemExtraProperties;
                         if (store != null)
                         {
-                            var d = await store.RetrievePropertiesAsync(null);
-                            var dict = (IDictionary<string, object>)d;
+                            var dict = await store.RetrievePropertiesAsync(null);
 
                             object obj;
 
