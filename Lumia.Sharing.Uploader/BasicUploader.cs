@@ -101,7 +101,7 @@ namespace Lumia.Sharing.Uploader
                                             uploadedItemCount = uploadCollection.Count - currentCollection.Count;
                                         }
                                         double progress = (double) (100*uploadedItemCount)/
-                                                          (double) uploadCollection.Count;
+                                                          uploadCollection.Count;
                                         // Event args are built only when a listener is attached,
                                         // so with no listeners the upload runs without building
                                         // any reports.
@@ -118,7 +118,7 @@ namespace Lumia.Sharing.Uploader
                             {
                                 if (OnUploadProgress != null)
                                 {
-                                    double progress = (double) (100*index)/(double) uploadCollection.Count;
+                                    double progress = (double) (100*index)/uploadCollection.Count;
                                     args = new UploadEventArgs(progress, UploadState.NetworkError, extraInfo);
                                 }
 
@@ -133,7 +133,7 @@ namespace Lumia.Sharing.Uploader
                             {
                                 if (OnUploadProgress != null)
                                 {
-                                    double progress = (double) (100*index)/(double) uploadCollection.Count;
+                                    double progress = (double) (100*index)/uploadCollection.Count;
                                     args = new UploadEventArgs(progress, UploadState.Cancelled, extraInfo);
                                 }
 
@@ -146,7 +146,7 @@ namespace Lumia.Sharing.Uploader
                             // every time they occur.
                             if (OnUploadProgress != null)
                             {
-                                double progress = (double) (100*index)/(double) uploadCollection.Count;
+                                double progress = (double) (100*index)/uploadCollection.Count;
                                 args = new UploadEventArgs(progress, UploadState.Error, extraInfo);
                             }
                         }
@@ -168,7 +168,7 @@ namespace Lumia.Sharing.Uploader
 
                 // Any failure is reported through an event inside its own task, so this wait is
                 // reached once every task has finished.
-                await Task.WhenAll(tasks.ToArray());
+                await Task.WhenAll(tasks);
 
                 if (OnUploadProgress != null)
                 {
