@@ -85,7 +85,7 @@ namespace MediaMetadata
             m_theBox = new byte[Label.Size];
             Size = Label.Size;
 
-            var name = ((AtomId)id).ToString().Replace("_c", "©");
+            var name = id.ToString().Replace("_c", "©");
             this.Id = id;
             init(name);
 
@@ -531,7 +531,7 @@ namespace MediaMetadata
                     { s = s + altLead + altStr; }
                     
                     s = s + "/";
-                    bytes = new byte[s.ToString().Length * 2];
+                    bytes = new byte[s.Length * 2];
                     Encoding.UTF8.GetBytes(s, 0, s.Length, bytes, 0);
                     // The copy is limited by the stored length, the encoded bytes and the space
                     // left in the box, so a long string is cut rather than growing the box.
@@ -798,11 +798,10 @@ namespace MediaMetadata
 
         UInt32 getUInt32(byte[] data, uint index)
         {
-            UInt32 value = (((UInt32)(data[index + 0])) << 24)
-                         | (((UInt32)(data[index + 1])) << 16)
-                         | (((UInt32)(data[index + 2])) << 8)
-                         | (((UInt32)(data[index + 3])) << 0);
-            return value;
+            return (((UInt32)(data[index + 0])) << 24)
+                 | (((UInt32)(data[index + 1])) << 16)
+                 | (((UInt32)(data[index + 2])) << 8)
+                 | (((UInt32)(data[index + 3])) << 0);
         }
 
         bool fourccMatch(byte[] buffer, UInt32 i, String fcc)

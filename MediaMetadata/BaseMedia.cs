@@ -27,8 +27,7 @@ namespace MediaMetadata
         public BaseMedia(string filePath) {
             m_filePath = filePath;
             if (!initialize()) {
-                string paramName = string.Format("Video file loading failed!");
-                throw new ArgumentException(paramName, "filePath");
+                throw new ArgumentException("Video file loading failed!", "filePath");
             }
         }
 
@@ -47,9 +46,7 @@ namespace MediaMetadata
             // This blocks for up to one second. If no fix arrives, Location can be
             // GeoCoordinate.Unknown.
             watcher.TryStart(false, TimeSpan.FromMilliseconds(1000));
-            GeoCoordinate coord = watcher.Position.Location;
-
-            return coord;
+            return watcher.Position.Location;
         }
 
         private bool initialize() {

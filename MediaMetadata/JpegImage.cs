@@ -43,8 +43,7 @@ namespace MediaMetadata
             // load that MetaDataLib reports as failed.
             if (!initialize(canWrite))
             {
-                string msg = string.Format("Unable to load image file!");
-                throw new ArgumentException(msg, "filePath: " + filePath);
+                throw new ArgumentException("Unable to load image file!", "filePath: " + filePath);
             }
         }
 
@@ -386,17 +385,17 @@ namespace MediaMetadata
 
             // TimeStampType is used as a flag set, with the low byte masked, so one call can
             // update several tags, e.g. ExifOriginal | ExifDigitized.
-            if ((TimeStampType.ExifOriginal & timeStampType & (TimeStampType)0x00FF) > 0)
+            if ((TimeStampType.ExifOriginal & timeStampType & TimeStampType.Mask) > 0)
             {
                 ret = m_metaDataLib.SetIFDValue(ExifLibrary.ExifTag.DateTimeOriginal, datetimeByte);
             }
-            if ((TimeStampType.ExifDigitized & timeStampType & (TimeStampType)0x00FF) > 0)
+            if ((TimeStampType.ExifDigitized & timeStampType & TimeStampType.Mask) > 0)
             {
                 // Success is ANDed with the earlier results, so any failing tag makes the overall
                 // result false; a call that matches no flag returns false.
                 ret = m_metaDataLib.SetIFDValue(ExifLibrary.ExifTag.DateTimeDigitized, datetimeByte) && (ret ?? true);
             }
-            if ((TimeStampType.TiffDateTime & timeStampType & (TimeStampType)0x00FF) > 0)
+            if ((TimeStampType.TiffDateTime & timeStampType & TimeStampType.Mask) > 0)
             {
                 ret = m_metaDataLib.SetIFDValue(ExifLibrary.ExifTag.DateTime, datetimeByte) && (ret ?? true);
             }
@@ -414,9 +413,7 @@ namespace MediaMetadata
         public Dictionary<string, object> GetApplicationInfo()
         {
             // Always empty: JPEG here carries no application information.
-            Dictionary<string, object> val = new Dictionary<string, object>();
-
-            return val;
+            return new Dictionary<string, object>();
         }
 
         /// <summary>

@@ -132,8 +132,7 @@ namespace MediaMetadata
 
             // Removes the final newline. This throws if every value was empty, since result is
             // then an empty string.
-            result = result.Remove(result.Length - 1, 1);
-            return result;
+            return result.Remove(result.Length - 1, 1);
         }
     }
 }

@@ -40,8 +40,7 @@ namespace MediaMetadata
         // initialization failed eg. non-compatible file
 
         // Saving locations could corrupt the media file?
-        string message = string.Format("Video file is INCOMPATIBLE!");
-        throw new ArgumentException(message, "filePath: " + filePath);
+        throw new ArgumentException("Video file is INCOMPATIBLE!", "filePath: " + filePath);
       }
     }
     #endregion
@@ -133,8 +132,7 @@ namespace MediaMetadata
       {
         if (needTimeCompensation(timestamp.Value))
         {
-          DateTime compensatedTime;
-          compensatedTime = (DateTime)(timestamp.Value + TimeZoneInfo.Local.BaseUtcOffset);
+          DateTime compensatedTime = timestamp.Value + TimeZoneInfo.Local.BaseUtcOffset;
           compensated.Add(timestamp.Key, compensatedTime);
         }
         else
@@ -171,7 +169,7 @@ namespace MediaMetadata
 
       if (needTimeCompensation(dateTime))
       {
-        dateTime = (DateTime)(dateTime - TimeZoneInfo.Local.BaseUtcOffset);
+        dateTime = dateTime - TimeZoneInfo.Local.BaseUtcOffset;
       }
       return setDateTime(timeStampType, dateTime);
     }
@@ -717,8 +715,8 @@ namespace MediaMetadata
 
       try
       {
-        ((Stream)m_fileStream).Dispose();
-        ((Stream)m_fileStream).Close();
+        m_fileStream.Dispose();
+        m_fileStream.Close();
         FileStream fs = System.IO.File.Open(this.m_filePath, FileMode.Open);
 
         bool copy = false;
@@ -806,8 +804,7 @@ namespace MediaMetadata
         FileStream fs = m_fileStream;
 
         long inOffset = fs.Length;
-        AtomLabel tempLabel;
-        tempLabel = m_topAtoms.Find(x => x.Id == AtomId.moov);
+        AtomLabel tempLabel = m_topAtoms.Find(x => x.Id == AtomId.moov);
         long outOffset = tempLabel.Offset + tempLabel.Size;
         int outMoovSize = (int)(m_moov.Size - tempLabel.Size);
         int temp = 0;
@@ -871,8 +868,7 @@ namespace MediaMetadata
         FileStream fs = m_fileStream;
 
         long inOffset = fs.Length;
-        AtomLabel tempLabel;
-        tempLabel = m_topAtoms.Find(x => x.Id == AtomId.moov);
+        AtomLabel tempLabel = m_topAtoms.Find(x => x.Id == AtomId.moov);
         long outOffset = tempLabel.Offset + tempLabel.Size;
         int outMoovSize = (int)(m_moov.Size - tempLabel.Size);
         int temp = 0;
@@ -1026,9 +1022,7 @@ namespace MediaMetadata
     private Task<IRandomAccessStream> readStream(string videoPath)
     {
       StorageFile file = await StorageFile.GetFileFromPathAsync(videoPath);
-      IRandomAccessStream fileStream = await file.OpenAsync(FileAccessMode.Read);
-
-      return fileStream;
+      return await file.OpenAsync(FileAccessMode.Read);
     }
 
     /// <summary>

@@ -80,7 +80,7 @@ namespace MediaMetadata
                 case WinPRT.Chunk.IHDR:
                     // IHDR is requested by id 0, not by its enum value, so the native library's
                     // zero id is relied on here.
-                    result = m_libraryPng.GetMetadata(0);
+                    result = m_libraryPng.GetMetadata((int)WinPRT.Chunk.IHDR);
                     break;
 
                 case WinPRT.Chunk.tIME:
@@ -327,17 +327,17 @@ namespace MediaMetadata
         /// <returns>true or false if the operation was successful</returns>
         public bool SetKeywords(Dictionary<string, string> keywords)
         {
-            string pngKeyZero = "";
-            foreach (KeyValuePair<string, string> kyVl in keywords)
+            string keywordList = "";
+            foreach (KeyValuePair<string, string> keyword in keywords)
             {
                 // Underscores become spaces so enum names such as Creation_Time map to the PNG
                 // keyword "Creation Time".
-                pngKeyZero += kyVl.Key.Replace('_', ' ') + "¤" + kyVl.Value + "|";
+                keywordList += keyword.Key.Replace('_', ' ') + "¤" + keyword.Value + "|";
             }
-            if (pngKeyZero.Length > 0)
+            if (keywordList.Length > 0)
             {
                 // Drops the trailing '|' separator; an empty dictionary leaves an empty string.
-                pngKeyZero = pngKeyZero.Remove(pngKeyZero.Length - 1, 1);
+                keywordList = keywordList.Remove(keywordList.Length - 1, 1);
             }
             // The time stamp is set before the keywords, so the keyword result alone decides the
             // return value.
@@ -345,7 +345,7 @@ namespace MediaMetadata
             {
                 SetTimeStamps(TimeStampType.PngOriginal, DateTime.UtcNow);
             }
-            return m_libraryPng.SetKeywords(pngKeyZero);
+            return m_libraryPng.SetKeywords(keywordList);
         }
 
         /// <summary>
