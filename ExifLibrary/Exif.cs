@@ -351,9 +351,7 @@ namespace ExifLibrary
             int size = ExifTypeInfo[(int)type].Size;
             byte[] data = new byte[size];
 
-            IfdField ifd = new IfdField(tag, (UInt16)type, (UInt32)size, 0, data);
-
-            return ifd;
+            return new IfdField(tag, (UInt16)type, (UInt32)size, 0, data);
         }
 
         private ExifBinaryData mExifBinaryData;     // Used only for Decode and Encode
@@ -370,7 +368,7 @@ namespace ExifLibrary
         {
             int APP1SegmentLength = markerLength - (int)JPEG_MARKER_LENGTH_INCLUDING_MARKER_SIZE;
             byte[] exifData = new byte[APP1SegmentLength];
-            System.Buffer.BlockCopy((Array)data, markerOffset + (int)JPEG_MARKER_LENGTH_INCLUDING_MARKER_SIZE, (Array)exifData, 0, APP1SegmentLength);
+            System.Buffer.BlockCopy(data, markerOffset + (int)JPEG_MARKER_LENGTH_INCLUDING_MARKER_SIZE, exifData, 0, APP1SegmentLength);
             mExifBinaryData = new ExifBinaryData(exifData);
             mExifData = mExifBinaryData.Decode();
         }
@@ -448,15 +446,15 @@ namespace ExifLibrary
                 if (!Double.IsNaN(altitude) && altitude < 0) { altitudeReference = 0x01000000; }
 
                 List<IfdField> ifdList = new List<IfdField>();
-                ifdList.Add(new Exif.IfdField((UInt16)Advanced.GPSVERSIONID, 1/*BYTE*/, 4, 0x02020000));
-                ifdList.Add(new Exif.IfdField((UInt16)Advanced.GPSLATITUDEREF, 2/*ASCII*/, 2, latitudeReference));
-                ifdList.Add(new Exif.IfdField((UInt16)Advanced.GPSLATITUDE, 5/*RATIONAL*/, 3, 0, latitudeByteArray));
-                ifdList.Add(new Exif.IfdField((UInt16)Advanced.GPSLONGITUDEREF, 2/*ASCII*/, 2, longitudeReference));
-                ifdList.Add(new Exif.IfdField((UInt16)Advanced.GPSLONGITUDE, 5, 3, 0, longitudeByteArray));
+                ifdList.Add(new Exif.IfdField((UInt16)Advanced.GPSVERSIONID, (UInt16)ExifType.Byte, 4, 0x02020000));
+                ifdList.Add(new Exif.IfdField((UInt16)Advanced.GPSLATITUDEREF, (UInt16)ExifType.Ascii, 2, latitudeReference));
+                ifdList.Add(new Exif.IfdField((UInt16)Advanced.GPSLATITUDE, (UInt16)ExifType.Rational, 3, 0, latitudeByteArray));
+                ifdList.Add(new Exif.IfdField((UInt16)Advanced.GPSLONGITUDEREF, (UInt16)ExifType.Ascii, 2, longitudeReference));
+                ifdList.Add(new Exif.IfdField((UInt16)Advanced.GPSLONGITUDE, (UInt16)ExifType.Rational, 3, 0, longitudeByteArray));
                 if (!Double.IsNaN(altitude))
                 {
-                    ifdList.Add(new Exif.IfdField((UInt16)Advanced.GPSALTITUDEREF, 1, 1, altitudeReference));
-                    ifdList.Add(new Exif.IfdField((UInt16)Advanced.GPSALTITUDE, 5, 1, 0, altitudeByteArray));
+                    ifdList.Add(new Exif.IfdField((UInt16)Advanced.GPSALTITUDEREF, (UInt16)ExifType.Byte, 1, altitudeReference));
+                    ifdList.Add(new Exif.IfdField((UInt16)Advanced.GPSALTITUDE, (UInt16)ExifType.Rational, 1, 0, altitudeByteArray));
                 }
 
                 // ImgDirection
@@ -471,8 +469,8 @@ namespace ExifLibrary
                     ExifBinaryData.WriteLong(imgDirectionArray, 0, imgDirectionInt, mExifData.ByteOrder);
                     ExifBinaryData.WriteLong(imgDirectionArray, sizeof(UInt32), imgDirectionDem, mExifData.ByteOrder);
 
-                    ifdList.Add(new Exif.IfdField((UInt16)Advanced.GPSIMGDIRECTIONREF, 2/*ASCII*/, 2, imgDirectionRef));
-                    ifdList.Add(new Exif.IfdField((UInt16)Advanced.GPSIMGDIRECTION, 5/*RATIONAL*/, 1, 0, imgDirectionArray));
+                    ifdList.Add(new Exif.IfdField((UInt16)Advanced.GPSIMGDIRECTIONREF, (UInt16)ExifType.Ascii, 2, imgDirectionRef));
+                    ifdList.Add(new Exif.IfdField((UInt16)Advanced.GPSIMGDIRECTION, (UInt16)ExifType.Rational, 1, 0, imgDirectionArray));
                 }
 
                 int index     = 0;
@@ -496,7 +494,7 @@ namespace ExifLibrary
                 }
                 else
                 {
-                    IfdField gpsInfo = new IfdField((ushort)ExifTag.GPSInfo, 4/*LONG*/, 1, 0);
+                    IfdField gpsInfo = new IfdField((ushort)ExifTag.GPSInfo, (UInt16)ExifType.Long, 1, 0);
                     gpsInfo.ChildFields = ifdList;
                     mExifData.IFD[0].Insert(index, gpsInfo);
                 }
@@ -684,7 +682,7 @@ namespace ExifLibrary
             Tuple<UInt32, UInt32> valueDPI = new Tuple<UInt32, UInt32>(dpi, 1);
 
             // Write EXIF SubIFD
-            IfdField exifOffset     = new IfdField((UInt16)ExifTag.ExifOffset, 4, 1, 0x0);
+            IfdField exifOffset     = new IfdField((UInt16)ExifTag.ExifOffset, (UInt16)ExifType.Long, 1, 0x0);
             exifOffset.ChildFields  = new List<IfdField>();
 
             mExifData.SetTagValue(exifOffset.ChildFields, (UInt16)Basic.ExifVersion             , new byte[] { 0x30, 0x32, 0x32, 0x30 }                 , ExifType.Undefined);
@@ -746,7 +744,7 @@ namespace ExifLibrary
             {
                 for (int i = 0; i < mExifData.IFD[0].Count(); i++)
                 {
-                    if ((UInt16)mExifData.IFD[0][i].Tag == (UInt16)ExifTag.ExifOffset)
+                    if (mExifData.IFD[0][i].Tag == (UInt16)ExifTag.ExifOffset)
                     {
                         if ((exifDateTimeFlags & ExifDateTimeFlags.DateTimeOriginal) != 0)
                         {
@@ -789,7 +787,7 @@ namespace ExifLibrary
             {
                 for (int i = 0; i < mExifData.IFD[0].Count(); i++)
                 {
-                    if ((UInt16)mExifData.IFD[0][i].Tag == (UInt16)ExifTag.ExifOffset)
+                    if (mExifData.IFD[0][i].Tag == (UInt16)ExifTag.ExifOffset)
                     {
                         mExifData.SetTagValue(mExifData.IFD[0][i].ChildFields, (UInt16)Basic.PixelXDimension, (UInt16)width, ExifType.Unknown);
                         mExifData.SetTagValue(mExifData.IFD[0][i].ChildFields, (UInt16)Basic.PixelYDimension, (UInt16)height, ExifType.Unknown);

@@ -43,7 +43,7 @@ namespace ExifLibrary
                         int     offsetValue  = (int)offsetField.ValueOffset;        // offset
                         int     length       = (int)lengthField.ValueOffset;         // length
                         returnValue.ThumbnailJpeg = new byte[length];
-                        System.Buffer.BlockCopy((Array)mExifData, ExifIdentifier.Length + offsetValue, (Array)returnValue.ThumbnailJpeg, 0, length);
+                        System.Buffer.BlockCopy(mExifData, ExifIdentifier.Length + offsetValue, returnValue.ThumbnailJpeg, 0, length);
                     }
                 }
                 returnValue.ByteOrder = mByteOrder;
@@ -83,7 +83,7 @@ namespace ExifLibrary
                 foreach (var ifd in exifData.IFD)
                 {
                     // The last IFD has no next IFD
-                    uint offset = EncodeIFD(startOffset, ifd, (index == exifData.IFD.Count() - 1) ? true : false);
+                    uint offset = EncodeIFD(startOffset, ifd, index == exifData.IFD.Count() - 1);
                     startOffset += offset;
                     ++index;
                 }
@@ -366,7 +366,7 @@ namespace ExifLibrary
 
             private void WriteBytes(UInt32 index, byte[] data)
             {
-                System.Buffer.BlockCopy((Array)data, 0, (Array)mExifData, (int)index, data.Count());
+                System.Buffer.BlockCopy(data, 0, mExifData, (int)index, data.Count());
             }
 
             private void EnsureExifIdentifier()

@@ -123,7 +123,7 @@ namespace ExifLibrary
             }
             public Boolean IsIFD()
             {
-                return (mChild != null) ? true : false;
+                return mChild != null;
             }
         }
     }
