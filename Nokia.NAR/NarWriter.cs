@@ -17,7 +17,7 @@ namespace Nokia.NAR
         private const int LOCAL_FILE_HEADER_FILE_NAME_MAX_SIZE = 65535; // bytes
         private const int LOCAL_FILE_HEADER_EXTRA_FIELD_MAX_SIZE = 65535; // bytes
         private const int CENTRAL_DIR_HEADER_SIZE = 46; // bytes
-        private const int CENTRAL_DIR_HEADER_FILE_NAME_MAX_SIZ = 65535; // bytes
+        private const int CENTRAL_DIR_HEADER_FILE_NAME_MAX_SIZE = 65535; // bytes
         private const int CENTRAL_DIR_HEADER_EXTRA_FIELD_MAX_SIZE = 65535; // bytes
         private const int CENTRAL_DIR_HEADER_FILE_COMMENT_MAX_SIZE = 65535; // bytes
         private const int END_OF_CENTRAL_DIR_RECORD_SIZE = 22; // bytes
@@ -113,7 +113,7 @@ namespace Nokia.NAR
             int localFileHeaderSizeMaxMargin = LOCAL_FILE_HEADER_SIZE + LOCAL_FILE_HEADER_FILE_NAME_MAX_SIZE + LOCAL_FILE_HEADER_EXTRA_FIELD_MAX_SIZE;
             // Plus 46 + 3 * 65535 = 196651 bytes of central directory margin, so each entry adds
             // its data length plus 327751 bytes.
-            int cdirHeaderSizeMaxMargin = CENTRAL_DIR_HEADER_SIZE + CENTRAL_DIR_HEADER_FILE_NAME_MAX_SIZ + CENTRAL_DIR_HEADER_EXTRA_FIELD_MAX_SIZE + CENTRAL_DIR_HEADER_FILE_COMMENT_MAX_SIZE;
+            int cdirHeaderSizeMaxMargin = CENTRAL_DIR_HEADER_SIZE + CENTRAL_DIR_HEADER_FILE_NAME_MAX_SIZE + CENTRAL_DIR_HEADER_EXTRA_FIELD_MAX_SIZE + CENTRAL_DIR_HEADER_FILE_COMMENT_MAX_SIZE;
             // all the stuff added combined
             for (int i=0; i < items.Count; i++)
                 archiveSize += items[i].data.Length + localFileHeaderSizeMaxMargin + cdirHeaderSizeMaxMargin;
