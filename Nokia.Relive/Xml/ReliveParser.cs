@@ -91,7 +91,7 @@ namespace Nokia.Relive.Xml
                 string type = reader.GetAttribute(XML_ATTRIBUTE_TIMELINE_STAGE);
                 if (type != null) {
                     // Any stage value other than "swipe" becomes Loop, including unknown values.
-                    relive.m_timelineType = ((reader.GetAttribute(XML_ATTRIBUTE_TIMELINE_STAGE).Equals(TIMELINE_TYPE_SWIPE))) ? TimelineType.TimelineTypeSwipe
+                    relive.m_timelineType = type.Equals(TIMELINE_TYPE_SWIPE) ? TimelineType.TimelineTypeSwipe
                         : TimelineType.TimelineTypeLoop;
                 }
                 else {
@@ -176,7 +176,7 @@ namespace Nokia.Relive.Xml
                 // Write timeline
                 writer.WriteStartElement(XML_TAG_TIMELINE);
                 // Any timeline type other than Swipe is written as "loop".
-                writer.WriteAttributeString(XML_ATTRIBUTE_TIMELINE_STAGE, ((int)relive.m_timelineType == (int)TimelineType.TimelineTypeSwipe
+                writer.WriteAttributeString(XML_ATTRIBUTE_TIMELINE_STAGE, (relive.m_timelineType == TimelineType.TimelineTypeSwipe
                     ? TIMELINE_TYPE_SWIPE : TIMELINE_TYPE_LOOP));
                 // Write scenes
                 foreach (var scene in relive.m_scenes)
@@ -201,7 +201,7 @@ namespace Nokia.Relive.Xml
                             var transition = scene.m_image.m_transition;
                             // Only opacity transitions are written; other types leave the image
                             // with no transition element.
-                            if ((int)transition.m_type == (int)TransitionType.TransitionTypeOpacity)
+                            if (transition.m_type == TransitionType.TransitionTypeOpacity)
                             {
                                 writer.WriteStartElement(XML_TAG_TRANSITION);
                                 writer.WriteAttributeString(XML_ATTRIBUTE_TRANSITION_TYPE, TRANSITION_TYPE_OPACITY);
