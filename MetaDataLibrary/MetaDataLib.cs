@@ -382,15 +382,15 @@ namespace MetaDataLibrary
         { 
             get
             {
-                int h = 0;
+                int w = 0;
 
                 // Before an image is loaded, or after Reset, both size properties return 0.
                 if (mJpegMarkerSet != null)
                 {
-                    h = mJpegMarkerSet.Width;
+                    w = mJpegMarkerSet.Width;
                 }
 
-                return h;
+                return w;
             }
         }
 
@@ -402,10 +402,10 @@ namespace MetaDataLibrary
 
                 if (mJpegMarkerSet != null)
                 {
-                    h = (int)mJpegMarkerSet.Height;
+                    h = mJpegMarkerSet.Height;
                 }
 
-                return (int)h;
+                return h;
             }
         }
 
@@ -1003,10 +1003,6 @@ namespace MetaDataLibrary
                 //If mExif = null then return dummy value
                 if (mExif == null)
                 {
-                    String tst = exifTag.ToString();
-
-                    int i = tst.Length;
-
                     // Without Exif a zero-filled field of the tag's type is built, so callers get
                     // a default value of the right type rather than null.
                     ifd = new Exif.IfdField((UInt16)exifTag, (UInt16)(Exif.GetExifType(exifTag)), (UInt32)array.Length, 0, array, 0);
@@ -1528,7 +1524,7 @@ namespace MetaDataLibrary
                 // aborts parsing of the whole packet.
                 double poiX = Convert.ToDouble(area.Element(NsStArea + "x").Value, CultureInfo.InvariantCulture);
                 double poiY = Convert.ToDouble(area.Element(NsStArea + "y").Value, CultureInfo.InvariantCulture);
-                PointOfInterest poIpoi = new PointOfInterest(item.Element(NsMwg + "Title").Value, poiX, poiY, 0, 0);
+                PointOfInterest poi = new PointOfInterest(item.Element(NsMwg + "Title").Value, poiX, poiY, 0, 0);
 
                 XElement poiWElement = area.Element(NsStArea + "w");
                 XElement poiHElement = area.Element(NsStArea + "h");
@@ -1536,8 +1532,8 @@ namespace MetaDataLibrary
                 // at zero is written without them, so it reads back as 0, 0.
                 if (poiWElement != null && poiHElement != null)
                 {
-                    poIpoi.W = Convert.ToDouble(area.Element(NsStArea + "w").Value, CultureInfo.InvariantCulture);
-                    poIpoi.H = Convert.ToDouble(area.Element(NsStArea + "h").Value, CultureInfo.InvariantCulture);
+                    poi.W = Convert.ToDouble(area.Element(NsStArea + "w").Value, CultureInfo.InvariantCulture);
+                    poi.H = Convert.ToDouble(area.Element(NsStArea + "h").Value, CultureInfo.InvariantCulture);
                 }
 
                 string normalizedUnit = item.Element(NsMwg + "Area").Element(NsStArea + "unit").Value;
@@ -1554,11 +1550,11 @@ namespace MetaDataLibrary
 
                     if (details.Count > 0)
                     {
-                        poIpoi.SetDetails(details);
+                        poi.SetDetails(details);
                     }
                 }
 
-                pois.Add(poIpoi);
+                pois.Add(poi);
             }
 
             // Replaces the list only after every region parsed. On an exception the earlier
@@ -1712,7 +1708,6 @@ namespace MetaDataLibrary
                             else
                             {
                                 //Store all key value pairs
-                                Type stringObjectDictionary = Type.GetType("System.String");
 
                                 foreach (KeyValuePair<String, Object> pair in poi.GetDetails())
                                 {
@@ -1836,7 +1831,7 @@ namespace MetaDataLibrary
 
             JpegMarkerSet jpegMarkerSet = new JpegMarkerSet(data);
 
-            Exif localObject = null;
+            Exif exif = null;
 
             // Used when new image data replaces the old, so only Exif is read and the XMP fields
             // are left alone.
@@ -1845,10 +1840,10 @@ namespace MetaDataLibrary
                 OffsetAndLength exifOffsetAndLength = jpegMarkerSet.GetOffsetAndLength(MetaDataType.Exif);
 
                 //Create new Exif instance that contains the Exif metadata of the image.
-                localObject = new Exif(data, exifOffsetAndLength.Offset, exifOffsetAndLength.Length);
+                exif = new Exif(data, exifOffsetAndLength.Offset, exifOffsetAndLength.Length);
             }
 
-            return localObject;
+            return exif;
         }
     }
 }
