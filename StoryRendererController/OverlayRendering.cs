@@ -136,7 +136,7 @@ namespace StoryRendererController
 
                 // The scale uses height only, keeping the aspect ratio; for example a 360 pixel
                 // high target gives 360 / 720 = 0.5 on both axes.
-                var transfrom = width != 1280 ? new ScaleTransform()
+                var transform = width != 1280 ? new ScaleTransform()
                 {
                     ScaleX = height / overlay.Height,
                     ScaleY = height / overlay.Height,
@@ -146,7 +146,7 @@ namespace StoryRendererController
                 
                 // The overlay is drawn into the bitmap here, and Invalidate below makes the drawn
                 // pixels visible in it.
-                bitmap.Render(overlay, transfrom);
+                bitmap.Render(overlay, transform);
                 
                 bitmap.Invalidate();
             }
