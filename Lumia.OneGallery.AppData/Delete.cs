@@ -84,15 +84,13 @@ namespace Lumia.OneGallery.AppData
                             // protected top-level item, and the story is then deleted.
                             if (storyItems.Count > 0)
                             {
-                                var orphansToInsert = storyItems as IList<IOrphanTimelineItem>;
-
-                                foreach (var orphanToInsert in orphansToInsert)
+                                foreach (var orphanToInsert in storyItems)
                                 {
                                     orphanToInsert.ParentId = 0;
                                     orphanToInsert.IsProtected = true;
                                 }
 
-                                await _storage.InsertItems(orphansToInsert, transaction.Id, true, 1000);
+                                await _storage.InsertItems(storyItems, transaction.Id, true, 1000);
                             }
 
                             // A parent left with no items is also queued for deletion here, so the
